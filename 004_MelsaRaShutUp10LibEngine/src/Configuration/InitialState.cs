@@ -1,0 +1,47 @@
+using MelsaRa.ShutUp10.Lib.Engine.Logic;
+using System.Xml.Serialization;
+
+namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
+{
+    /// <summary>
+    /// The setting states found at the program's first start, kept so that they can be restored.
+    /// </summary>
+    public class InitialState
+    {
+        public InitialState()
+        {
+        }
+
+        public InitialState(IEnumerable<SettingCollection.SettingFileEntry> states, DateTime timeStampUtc)
+        {
+            States = new RegSettingList(states);
+            TimeStamp = timeStampUtc;
+        }
+
+        /// <summary>When the states were taken, in UTC.</summary>
+        public DateTime? TimeStamp { get; set; }
+
+        public RegSettingList States { get; set; } = new();
+
+        [XmlIgnore]
+        public int Count => States?.Count ?? 0;
+
+        /// <summary>
+        /// The states by setting ID (ignoring case); for an ID given twice the last entry wins.
+        /// </summary>
+        [XmlIgnore]
+        public Dictionary<string, bool?> GetStatesAsDictionary
+        {
+            get
+            {
+                var result = new Dictionary<string, bool?>(StringComparer.OrdinalIgnoreCase);
+                foreach (var entry in States ?? new RegSettingList())
+                {
+                    if (!string.IsNullOrEmpty(entry?.ID))
+                        result[entry.ID] = entry.Enabled;
+                }
+                return result;
+            }
+        }
+    }
+}
