@@ -927,7 +927,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
                                             _autoReapplyManager?.BeginServiceWrite(registryMessage.ID);
                                             try
                                             {
-                                                success = RegSettings.SetRegistrySetting(registryMessage, stateOnlyMode: true);
+                                                success = RegSettings.SetRegistrySetting(registryMessage, deferLogging: true);
                                             }
                                             finally
                                             {
@@ -1004,7 +1004,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
                                             _autoReapplyManager?.BeginServiceWrite(registryMessage.ID);
                                             try
                                             {
-                                                success = RegSettings.ResetToFactory(registryMessage, stateOnlyMode: true);
+                                                success = RegSettings.ResetToFactory(registryMessage, deferLogging: true);
                                             }
                                             finally
                                             {
