@@ -14,14 +14,14 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
 
         public InitialState(IEnumerable<SettingCollection.SettingFileEntry> states, DateTime timeStampUtc)
         {
-            States = new RegSettingList(states);
+            States = SettingStateEntry.FromList(states);
             TimeStamp = timeStampUtc;
         }
 
         /// <summary>When the states were taken, in UTC.</summary>
         public DateTime? TimeStamp { get; set; }
 
-        public RegSettingList States { get; set; } = new();
+        public List<SettingStateEntry> States { get; set; } = new();
 
         [XmlIgnore]
         public int Count => States?.Count ?? 0;
@@ -35,13 +35,34 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
             get
             {
                 var result = new Dictionary<string, bool?>(StringComparer.OrdinalIgnoreCase);
-                foreach (var entry in States ?? new RegSettingList())
+                foreach (var entry in States ?? new List<SettingStateEntry>())
                 {
                     if (!string.IsNullOrEmpty(entry?.ID))
                         result[entry.ID] = entry.Enabled;
                 }
                 return result;
             }
+        }
+    }
+
+    /// <summary>
+    /// A setting state as stored in the user settings file.
+    /// </summary>
+    public class SettingStateEntry
+    {
+        public string? ID { get; set; }
+
+        public bool? Enabled { get; set; }
+
+        public static List<SettingStateEntry> FromList(IEnumerable<SettingCollection.SettingFileEntry>? entries)
+        {
+            return entries?.Select(e => new SettingStateEntry { ID = e.ID, Enabled = e.Enabled }).ToList() ?? new List<SettingStateEntry>();
+        }
+
+        public static RegSettingList ToList(IEnumerable<SettingStateEntry>? entries)
+        {
+            return new RegSettingList((entries ?? Enumerable.Empty<SettingStateEntry>())
+                .Select(e => new SettingCollection.SettingFileEntry { ID = e.ID, Enabled = e.Enabled }));
         }
     }
 }

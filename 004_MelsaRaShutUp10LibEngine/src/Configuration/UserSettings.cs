@@ -97,13 +97,13 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
         // Setting states kept between starts
         public InitialState? CurrentInitialState { get; set; }
 
-        public RegSettingList? RecentState { get; set; }
+        public List<SettingStateEntry>? RecentState { get; set; }
 
         /// <summary>Settings whose state is re-applied at every start of the program.</summary>
-        public RegSettingList EnforcedSettings { get; set; } = new();
+        public List<SettingStateEntry> EnforcedSettings { get; set; } = new();
 
         /// <summary>Settings whose visibility in the lists the user changed.</summary>
-        public RegSettingList SettingVisibility { get; set; } = new();
+        public List<SettingStateEntry> SettingVisibility { get; set; } = new();
 
         // Profiles
         public CustomProfiles CustomProfiles { get; set; } = new();

@@ -96,17 +96,17 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
         public bool HasRecentState => UserSettings.RecentState?.Count > 0;
 
         /// <summary>The setting states saved at the end of the last run, or null.</summary>
-        public RegSettingList? GetRecentState() => UserSettings.RecentState;
+        public RegSettingList? GetRecentState() => UserSettings.RecentState == null ? null : SettingStateEntry.ToList(UserSettings.RecentState);
 
         public void SetAndSaveRecentState(RegSettingList states)
         {
-            UserSettings.RecentState = new RegSettingList(states);
+            UserSettings.RecentState = SettingStateEntry.FromList(states);
             Save();
         }
 
-        public RegSettingList GetEnforcedSettings() => UserSettings.EnforcedSettings ?? new RegSettingList();
+        public RegSettingList GetEnforcedSettings() => SettingStateEntry.ToList(UserSettings.EnforcedSettings);
 
-        public RegSettingList GetSettingVisibility() => UserSettings.SettingVisibility ?? new RegSettingList();
+        public RegSettingList GetSettingVisibility() => SettingStateEntry.ToList(UserSettings.SettingVisibility);
 
         public bool HasShowMenuEntries => UserSettings.MenuVisibility?.Count > 0;
 
