@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
 using MelsaRa.ShutUp10.Lib.Premium.Properties;
 using System;

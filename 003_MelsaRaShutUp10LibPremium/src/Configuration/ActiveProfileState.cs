@@ -1,4 +1,5 @@
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
 using System;

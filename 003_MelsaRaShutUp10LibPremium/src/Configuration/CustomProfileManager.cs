@@ -6,8 +6,10 @@ using System.Xml.Serialization;
 using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
+using MelsaRa.ShutUp10.Lib.Premium.Logic.AutoReapply;
 using MelsaRa.ShutUp10.Lib.Premium.Properties;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
 {
@@ -966,6 +968,45 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
                 Logging.Internals.Log?.Error($"Failed to compare current state to profile '{profileId}'", ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Puts monitored settings whose current state has left the expected state back to it, and
+        /// hands the reverted IDs to the notification manager for the toast.
+        /// </summary>
+        /// <param name="scope">The settings to check: the current user's only, or all.</param>
+        /// <param name="notificationManager">Receives the reverted IDs; may be null.</param>
+        /// <param name="expected">Expected state per setting ID; settings without a value are left alone.</param>
+        /// <returns>The IDs of the settings that were put back.</returns>
+        public System.Collections.Generic.List<string> AutoReapply(SettingsScope scope, AutoReapplyNotificationManager notificationManager, System.Collections.Generic.Dictionary<string, bool?> expected)
+        {
+            var reverted = new System.Collections.Generic.List<string>();
+            var settingCollection = MelsaRa.ShutUp10.Lib.Engine.Config.Globals.SettingCollection;
+            if (expected == null || settingCollection == null)
+                return reverted;
+
+            foreach (var settingSet in settingCollection)
+            {
+                if (settingSet?.ID == null || !settingSet.MonitorChanges.HasValue || !settingSet.IsSettingActive)
+                    continue;
+                if (scope == SettingsScope.CurrentUser && !settingSet.IsForCurrentUser)
+                    continue;
+                if (!expected.TryGetValue(settingSet.ID, out var expectedValue) || !expectedValue.HasValue || settingSet.MonitorChanges == expectedValue)
+                    continue;
+
+                if (settingSet.SetEnabled(expectedValue))
+                    reverted.Add(settingSet.ID);
+                else
+                    Logging.Internals.Log?.Warning($"Auto-reapply of setting '{settingSet.ID}' failed");
+            }
+
+            if (reverted.Count > 0)
+            {
+                Logging.Internals.Log?.Debug($"Auto-reapplied {reverted.Count} setting(s): {string.Join(", ", reverted)}");
+                notificationManager?.NotifySettingsChanged(reverted);
+            }
+
+            return reverted;
         }
 
         /// <summary>

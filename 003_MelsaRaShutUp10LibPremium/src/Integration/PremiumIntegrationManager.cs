@@ -42,6 +42,11 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
 
         public bool IsOnboardingActive => _onboardingScreen != null;
 
+        /// <summary>
+        /// The profile manager the host's monitor pass re-applies settings through.
+        /// </summary>
+        public CustomProfileManager ProfileManager => _customProfileManager;
+
         public NativeNotifyIcon TaskbarIcon => _premiumOverviewTabControl?.TaskbarIcon;
         public TrialBar2Control TrialBarControl => _premiumOverviewTabControl?.TrialBarControl;
 
@@ -354,6 +359,27 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
             ?? new Dictionary<string, bool?>(StringComparer.Ordinal);
 
         /// <summary>
+        /// Records as outside changes the monitored settings whose state has left the monitor
+        /// baseline, so the deviation banner and dialog can date them. A null baseline (none taken
+        /// yet) records nothing.
+        /// </summary>
+        public void EvaluateProfileDeviations(SettingsScope scope, Dictionary<string, bool?> monitorBaseline)
+        {
+            var settingCollection = Globals.SettingCollection;
+            if (monitorBaseline == null || settingCollection == null)
+                return;
+
+            var changedIds = settingCollection
+                .Where(s => (scope == SettingsScope.AllUsers || s.IsForCurrentUser) && s.MonitorChanges.HasValue
+                            && monitorBaseline.TryGetValue(s.ID, out var expected) && expected.HasValue && s.MonitorChanges != expected)
+                .Select(s => s.ID)
+                .ToList();
+
+            if (changedIds.Count > 0)
+                RecordExternalChanges(changedIds);
+        }
+
+        /// <summary>
         /// Declares premium changes the Core app made to the system as external,
         /// so they are not judged a deviation (or get reverted).
         /// </summary>
@@ -535,7 +561,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
                 // Align the active profile with what was just applied,
                 // otherwise a freshly pristine config would start as deviated/unassigned.
                 PremiumGlobals.ActiveProfile?.SetAppliedDefaultProfile(
-                    RecommendationType.Recommended, ActiveProfileOrigin.Wizard);
+                    ActiveProfileState.DefaultTypeRecommendedOnly, ActiveProfileOrigin.Wizard);
 
                 // Ensure that Profile Enforcement is enabled by default,
                 // so the settings are maintained by the background service.

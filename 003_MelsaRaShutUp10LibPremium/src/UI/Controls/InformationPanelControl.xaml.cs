@@ -6,6 +6,7 @@ using System.Windows.Media;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
 {

@@ -14,6 +14,8 @@ using Image = System.Windows.Controls.Image;
 
 namespace MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs;
 
+using Config = MelsaRa.ShutUp10.Service.Lib.Config;
+
 /// <summary>
 /// Displayed when the service is not running. Offers elevated setup (install the service
 /// with auto-start, or start it) and waits for the service to become available.

@@ -17,17 +17,10 @@ using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
 using MelsaRa.ShutUp10.Lib.Engine.Log;
-using MelsaRa.ShutUp10.Lib.Premium.Actions.Backup;
-using MelsaRa.ShutUp10.Lib.Premium.Actions.Cortana.UwpAppRemover.UI.Main;
 using MelsaRa.ShutUp10.Lib.Premium.Configuration;
 using MelsaRa.ShutUp10.Lib.Premium.Config;
 using MelsaRa.ShutUp10.Lib.Premium.Properties;
-using MelsaRa.ShutUp10.Lib.Premium.Service;
-using MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs.CustomProfile;
-using MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs.Compare;
-using MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs.Defender;
 using MelsaRa.ShutUp10.Lib.Premium.UI.Main;
-using MelsaRa.ShutUp10.Lib.Premium.UI.Settings;
 using MelsaRa.ShutUp10.RecallTerminator.Lib.UI.Controls;
 using MelsaRa.ShutUp10.Service.Lib;
 using MelsaRa.ShutUp10.Service.Lib.IPC.Client;
@@ -1158,8 +1151,8 @@ public partial class PremiumOverviewTab : UserControl
             // Tamper protection is checked before outside detections, so a tamper-protected
             // setting is reported as such even if an outside change was also detected.
             var origin = tamperProtectedIds.Contains(s.ID)
-                ? ProfileDeviationOrigin.TamperProtected
-                : detectedUtc != null ? ProfileDeviationOrigin.OutsidePack : ProfileDeviationOrigin.Drifted;
+                ? ProfileDeviationOrigin.Defender
+                : detectedUtc != null ? ProfileDeviationOrigin.Outside : ProfileDeviationOrigin.Unknown;
 
             result.Add(new ProfileDeviation(s.ID, expected == true, s.Enabled == true, origin, detectedUtc));
         }
@@ -1830,7 +1823,7 @@ public partial class PremiumOverviewTab : UserControl
         }
 
         if (changed)
-            _profileManager.UpdateProfile(profileId, entries: entries);
+            _profileManager.UpdateProfile(profileId, newSettings: entries);
     }
 
     public void UpdateLogPreview()
