@@ -1,5 +1,6 @@
 // Stand-in for the maker's shared library MelsaRa.Shared.Lib.Base.SystemInfo.SystemInfo: facts about the running
-// operating system, read from the Windows registry's CurrentVersion key, or from the runtime where that key is absent.
+// operating system, read on each access from the Windows registry's CurrentVersion key, or from the runtime where
+// that key is absent.
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
@@ -32,8 +33,6 @@ public static class SystemInfo
     }
 
     private const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
-
-    private static readonly Lazy<Dictionary<string, object>> _currentVersion = new(ReadCurrentVersion);
 
     /// <summary>Build and update revision, e.g. "19045.4291"; the runtime's OS version where Windows' key is absent.</summary>
     public static string OSBuildText
@@ -99,31 +98,17 @@ public static class SystemInfo
     private static int BuildNumber =>
         int.TryParse(Read("CurrentBuild"), out int build) ? build : (OperatingSystem.IsWindows() ? Environment.OSVersion.Version.Build : 0);
 
-    private static string? Read(string name) =>
-        _currentVersion.Value.TryGetValue(name, out object? value) ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : null;
-
-    private static Dictionary<string, object> ReadCurrentVersion()
+    private static string? Read(string name)
     {
-        var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         try
         {
             using RegistryKey? key = Registry.LocalMachine?.OpenSubKey(CurrentVersionKey);
-            if (key != null)
-            {
-                foreach (string name in key.GetValueNames())
-                {
-                    if (key.GetValue(name) is object value)
-                    {
-                        values[name] = value;
-                    }
-                }
-            }
+            return key?.GetValue(name) is object value ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : null;
         }
         catch (Exception)
         {
             // No registry here: the runtime's figures are used instead.
+            return null;
         }
-
-        return values;
     }
 }
