@@ -31,7 +31,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
         {
             lock (_lock)
             {
-                _historyFile = Path.Combine(Path.GetDirectoryName(UserSettingsManager.ActiveConfigFilename)!, HistoryFileName);
+                _historyFile = Path.Combine(UserSettingsManager.SettingsFolder, HistoryFileName);
                 _entries = LoadHistory(_historyFile);
                 _sessionEntry = null;
                 _openOperations.Clear();
