@@ -10,7 +10,7 @@ using MelsaRa.License.RegWizardLib.UI;
 using MelsaRa.License.RegWizardLib.XamlUI;
 using MelsaRa.License.SharedLib;
 using MelsaRa.Shared.Lib.Base;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.Shared.Lib.Install;
 using MelsaRa.Shared.Lib.Products;
 using MelsaRa.Shared.Lib.UI;

@@ -1,13 +1,13 @@
 namespace MelsaRa.ShutUp10.WinApp
 {
     using MelsaRa.License.ClientLib;
-    using MelsaRa.License.LiveUpdateLib.Logic.LiveUpdate;
+    using static MelsaRa.License.LiveUpdateLib.Logic.LiveUpdate;
     using MelsaRa.License.RegWizardLib.Logic;
     using MelsaRa.License.RegWizardLib.UI.Windows;
     using MelsaRa.License.SharedLib;
     using MelsaRa.License.SharedLib.Data;
     using MelsaRa.Shared.Lib.Base.Config;
-    using MelsaRa.Shared.Lib.Base.Logging.Internals;
+    using static MelsaRa.Shared.Lib.Base.Logging.Internals;
     using MelsaRa.Shared.Lib.Base.Security;
     using MelsaRa.Shared.Lib.Base.Settings;
     using MelsaRa.Shared.Lib.UI.Dialogs;
@@ -422,60 +422,6 @@ namespace MelsaRa.ShutUp10.WinApp
         }
 
         // ─── Content ready ─────────────────────────────────────────────────────
-
-        protected override async void OnContentRendered(EventArgs e)
-        {
-            base.OnContentRendered(e);
-
-            await PrepareMainWindowAsync();
-        }
-
-        private async Task PrepareMainWindowAsync()
-        {
-            UpdateUILayout();
-
-            if (!AppConfig.StartParameters.Silent)
-            {
-                SetConnectionType(); // Sets the status bar entry "Connection"/"Local"
-            }
-            else
-            {
-                StatusBarControl.SetOperationModePremium(); // Sets "Operation mode" to "Premium"
-            }
-
-            if (AppConfig.StartParameters.SearchID == null)
-            {
-                Init_Menu();
-            }
-
-            PremiumGlobals.PremiumModeActivated += StartProgram;
-
-            // Only silent starts limit how often premium activation is retried, using the
-            // configured connection timeout; interactive starts pass null.
-            int? maxTry = AppConfig.StartParameters.Silent ? GlobalSettings.ConnectionTimeout : null;
-            EnablePremiumFeatures(maxTry);
-
-            if (!AppConfig.StartParameters.Silent)
-            {
-                try
-                {
-                    // ConfigureAwait(true) keeps the continuation on the UI thread, which the
-                    // dialogs shown next require.
-                    await _appLicensing!.DoRegWizardServerChecks().ConfigureAwait(true);
-                    ShowDialogsAfterStart();
-                }
-                catch (Exception ex)
-                {
-                    // Failures of the server check are logged, and the post-start dialogs are then
-                    // skipped for this start.
-                    Log.Error(ex, "Error during server check and start of update check");
-                }
-            }
-            else
-            {
-                ShowDialogsAfterStart();
-            }
-        }
 
         private void ShowDialogsAfterStart()
         {

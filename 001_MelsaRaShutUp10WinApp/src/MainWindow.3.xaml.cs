@@ -635,7 +635,7 @@ public partial class MainWindow : Window
 
     private void Init_SecureBootCertificates()
     {
-        SecureBootCertificatesControl = new SecureBootCertificatesControl(betaMode: true)
+        SecureBootCertificatesControl = new SecureBootCertificatesControl(showTechnicalDetails: true)
         {
             HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
             VerticalAlignment = System.Windows.VerticalAlignment.Stretch

@@ -178,32 +178,35 @@ public partial class MainWindow : System.Windows.Window
     Menu_File = new System.Windows.Controls.MenuItem
     {
       Name = nameof(Menu_File),
+      Header = Properties.Resources.Menu_File,
       Items = { Menu_File_ImportSettings, Menu_File_ExportSettings, Menu_File_ImportProfile, Menu_File_ExportProfile, Menu_File_Exit_Separator, Menu_File_Exit }
     };
 
     // Actions menu
-    Menu_Actions_ApplyRecommendedSettings = NewMenuItem(nameof(Menu_Actions_ApplyRecommendedSettings), Menu_Actions_ApplyRecommendedSettings_Click);
+    Menu_Actions_ApplyRecommendedSettings = NewMenuItem(nameof(Menu_Actions_ApplyRecommendedSettings), Menu_Actions_ApplyRecommendedSettings_Click, Properties.Resources.Menu_Actions_RecommendedOnly);
     Menu_Actions_ApplyRecommendedSettings_Separator = new System.Windows.Controls.Separator { Name = nameof(Menu_Actions_ApplyRecommendedSettings_Separator) };
-    Menu_Actions_ApplyRecommendedAndLimitedSettings = NewMenuItem(nameof(Menu_Actions_ApplyRecommendedAndLimitedSettings), Menu_Actions_ApplyRecommendedAndLimitedSettings_Click);
-    Menu_Actions_ApplyAllSettings = NewMenuItem(nameof(Menu_Actions_ApplyAllSettings), Menu_Actions_ApplyAllSettings_Click);
+    Menu_Actions_ApplyRecommendedAndLimitedSettings = NewMenuItem(nameof(Menu_Actions_ApplyRecommendedAndLimitedSettings), Menu_Actions_ApplyRecommendedAndLimitedSettings_Click, Properties.Resources.Menu_Actions_RecommendedAndLimited);
+    Menu_Actions_ApplyAllSettings = NewMenuItem(nameof(Menu_Actions_ApplyAllSettings), Menu_Actions_ApplyAllSettings_Click, Properties.Resources.Menu_Actions_All);
     Menu_Actions_ResetAllSettings_Separator = new System.Windows.Controls.Separator { Name = nameof(Menu_Actions_ResetAllSettings_Separator) };
     Menu_Actions_UndoLastSession = NewMenuItem(nameof(Menu_Actions_UndoLastSession), Menu_Actions_UndoLastSession_Click);
     Menu_Actions_UndoHistory = NewMenuItem(nameof(Menu_Actions_UndoHistory), Menu_Actions_UndoHistory_Click);
     Menu_Actions_UndoLastSession_Separator = new System.Windows.Controls.Separator { Name = nameof(Menu_Actions_UndoLastSession_Separator) };
     Menu_Actions_RestoreInitialState = NewMenuItem(nameof(Menu_Actions_RestoreInitialState), Menu_Actions_RestoreInitialState_Click);
     Menu_Actions_ResetAllSettings_InnerSeparator = new System.Windows.Controls.Separator { Name = nameof(Menu_Actions_ResetAllSettings_InnerSeparator) };
-    Menu_Actions_ResetAllSettings = NewMenuItem(nameof(Menu_Actions_ResetAllSettings), Menu_Actions_ResetAllSettings_Click);
+    Menu_Actions_ResetAllSettings = NewMenuItem(nameof(Menu_Actions_ResetAllSettings), Menu_Actions_ResetAllSettings_Click, Properties.Resources.Menu_Actions_ResetAll);
     Menu_Actions_Undo = new System.Windows.Controls.MenuItem
     {
       Name = nameof(Menu_Actions_Undo),
+      Header = Properties.Resources.Menu_Actions_Undo,
       Items = { Menu_Actions_UndoLastSession, Menu_Actions_UndoHistory, Menu_Actions_UndoLastSession_Separator, Menu_Actions_RestoreInitialState, Menu_Actions_ResetAllSettings_InnerSeparator, Menu_Actions_ResetAllSettings }
     };
     Menu_Actions_CreateSystemRestorePoint = NewMenuItem(nameof(Menu_Actions_CreateSystemRestorePoint), Menu_Actions_CreateSystemRestorePoint_Click);
     Menu_Actions_WindowsInsider_Separator = new System.Windows.Controls.Separator { Name = nameof(Menu_Actions_WindowsInsider_Separator) };
-    Menu_Actions_WindowsInsider = NewMenuItem(nameof(Menu_Actions_WindowsInsider), Menu_Actions_WindowsInsider_Click);
+    Menu_Actions_WindowsInsider = NewMenuItem(nameof(Menu_Actions_WindowsInsider), Menu_Actions_WindowsInsider_Click, Properties.Resources.InsiderConflict_Title);
     Menu_Actions = new System.Windows.Controls.MenuItem
     {
       Name = nameof(Menu_Actions),
+      Header = Properties.Resources.Menu_Actions,
       Items =
       {
         Menu_Actions_ApplyRecommendedSettings, Menu_Actions_ApplyRecommendedSettings_Separator, Menu_Actions_ApplyRecommendedAndLimitedSettings,
@@ -214,7 +217,7 @@ public partial class MainWindow : System.Windows.Window
     Menu_Actions.SubmenuOpened += Menu_Actions_SubmenuOpened;
 
     // Profiles menu
-    Menu_Profiles_ManageProfiles = NewMenuItem(nameof(Menu_Profiles_ManageProfiles), Menu_Profiles_ManageProfiles_Click);
+    Menu_Profiles_ManageProfiles = NewMenuItem(nameof(Menu_Profiles_ManageProfiles), Menu_Profiles_ManageProfiles_Click, Properties.Resources.Menu_Profiles_CustomProfiles);
     Menu_Profiles_SaveCurrentSettings = NewMenuItem(nameof(Menu_Profiles_SaveCurrentSettings), Menu_Profiles_SaveCurrentSettings_Click);
     Menu_Profiles_ImportProfile = NewMenuItem(nameof(Menu_Profiles_ImportProfile), Menu_Profiles_ImportProfile_Click);
     Menu_Profiles_ExportProfile = NewMenuItem(nameof(Menu_Profiles_ExportProfile), Menu_Profiles_ExportProfile_Click);
@@ -223,30 +226,39 @@ public partial class MainWindow : System.Windows.Window
     Menu_Profiles = new System.Windows.Controls.MenuItem
     {
       Name = nameof(Menu_Profiles),
+      Header = Properties.Resources.Menu_Profiles,
       Items = { Menu_Profiles_ManageProfiles, Menu_Profiles_SaveCurrentSettings, Menu_Profiles_ImportProfile, Menu_Profiles_ExportProfile, Menu_Profiles_GlobalConfig_Separator, Menu_Profiles_GlobalConfig }
     };
 
     // View menu
     Menu_View_GroupByCategories = NewMenuItem(nameof(Menu_View_GroupByCategories), Menu_View_GroupByCategories_Click);
+    Menu_View_GroupByCategories.IsCheckable = true;
+    Menu_View_GroupByCategories.IsChecked = true;
     Menu_View_HideUnaccessibleSettings = NewMenuItem(nameof(Menu_View_HideUnaccessibleSettings), Menu_View_HideUnaccessibleSettings_Click);
+    Menu_View_HideUnaccessibleSettings.IsCheckable = true;
     Menu_View_HideBlockedByWindowsSettings = NewMenuItem(nameof(Menu_View_HideBlockedByWindowsSettings), Menu_View_HideBlockedByWindowsSettings_Click);
+    Menu_View_HideBlockedByWindowsSettings.IsCheckable = true;
     Menu_View_ShowID = NewMenuItem(nameof(Menu_View_ShowID), Menu_View_ShowID_Click);
+    Menu_View_ShowID.IsCheckable = true;
     Menu_Edit_Separator = new System.Windows.Controls.Separator { Name = nameof(Menu_Edit_Separator) };
-    Menu_Edit_ToggleEditMode = NewMenuItem(nameof(Menu_Edit_ToggleEditMode), Menu_Edit_ToggleEditMode_Click);
+    Menu_Edit_ToggleEditMode = NewMenuItem(nameof(Menu_Edit_ToggleEditMode), Menu_Edit_ToggleEditMode_Click, Properties.Resources.Menu_Edit_EnableEditMode);
+    Menu_Edit_ToggleEditMode.IsCheckable = true;
     Menu_Edit_ApplyBufferedChanges = NewMenuItem(nameof(Menu_Edit_ApplyBufferedChanges), Menu_Edit_ApplyBufferedChanges_Click);
     Menu_Edit_ClearBufferedChanges = NewMenuItem(nameof(Menu_Edit_ClearBufferedChanges), Menu_Edit_ClearBufferedChanges_Click);
     Menu_Edit = new System.Windows.Controls.MenuItem
     {
       Name = nameof(Menu_Edit),
+      Header = Properties.Resources.Menu_Edit,
       Items = { Menu_Edit_ToggleEditMode, Menu_Edit_ApplyBufferedChanges, Menu_Edit_ClearBufferedChanges }
     };
     Menu_View_ServiceLog_Separator = new System.Windows.Controls.Separator { Name = nameof(Menu_View_ServiceLog_Separator) };
     Menu_View_ServiceLog = NewMenuItem(nameof(Menu_View_ServiceLog), Menu_View_ServiceLog_Click);
     Menu_File_Settings_Separator = new System.Windows.Controls.Separator { Name = nameof(Menu_File_Settings_Separator) };
-    Menu_File_Settings = NewMenuItem(nameof(Menu_File_Settings), Menu_File_Settings_Click);
+    Menu_File_Settings = NewMenuItem(nameof(Menu_File_Settings), Menu_File_Settings_Click, Properties.Resources.Menu_View_Settings);
     Menu_View = new System.Windows.Controls.MenuItem
     {
       Name = nameof(Menu_View),
+      Header = Properties.Resources.Menu_View,
       Items =
       {
         Menu_View_GroupByCategories, Menu_View_HideUnaccessibleSettings, Menu_View_HideBlockedByWindowsSettings, Menu_View_ShowID,
@@ -267,6 +279,7 @@ public partial class MainWindow : System.Windows.Window
     Menu_Help = new System.Windows.Controls.MenuItem
     {
       Name = nameof(Menu_Help),
+      Header = Properties.Resources.Menu_Help,
       Items =
       {
         Menu_Help_QuickHelp, Menu_Help_CheckUpdate, Menu_Help_ChangeLog, Menu_Help_WhyBigger_Separator, Menu_Help_WhyBigger,
@@ -275,7 +288,7 @@ public partial class MainWindow : System.Windows.Window
     };
 
     // Toolbar with menu bar and elevation button
-    Menu_RestartAsAdmin = new System.Windows.Controls.Button { Name = nameof(Menu_RestartAsAdmin) };
+    Menu_RestartAsAdmin = new System.Windows.Controls.Button { Name = nameof(Menu_RestartAsAdmin), Content = Properties.Resources.MainWindow_RestartAsAdmin };
     Menu_RestartAsAdmin.Click += ElevateAppButton_Click;
     var menuBar = new System.Windows.Controls.Menu
     {
@@ -300,6 +313,7 @@ public partial class MainWindow : System.Windows.Window
     TabItem_CurrentUser = new System.Windows.Controls.TabItem
     {
       Name = nameof(TabItem_CurrentUser),
+      Header = Properties.Resources.Tab_CurrentUser,
       Content = NewDockPanel(ManagedByOrgCurrentUserHost, EnforcementInfoCurrentUserHost, ProfileDeviationCurrentUserHost, EditModeBannerCurrentUser, SettingsDataGridCurrentUser)
     };
 
@@ -315,18 +329,19 @@ public partial class MainWindow : System.Windows.Window
     EnforcementInfoLocalMachineHost = new System.Windows.Controls.ContentControl { Name = nameof(EnforcementInfoLocalMachineHost) };
     ProfileDeviationLocalMachineHost = new System.Windows.Controls.ContentControl { Name = nameof(ProfileDeviationLocalMachineHost) };
     EditModeBannerLocalMachine = new UI.Controls.EditModeInfoControl { Name = nameof(EditModeBannerLocalMachine) };
-    SettingsDataGridLocalMachine = new UI.Controls.SettingsDataGridControl { Name = nameof(SettingsDataGridLocalMachine) };
+    SettingsDataGridLocalMachine = new UI.Controls.SettingsDataGridControl { Name = nameof(SettingsDataGridLocalMachine), ShowItems = UI.Controls.SettingsDataGridControl.ShowItemsType.LocalMachine };
     TabItem_LocalMachine = new System.Windows.Controls.TabItem
     {
       Name = nameof(TabItem_LocalMachine),
+      Header = Properties.Resources.Tab_LocalMachine,
       Content = NewDockPanel(Settings_AdminRightsRequired, ManagedByOrgLocalMachineHost, EnforcementInfoLocalMachineHost, ProfileDeviationLocalMachineHost, EditModeBannerLocalMachine, SettingsDataGridLocalMachine)
     };
 
     // Recall Terminator and Secure Boot certificates
     RecallTerminatorGrid = new System.Windows.Controls.Grid { Name = nameof(RecallTerminatorGrid) };
-    TabItem_RecallTerminator = new System.Windows.Controls.TabItem { Name = nameof(TabItem_RecallTerminator), Content = RecallTerminatorGrid };
+    TabItem_RecallTerminator = new System.Windows.Controls.TabItem { Name = nameof(TabItem_RecallTerminator), Header = Properties.Resources.TabItem_RecallTerminator, Content = RecallTerminatorGrid };
     SecureBootCertificatesGrid = new System.Windows.Controls.Grid { Name = nameof(SecureBootCertificatesGrid) };
-    TabItem_SecureBootCertificates = new System.Windows.Controls.TabItem { Name = nameof(TabItem_SecureBootCertificates), Content = SecureBootCertificatesGrid };
+    TabItem_SecureBootCertificates = new System.Windows.Controls.TabItem { Name = nameof(TabItem_SecureBootCertificates), Header = Properties.Resources.SecureBootCertificates_TabHeader, Content = SecureBootCertificatesGrid };
 
     TabControl_Scope = new System.Windows.Controls.TabControl
     {
@@ -347,11 +362,35 @@ public partial class MainWindow : System.Windows.Window
     AddRow(MainGrid, StatusBarControl, System.Windows.GridLength.Auto);
 
     Content = MainGrid;
+
+    // FindName looks the controls up by name, as it would in a window built from XAML
+    System.Windows.NameScope.SetNameScope(this, new System.Windows.NameScope());
+    RegisterNames(this);
   }
 
-  private static System.Windows.Controls.MenuItem NewMenuItem(string name, System.Windows.RoutedEventHandler click)
+  /// <summary>
+  /// Registers the named controls of the window; user controls keep the names inside them to themselves
+  /// </summary>
+  private void RegisterNames(System.Windows.DependencyObject parent)
   {
-    var menuItem = new System.Windows.Controls.MenuItem { Name = name };
+    foreach (var child in System.Windows.LogicalTreeHelper.GetChildren(parent))
+    {
+      if (child is System.Windows.FrameworkElement element)
+      {
+        if (!string.IsNullOrEmpty(element.Name))
+          RegisterName(element.Name, element);
+        if (element is not System.Windows.Controls.UserControl)
+          RegisterNames(element);
+      }
+    }
+  }
+
+  /// <summary>
+  /// The header is the resource named like the item unless another text is given
+  /// </summary>
+  private static System.Windows.Controls.MenuItem NewMenuItem(string name, System.Windows.RoutedEventHandler click, string header = null)
+  {
+    var menuItem = new System.Windows.Controls.MenuItem { Name = name, Header = header ?? Properties.Resources.ResourceManager.GetString(name) };
     menuItem.Click += click;
     return menuItem;
   }

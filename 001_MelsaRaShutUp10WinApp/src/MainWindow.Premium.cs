@@ -421,20 +421,16 @@ partial class MainWindow
         };
     }
 
-    private async Task RefreshServiceStatusBarAsync()
-    {
-        PremiumGlobals.PremiumManager?.UpdateServiceStatus(StatusBarControl);
-    }
-
     /// <summary>
     /// A window that is shown but minimised counts as not visible.
     /// </summary>
     private bool IsWindowUserVisible => IsVisible && WindowState != WindowState.Minimized;
 
-    private void SettingChangeMonitorTimer_Tick(object? sender, EventArgs e)
+    private async void SettingChangeMonitorTimer_Tick(object? sender, EventArgs e)
     {
-        // Fire-and-forget async call – the timer re-fires on the UI thread,
-        // the actual registry reads run on the background thread pool
+        // External changes are detected first, then deviations and re-apply are evaluated
+        // (fire-and-forget); the registry reads of both run on the background thread pool
+        await MonitorSettingChangesAsync();
         _ = RunSettingChangeMonitorPassAsync();
     }
 
@@ -514,6 +510,17 @@ partial class MainWindow
         });
     }
 
+    /// <summary>
+    /// The state of every setting that has one, as the app knows it; the monitor compares later
+    /// registry reads against it.
+    /// </summary>
+    private Dictionary<string, bool?> GetCurrentMonitorBaseline()
+    {
+        return Globals.SettingCollection
+                      .Where(s => s.Enabled.HasValue)
+                      .ToDictionary(s => s.ID, s => s.Enabled);
+    }
+
     internal void ResetMonitorBaseline()
     {
         _monitorBaseline = null;
@@ -571,7 +578,7 @@ partial class MainWindow
         try
         {
             // Activate the application window
-            ShowWindow(activate: true);
+            ShowWindow(show: true);
 
             if (string.IsNullOrWhiteSpace(settingCodes))
             {

@@ -284,6 +284,30 @@ namespace MelsaRa.ShutUp10.WinApp
             };
         }
 
+        /// <summary>
+        /// Shows what "Undo last session" would undo, and disables it when there is nothing.
+        /// </summary>
+        private void Menu_Actions_SubmenuOpened(object sender, RoutedEventArgs e)
+        {
+            var entry = Lib.Engine.Logic.UndoRecorder.PeekUndoable();
+            int count = entry?.ChangeCount ?? 0;
+            string kind = entry == null ? null : DescribeUndoSource(entry);
+
+            Menu_Actions_UndoLastSession.IsEnabled = entry != null;
+            if (kind == null)
+            {
+                Menu_Actions_UndoLastSession.Header = count == 1
+                    ? Properties.Resources.Menu_Actions_UndoLastSession_1
+                    : String.Format(Properties.Resources.Menu_Actions_UndoLastSession_N, count);
+            }
+            else
+            {
+                Menu_Actions_UndoLastSession.Header = count == 1
+                    ? String.Format(Properties.Resources.Menu_Actions_UndoLastSession_Kind_1, kind)
+                    : String.Format(Properties.Resources.Menu_Actions_UndoLastSession_Kind_N, kind, count);
+            }
+        }
+
         private async void Menu_Actions_UndoLastSession_Click(object sender, RoutedEventArgs e)
         {
             // When there is no undoable entry, the click does nothing and shows no message.

@@ -4,7 +4,7 @@ using MelsaRa.License.ClientLib.Crypto;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.Shared.Lib.Base.Logging;
 using System.Threading;
-using MelsaRa.ShutUp10.Lib.Engine.Config.Globals;
+using static MelsaRa.ShutUp10.Lib.Engine.Config.Globals;
 
 namespace MelsaRa.ShutUp10.WinApp.Licensing
 {

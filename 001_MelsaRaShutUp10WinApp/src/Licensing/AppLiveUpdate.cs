@@ -2,7 +2,7 @@ using MelsaRa.License.ClientLib;
 using MelsaRa.License.LiveUpdateLib.Logic;
 using MelsaRa.License.SharedLib.Data;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
-using MelsaRa.ShutUp10.Lib.Engine.Config.Globals;
+using static MelsaRa.ShutUp10.Lib.Engine.Config.Globals;
 using MelsaRa.ShutUp10.Service.Lib;
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.Shared.Lib.Base.Logging;

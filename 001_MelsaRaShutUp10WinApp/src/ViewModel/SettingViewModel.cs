@@ -1097,7 +1097,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
             {
                 if (ss.ShowSetting)
                 {
-                    if (ss.IsForCurrentUser == true && ShowItemsType == SettingsDataGridControl.ShowItemsType.User)
+                    if (ss.IsForCurrentUser == true && ShowItemsType == SettingsDataGridControl.ShowItemsType.CurrentUser)
                         this.Add(new SettingViewModel(ss));
                     else if (ss.IsForLocalMachine == true && ShowItemsType == SettingsDataGridControl.ShowItemsType.LocalMachine)
                         this.Add(new SettingViewModel(ss));
@@ -1137,6 +1137,16 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
                     vm.RefreshAllProperties();
                 }
             }
+        }
+
+        /// <summary>
+        /// Re-reads the state markers of every row (enabled, enforced, changed externally) after
+        /// settings were re-applied, without rebuilding the list.
+        /// </summary>
+        public void RefreshIndicators()
+        {
+            foreach (SettingViewModel vm in this)
+                vm.RefreshAllProperties();
         }
 
         /// <summary>

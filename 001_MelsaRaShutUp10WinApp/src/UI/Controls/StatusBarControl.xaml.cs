@@ -90,7 +90,7 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Controls
             this.UpdateSeparators();
         }
 
-        public void SetBatchProgress(int current, int total, string statusMessage)
+        public void SetBatchProgress(int current, int total, string statusMessage = null)
         {
             // A total of zero or less hides the progress item; current is not checked against
             // total, so 3 of 10 shows a bar at 3 and "3/10".
