@@ -1,0 +1,23 @@
+// Stand-in for the maker's installer starter (MelsaRa.Shared.Lib.Install.Install).
+using System.Diagnostics;
+
+namespace MelsaRa.Shared.Lib.Install;
+
+public static class Install
+{
+    /// <summary>
+    /// Starts a downloaded setup program; false when it cannot be started.
+    /// </summary>
+    public static bool StartInstallation(string file, string? arguments)
+    {
+        try
+        {
+            var process = Process.Start(new ProcessStartInfo(file, arguments ?? string.Empty) { UseShellExecute = true });
+            return process != null;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+}
