@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using MelsaRa.License.RegWizardLib.UI.Controls;
-using MelsaRa.License.SharedLib.Logic;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Lib.Premium.Config;
 using MelsaRa.ShutUp10.Lib.Premium.Configuration;

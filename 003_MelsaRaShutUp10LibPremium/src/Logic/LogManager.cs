@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
-using MelsaRa.ShutUp10.Lib.Engine.Logic.Xml;
 using MelsaRa.ShutUp10.Service.Lib.Logging;
 using MelsaRa.ShutUp10.Service.Lib.Pipe;
 using MelsaRa.Shared.Lib.Base.Logging;

@@ -1,6 +1,4 @@
 using MelsaRa.ShutUp10.Lib.Engine.Config;
-using MelsaRa.ShutUp10.Lib.Engine.Properties;
-using MelsaRa.ShutUp10.Lib.Engine.Logic.Xml;
 using MelsaRa.Shared.Lib.Base.Logging;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using System.Resources;

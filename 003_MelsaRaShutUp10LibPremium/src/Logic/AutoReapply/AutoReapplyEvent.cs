@@ -1,5 +1,4 @@
 using MelsaRa.ShutUp10.Lib.Engine.Config;
-using MelsaRa.ShutUp10.Lib.Engine.Logic.Xml;
 using System;
 using System.IO;
 using System.Linq;
