@@ -145,7 +145,7 @@ public class RegistryChangeLogger : IDisposable
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_logFilePath)!);
-                File.AppendAllText(_logFilePath, JsonSerializer.Serialize(entry) + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(_logFilePath, JsonSerializer.Serialize(entry) + Environment.NewLine, new UTF8Encoding(false));
             }
             catch (Exception ex)
             {

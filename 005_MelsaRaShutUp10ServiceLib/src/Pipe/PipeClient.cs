@@ -13,6 +13,7 @@ namespace MelsaRa.ShutUp10.Service.Lib.Pipe;
 /// </summary>
 public sealed class PipeClient : IDisposable
 {
+    private const int MaxAttempts = 3;
     private readonly int _connectTimeoutMs;
     private NamedPipeClientStream? _pipe;
 
@@ -37,39 +38,53 @@ public sealed class PipeClient : IDisposable
     /// </summary>
     public object? SendRequest(RegistryMessageID message)
     {
-        try
+        for (var attempt = 1; ; attempt++)
         {
-            _pipe?.Dispose();
-            // Identification lets the service read the caller's account, which it needs for
-            // per-user settings; it does not let the service act as the caller.
-            _pipe = new NamedPipeClientStream(".", Config.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
-            _pipe.Connect(_connectTimeoutMs);
-
-            using var timeout = new CancellationTokenSource(Config.PipeAnswerTimeoutMs);
-            PipeFraming.WriteFrameAsync(_pipe, JsonSerializer.SerializeToUtf8Bytes(message), timeout.Token).GetAwaiter().GetResult();
-            var frame = PipeFraming.ReadFrameAsync(_pipe, timeout.Token).GetAwaiter().GetResult();
-            if (frame == null)
-                return null;
-
-            using var answer = JsonDocument.Parse(frame);
-            return answer.RootElement.ValueKind switch
+            try
             {
-                JsonValueKind.True => true,
-                JsonValueKind.False => false,
-                JsonValueKind.String => answer.RootElement.GetString(),
-                _ => throw new InvalidDataException("Unexpected answer " + answer.RootElement.ValueKind)
-            };
+                return Exchange(message);
+            }
+            catch (IOException ex) when (attempt < MaxAttempts)
+            {
+                // Without pipe instances (non-Windows) a connection can land on the listener the
+                // server is just closing after its previous answer; it is dropped unanswered and
+                // unprocessed, so it is made again.
+                Internals.Log?.Debug("PipeClient: {0} dropped ({1}), retrying", message.Action, ex.Message);
+                Thread.Sleep(50 * attempt);
+            }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or JsonException)
+            {
+                Internals.Log?.Debug("PipeClient: {0} failed: {1}", message.Action, ex.Message);
+                return null;
+            }
+            finally
+            {
+                _pipe?.Dispose();
+                _pipe = null;
+            }
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or TimeoutException or OperationCanceledException or UnauthorizedAccessException or JsonException)
+    }
+
+    private object? Exchange(RegistryMessageID message)
+    {
+        // Identification lets the service read the caller's account, which it needs for
+        // per-user settings; it does not let the service act as the caller.
+        _pipe = new NamedPipeClientStream(".", Config.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
+        _pipe.Connect(_connectTimeoutMs);
+
+        using var timeout = new CancellationTokenSource(Config.PipeAnswerTimeoutMs);
+        PipeFraming.WriteFrameAsync(_pipe, JsonSerializer.SerializeToUtf8Bytes(message), timeout.Token).GetAwaiter().GetResult();
+        var frame = PipeFraming.ReadFrameAsync(_pipe, timeout.Token).GetAwaiter().GetResult()
+            ?? throw new EndOfStreamException("The service closed the connection without an answer");
+
+        using var answer = JsonDocument.Parse(frame);
+        return answer.RootElement.ValueKind switch
         {
-            Internals.Log?.Debug("PipeClient: {0} failed: {1}", message.Action, ex.Message);
-            return null;
-        }
-        finally
-        {
-            _pipe?.Dispose();
-            _pipe = null;
-        }
+            JsonValueKind.True => true,
+            JsonValueKind.False => false,
+            JsonValueKind.String => answer.RootElement.GetString(),
+            _ => throw new InvalidDataException("Unexpected answer " + answer.RootElement.ValueKind)
+        };
     }
 
     public void Dispose()
