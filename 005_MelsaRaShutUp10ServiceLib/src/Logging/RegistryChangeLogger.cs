@@ -16,7 +16,6 @@ public class RegistryChangeLogger : IDisposable
 {
     /// <summary>
     /// Configures the diagnostics logger handed in and returns the path of the change log.
-    /// Without it the change log goes to the product's logging folder.
     /// </summary>
     public static Func<Logger, string>? ConfigureLogging { get; set; }
 
@@ -38,7 +37,9 @@ public class RegistryChangeLogger : IDisposable
         {
             Console.Error.WriteLine("Logging could not be configured: " + ex.Message);
         }
-        _logFilePath = path ?? Path.Combine(SharedConfig.LoggingPath, SharedGlobals.RegistryChangesLogFileName);
+        // Without a configured path: the folder the premium log dialog reads.
+        _logFilePath = path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "OO Software", "OO ShutUp10", "Logs", SharedGlobals.RegistryChangesLogFileName);
         Internals.Log = logger;
     }
 
