@@ -58,7 +58,8 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config
 
         /// <summary>
         /// Writes GlobalSettings (or the given settings, which then become current) to the file.
-        /// Returns false and keeps the error in LastSaveError when the file could not be written.
+        /// Returns false and keeps the error in LastSaveError when the file could not be written (or a
+        /// list was changed by another thread while it was written).
         /// </summary>
         public bool Save(GlobalSettings? settings = null)
         {
@@ -76,7 +77,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config
                     LastSaveError = null;
                     return true;
                 }
-                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is InvalidOperationException)
                 {
                     LastSaveError = ex;
                     return false;
