@@ -1,13 +1,9 @@
 #region Using Directives
 
 using MelsaRa.License.LiveUpdateLib;
-using MelsaRa.License.LiveUpdateLib.UI;
-using MelsaRa.License.LiveUpdateLib.XamlUI;
 using MelsaRa.License.RegWizardLib;
-using MelsaRa.License.RegWizardLib.Infrastructure;
 using MelsaRa.License.RegWizardLib.Logic;
 using MelsaRa.License.RegWizardLib.UI;
-using MelsaRa.License.RegWizardLib.XamlUI;
 using MelsaRa.License.SharedLib;
 using MelsaRa.Shared.Lib.Base;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
@@ -17,23 +13,12 @@ using MelsaRa.Shared.Lib.UI;
 using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
-using MelsaRa.ShutUp10.Lib.Engine.Security;
 using MelsaRa.ShutUp10.Lib.Premium;
 using MelsaRa.ShutUp10.Lib.Premium.Config;
-using MelsaRa.ShutUp10.Lib.Premium.Premium.XamlControls;
 using MelsaRa.ShutUp10.Lib.Premium.UI;
 using MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs;
-using MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs.Wizard;
-using MelsaRa.ShutUp10.Lib.Premium.XamlControls;
-using MelsaRa.ShutUp10.Recall.Lib.UI;
-using MelsaRa.ShutUp10.Recall.Lib.UI.Tabs;
 using MelsaRa.ShutUp10.Service.Lib;
 using MelsaRa.ShutUp10.WinApp.WinSys;
-using MelsaRa.ShutUp10.XamlControls.Misc;
-using MelsaRa.ShutUp10.XamlControls.PrivacyView;
-using MelsaRa.ShutUp10.XamlControls.PrivacyView.Args;
-using MelsaRa.ShutUp10.XamlControls.PrivacyView.Details;
-using MelsaRa.ShutUp10.XamlControls.UI;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -3,7 +3,6 @@ namespace MelsaRa.ShutUp10.WinApp
     using MelsaRa.License.ClientLib;
     using static MelsaRa.License.LiveUpdateLib.Logic.LiveUpdate;
     using MelsaRa.License.RegWizardLib.Logic;
-    using MelsaRa.License.RegWizardLib.UI.Windows;
     using MelsaRa.License.SharedLib;
     using MelsaRa.License.SharedLib.Data;
     using MelsaRa.Shared.Lib.Base.Config;
@@ -12,7 +11,6 @@ namespace MelsaRa.ShutUp10.WinApp
     using MelsaRa.Shared.Lib.Base.Settings;
     using MelsaRa.Shared.Lib.UI.Dialogs;
     using MelsaRa.Shared.Lib.UI.Support;
-    using MelsaRa.ShutUp10.Lib.Base.Config;
     using MelsaRa.ShutUp10.Lib.Engine;
     using MelsaRa.ShutUp10.Lib.Engine.Config;
     using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
@@ -21,12 +19,8 @@ namespace MelsaRa.ShutUp10.WinApp
     using MelsaRa.ShutUp10.Lib.Premium.Config;
     using MelsaRa.ShutUp10.Lib.Premium.Integration;
     using MelsaRa.ShutUp10.Lib.Premium.Licensing;
-    using MelsaRa.ShutUp10.Lib.Premium.Privacy;
-    using MelsaRa.ShutUp10.WinApp.Components.Sponsoring;
     using MelsaRa.ShutUp10.WinApp.Licensing;
-    using MelsaRa.ShutUp10.WinApp.UI.Components;
     using MelsaRa.ShutUp10.WinApp.UI.Dialogs;
-    using MelsaRa.ShutUp10.WinApp.UI.TraceAndReset;
     using MelsaRa.ShutUp10.WinApp.ViewModel;
     using MelsaRa.ShutUp10.WinApp.WinSys;
     using System;

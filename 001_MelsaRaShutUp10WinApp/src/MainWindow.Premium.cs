@@ -470,7 +470,7 @@ partial class MainWindow
             }
 
             // Auto re-apply is skipped while deferred mode is active
-            bool reapplyEnabled = (Globals.GlobalSettingsManager.GlobalSettings.ProfileEnforcementEnabled ?? Lib.Engine.Config.Settings.GlobalSettings.DefaultProfileEnforcementEnabled) &&
+            bool reapplyEnabled = Globals.GlobalSettingsManager.GlobalSettings.ProfileEnforcementEnabled &&
                                   (Globals.GlobalSettingsManager.GlobalSettings.AutoReapplyEnabled ?? Lib.Engine.Config.Settings.GlobalSettings.DefaultAutoReapplyEnabled);
 
             // Deferred mode suppresses re-apply but not deviation detection above.

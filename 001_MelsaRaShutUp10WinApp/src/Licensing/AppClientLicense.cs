@@ -4,7 +4,6 @@ using MelsaRa.License.ClientLib.Crypto;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.Shared.Lib.Base.Logging;
 using System.Threading;
-using static MelsaRa.ShutUp10.Lib.Engine.Config.Globals;
 
 namespace MelsaRa.ShutUp10.WinApp.Licensing
 {
@@ -42,7 +41,7 @@ namespace MelsaRa.ShutUp10.WinApp.Licensing
 		{
 			// Loading reads the global settings, not the service, so it returns only what a
 			// successful store put there.
-			return GlobalSettingsManager.GlobalSettings.License;
+			return Globals.GlobalSettingsManager.GlobalSettings.License;
 		}
 	}
 }

@@ -2,7 +2,6 @@ using MelsaRa.License.ClientLib;
 using MelsaRa.License.LiveUpdateLib.Logic;
 using MelsaRa.License.SharedLib.Data;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
-using static MelsaRa.ShutUp10.Lib.Engine.Config.Globals;
 using MelsaRa.ShutUp10.Service.Lib;
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.Shared.Lib.Base.Logging;
@@ -21,7 +20,7 @@ namespace MelsaRa.ShutUp10.WinApp.Licensing
 	{
 		internal UpdateCheck UpdateCheck { get; }
 
-		internal AppLiveUpdate(ClientLicense appClientLicense) : this(appClientLicense, GlobalSettingsManager.GlobalSettings.UpdateCheck)
+		internal AppLiveUpdate(ClientLicense appClientLicense) : this(appClientLicense, Globals.GlobalSettingsManager.GlobalSettings.UpdateCheck)
 		{
 		}
 
