@@ -509,8 +509,8 @@ namespace MelsaRa.ShutUp10.WinApp
                 RefreshSettings();
             }
 
-            // The change counters start at zero for this session whatever was found above.
-            ChangesControl.ShowChanges(0, 0);
+            // The banner shows the settings changed since the last start and those enforced again.
+            ChangesControl.ShowChanges(diff, enforced);
         }
 
         // ─── Batch operations ──────────────────────────────────────────────────

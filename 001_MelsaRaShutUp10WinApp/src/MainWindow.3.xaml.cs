@@ -489,8 +489,8 @@ public partial class MainWindow : Window
             Menu_File_ExportSettings.Visibility = System.Windows.Visibility.Collapsed;
         }
 
-        // These two entries are collapsed whatever the flag is, so the only way to reach the save
-        // handler is through other code.
+        // These two entries are collapsed whatever the flag is; the premium integration, set up
+        // right after this in Window_Loaded, shows them again.
         Menu_Profiles_ManageProfiles.Visibility = System.Windows.Visibility.Collapsed;
         Menu_Profiles_SaveCurrentSettings.Visibility = System.Windows.Visibility.Collapsed;
     }

@@ -15,17 +15,17 @@ namespace MelsaRa.ShutUp10.WinApp.WinSys
     /// </summary>
     public static class SystemRestorePoint
     {
-        private static bool _createdThisSession;
+        private static bool _decidedThisSession;
 
         /// <summary>
         /// Returns true when the caller may go on with its changes. Before a change the user may
-        /// create a restore point, go on without one, or cancel; once one was created in this
-        /// session, or with the start parameter NoSRP, nothing is asked. With
-        /// showMessageEvenIfNotNeeded (the menu entry) the user is always asked whether to create one.
+        /// create a restore point, go on without one, or cancel; once the user created one or chose
+        /// to go on without in this session, or with the start parameter NoSRP, nothing is asked.
+        /// With showMessageEvenIfNotNeeded (the menu entry) the user is always asked whether to create one.
         /// </summary>
         public static bool AskUserToCreateSystemRestorePoint(bool showMessageEvenIfNotNeeded = false)
         {
-            if (!showMessageEvenIfNotNeeded && (AppConfig.StartParameters.NoSRP || _createdThisSession))
+            if (!showMessageEvenIfNotNeeded && (AppConfig.StartParameters.NoSRP || _decidedThisSession))
                 return true;
 
             if (showMessageEvenIfNotNeeded)
@@ -45,14 +45,17 @@ namespace MelsaRa.ShutUp10.WinApp.WinSys
                 };
                 MessageBoxResult answer = MessageBoxEx.Show(Resources.SystemRestorePoint_Msg_Create, Resources.MainWindow_Title, buttons, MessageBoxImage.Question).Result;
                 if (answer == MessageBoxResult.No)
+                {
+                    _decidedThisSession = true;
                     return true;
+                }
                 if (answer != MessageBoxResult.Yes)
                     return false;
             }
 
             if (CreateThroughService())
             {
-                _createdThisSession = true;
+                _decidedThisSession = true;
                 return true;
             }
 
