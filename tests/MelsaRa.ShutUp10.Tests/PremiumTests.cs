@@ -1,0 +1,286 @@
+using MelsaRa.ShutUp10.Lib.Engine.Config;
+using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
+using MelsaRa.ShutUp10.Lib.Engine.Configuration;
+using MelsaRa.ShutUp10.Lib.Engine.Logic;
+using MelsaRa.ShutUp10.Lib.Premium.Configuration;
+using MelsaRa.ShutUp10.Lib.Premium.Logic;
+using MelsaRa.ShutUp10.Lib.Premium.Logic.AutoReapply;
+using MelsaRa.ShutUp10.Service.Lib.Logging;
+
+namespace MelsaRa.ShutUp10.Tests;
+
+/// <summary>
+/// The premium library's non-UI classes as the app uses them: custom profiles, profile
+/// deviations, the activity-log reader and the toast rate limits, on the registry stand-in and
+/// the engine's file locations in a temporary folder.
+/// </summary>
+[Collection("Engine")]
+public class PremiumTests : IDisposable
+{
+    // s003 is a machine policy setting, P001 a current-user setting of the catalogue.
+    private const string MachineSetting = "S003";
+    private const string UserSetting = "P001";
+
+    private readonly string _folder;
+    private readonly string? _previousRegistryFile;
+    private readonly string _previousDataPath;
+    private readonly string _previousSettingsFolder;
+    private readonly UserSettingsManager _userSettingsManager;
+
+    public PremiumTests()
+    {
+        _folder = Path.Combine(Path.GetTempPath(), "premium-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(_folder);
+        _previousRegistryFile = Environment.GetEnvironmentVariable("REGISTRY_STANDIN_FILE");
+        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", Path.Combine(_folder, "registry.json"));
+        _previousDataPath = SharedConfig.CommonDataPath;
+        SharedConfig.CommonDataPath = Path.Combine(_folder, "data");
+        _previousSettingsFolder = UserSettingsManager.SettingsFolder;
+        UserSettingsManager.SettingsFolder = Path.Combine(_folder, "user");
+        Globals.GetCurrentUserSID = null;
+        Globals.AlternativeApplyActionToRegistry = null;
+        Globals.GlobalSettingsManager = new GlobalSettingsManager();
+        Globals.SettingCollection = new SettingCollection();
+        Globals.SettingCollection.Init(true);
+        _userSettingsManager = new UserSettingsManager();
+        AppConfig.UserSettingsManager = _userSettingsManager;
+    }
+
+    public void Dispose()
+    {
+        Globals.GetCurrentUserSID = null;
+        Globals.AlternativeApplyActionToRegistry = null;
+        AppConfig.UserSettingsManager = new UserSettingsManager();
+        UserSettingsManager.SettingsFolder = _previousSettingsFolder;
+        SharedConfig.CommonDataPath = _previousDataPath;
+        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", _previousRegistryFile);
+        Directory.Delete(_folder, true);
+    }
+
+    /// <summary>The first folder of the path that does not exist yet (to be removed afterwards), or null.</summary>
+    private static string? FirstMissingFolder(string path)
+    {
+        string? missing = null;
+        for (string? dir = path; dir != null && !Directory.Exists(dir); dir = Path.GetDirectoryName(dir))
+            missing = dir;
+        return missing;
+    }
+
+    private static SettingSet Setting(string id) => Globals.SettingCollection.ResolveById(id)!;
+
+    private static List<SettingCollection.SettingFileEntry> Entries(params (string id, bool enabled)[] values) =>
+        values.Select(v => new SettingCollection.SettingFileEntry { ID = v.id, Enabled = v.enabled }).ToList();
+
+    [Fact]
+    public void CustomProfile_CreateUpdateExportImportAndApply()
+    {
+        var manager = new CustomProfileManager(_userSettingsManager);
+
+        var created = manager.CreateProfile("Work", "for the office", Entries((MachineSetting, true), (UserSetting, true)));
+        Assert.NotNull(created);
+        Assert.Null(manager.CreateProfile("work", "", Entries((MachineSetting, true))));
+
+        Assert.True(manager.UpdateProfile(created.Id, newSettings: Entries((MachineSetting, true))));
+        Assert.Equal(1, manager.GetProfile(created.Id).SettingsCount);
+
+        // The saved user settings carry the profile.
+        var reloaded = new UserSettingsManager();
+        reloaded.Load();
+        Assert.Equal("Work", Assert.Single(reloaded.UserSettings.CustomProfiles).Name);
+
+        string file = Path.Combine(_folder, "work.pcfg");
+        Assert.True(manager.ExportProfile(created.Id, file, Globals.SettingCollection));
+        var imported = manager.ImportProfile(file);
+        Assert.NotNull(imported);
+        Assert.NotEqual(created.Id, imported.Id);
+        Assert.Equal("Work (1)", imported.Name);
+
+        Assert.False(Setting(MachineSetting).Enabled);
+        Assert.Equal(1, manager.ApplyProfile(imported.Id, Globals.SettingCollection));
+        Assert.True(Setting(MachineSetting).CurrentEnabledState);
+        Assert.False(manager.WouldApplyChangeAnything(imported.Id, Globals.SettingCollection));
+    }
+
+    [Fact]
+    public void CustomProfile_RestoreStateMode_ClearsSettingsNotInProfile_AddOnlyKeepsThem()
+    {
+        var manager = new CustomProfileManager(_userSettingsManager);
+        Assert.True(Setting(UserSetting).SetEnabled(true));
+
+        var addOnly = manager.CreateProfile("Only machine", "", Entries((MachineSetting, true)), ProfileApplicationMode.ApplyCurrentStateWithoutReset);
+        manager.ApplyProfile(addOnly.Id, Globals.SettingCollection);
+        Assert.True(Setting(UserSetting).Enabled);
+
+        // "Restore the complete profile state", the create dialog's default, resets what the profile does not list.
+        var restore = manager.CreateProfile("Complete", "", Entries((MachineSetting, true)), ProfileApplicationMode.RestoreProfileState);
+        manager.ApplyProfile(restore.Id, Globals.SettingCollection);
+        Assert.NotEqual(true, Setting(UserSetting).Enabled);
+        Assert.True(Setting(MachineSetting).Enabled);
+    }
+
+    [Fact]
+    public void CustomProfile_ImportRejectsInvalidFile_AndDefaultProfilesStayReadOnly()
+    {
+        var manager = new CustomProfileManager(_userSettingsManager);
+        string file = Path.Combine(_folder, "broken.pcfg");
+        File.WriteAllText(file, "<CustomProfile><Name></Name></CustomProfile>");
+
+        Assert.Null(manager.ImportProfile(file));
+        Assert.Empty(manager.Profiles);
+
+        var defaults = manager.GetAllProfilesIncludingDefaults(Globals.SettingCollection);
+        Assert.NotEmpty(defaults);
+        Assert.False(manager.DeleteProfile(defaults[0].Id));
+        Assert.False(manager.UpdateProfile(defaults[0].Id, newName: "Mine"));
+    }
+
+    [Fact]
+    public void ProfileDeviations_AgainstBaseline_AreRecordedAndPruned()
+    {
+        var manager = new CustomProfileManager(_userSettingsManager);
+        var state = new ActiveProfileState(_userSettingsManager);
+        var tracker = new ExternalChangeTracker(_userSettingsManager);
+
+        // Nothing applied yet: the baseline falls back to the recommended default profile.
+        Assert.Equal(ActiveProfileState.DefaultTypeRecommendedOnly, state.EffectiveBaselineDefaultType);
+
+        var profile = manager.CreateProfile("Strict", "", Entries((MachineSetting, true)), ProfileApplicationMode.TrueProfile);
+        manager.ApplyProfile(profile.Id, Globals.SettingCollection);
+        state.SetAppliedProfile(profile.Id, ActiveProfileOrigin.Manual);
+        Assert.Equal(profile.Id, state.BaselineProfileId);
+
+        // A true profile expects every setting it does not list to be off.
+        var expected = ProfileExpectations.Build(profile, Globals.SettingCollection);
+        Assert.Equal(true, expected[MachineSetting]);
+        Assert.Equal(false, expected[UserSetting]);
+        Assert.True(manager.DoesCurrentStateMatchProfile(profile.Id, Globals.SettingCollection));
+
+        // Changed outside the program.
+        Assert.True(Setting(MachineSetting).SetEnabled(false));
+        Assert.True(ProfileExpectations.IsDeviation(Setting(MachineSetting), expected[MachineSetting]));
+        Assert.True(tracker.RecordOutsideChanges(new[] { MachineSetting, UserSetting }, expected, Globals.SettingCollection));
+        var detected = tracker.GetDetectedUtc(MachineSetting);
+        Assert.NotNull(detected);
+        Assert.Null(tracker.GetDetectedUtc(UserSetting));
+        // Seen again: the first observation is kept.
+        Assert.False(tracker.RecordOutsideChanges(new[] { MachineSetting }, expected, Globals.SettingCollection));
+
+        // Back on the profile value: the record goes.
+        Assert.True(Setting(MachineSetting).SetEnabled(true));
+        tracker.Prune(expected, Globals.SettingCollection);
+        Assert.Empty(tracker.GetRecordedIds());
+    }
+
+    [Fact]
+    public void AutoReapply_PutsMonitoredSettingBackToBaseline()
+    {
+        var manager = new CustomProfileManager(_userSettingsManager);
+        Assert.True(Setting(MachineSetting).SetEnabled(true));
+        var baseline = new Dictionary<string, bool?> { [MachineSetting] = true, [UserSetting] = false };
+
+        // Windows turns the setting off; the app's monitor pass pushes the state it read.
+        Setting(MachineSetting).UpdateCurrentMonitorState(false);
+
+        var reverted = manager.AutoReapply(SettingsScope.AllUsers, null!, baseline);
+
+        Assert.Equal(new[] { MachineSetting }, reverted);
+        Assert.True(Setting(MachineSetting).CurrentEnabledState);
+        Assert.Empty(manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
+    }
+
+    [Fact]
+    public void LogManager_ReadsAndFiltersTheServiceChangeLog()
+    {
+        string logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OO Software", "OO ShutUp10", "Logs");
+        string logFile = Path.Combine(logDir, SharedGlobals.RegistryChangesLogFileName);
+        string? createdDir = FirstMissingFolder(logDir);
+        byte[]? previous = File.Exists(logFile) ? File.ReadAllBytes(logFile) : null;
+        var previousConfigure = RegistryChangeLogger.ConfigureLogging;
+        try
+        {
+            Directory.CreateDirectory(logDir);
+            File.Delete(logFile);
+            // Where the service host puts the change log (002 Program.cs).
+            RegistryChangeLogger.ConfigureLogging = _ => logFile;
+            var started = DateTime.UtcNow.AddSeconds(-1);
+            using (var logger = new RegistryChangeLogger { LoggingEnabled = true })
+            {
+                logger.LogServiceStart();
+                logger.LogRegistryChange(MachineSetting, true);
+                logger.LogRegistryChange(MachineSetting, true);
+                logger.LogRegistryChange(UserSetting, true);
+            }
+
+            // A running service may write to the same file; only this test's entries are looked at.
+            var logManager = new LogManager();
+            var entries = logManager.ReadAllEntries().Where(e => e.Timestamp >= started).ToList();
+            Assert.Equal(4, entries.Count);
+
+            var machine = logManager.FilterEntries(entries, LogFilterType.RegistryOnly);
+            Assert.Equal(2, machine.Count);
+            Assert.All(machine, e => Assert.Equal(MachineSetting, e.SettingId));
+            Assert.Equal(UserSetting, Assert.Single(logManager.FilterEntries(entries, LogFilterType.UserOnly)).SettingId);
+            Assert.Equal(3, logManager.CollapseRepeatedEntries(entries).Count);
+        }
+        finally
+        {
+            RegistryChangeLogger.ConfigureLogging = previousConfigure;
+            if (previous != null)
+                File.WriteAllBytes(logFile, previous);
+            else if (createdDir != null)
+                Directory.Delete(createdDir, true);
+            else
+                File.Delete(logFile);
+        }
+    }
+
+    [Fact]
+    public void ToastRules_AggregateCooldownAndGlobalThreshold()
+    {
+        Globals.GlobalSettingsManager.GlobalSettings.NotificationSettings = new NotificationSettings
+        {
+            Enabled = true,
+            AggregationIntervalSeconds = 0,
+            PerSettingCooldownMinutes = 15,
+            SuppressionThreshold = 2,
+            SuppressionWindowMinutes = 60,
+            PersistNotificationHistory = true,
+        };
+        // The manager keeps its per-user "shown" list in the user's local application data.
+        string? createdDir = FirstMissingFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OO Software", "OO ShutUp10", "AutoReapply"));
+        try
+        {
+            CheckToastRules();
+        }
+        finally
+        {
+            if (createdDir != null)
+                Directory.Delete(createdDir, true);
+        }
+    }
+
+    private void CheckToastRules()
+    {
+        var manager = new AutoReapplyNotificationManager();
+        int Shown() => _userSettingsManager.UserSettings.NotificationHistoryTimestamps?.Count ?? 0;
+
+        // Two settings changed in one pass give one toast.
+        manager.NotifySettingsChanged(new[] { MachineSetting, UserSetting });
+        manager.CheckAndShowNewEvents();
+        Assert.Equal(1, Shown());
+
+        // The same setting again within its cooldown gives none.
+        manager.NotifySettingsChanged(new[] { MachineSetting });
+        manager.CheckAndShowNewEvents();
+        Assert.Equal(1, Shown());
+
+        manager.NotifySettingsChanged(new[] { "S001" });
+        manager.CheckAndShowNewEvents();
+        Assert.Equal(2, Shown());
+
+        // The global threshold of two toasts per window drops the next one.
+        manager.NotifySettingsChanged(new[] { "S002" });
+        manager.CheckAndShowNewEvents();
+        Assert.Equal(2, Shown());
+    }
+}
