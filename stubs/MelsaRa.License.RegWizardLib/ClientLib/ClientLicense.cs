@@ -9,14 +9,7 @@ public abstract class ClientLicense
 {
     protected ClientLicense(string productId, bool fortressMode, bool blueCon)
     {
-        ProductId = productId;
-        FortressMode = fortressMode;
-        BlueCon = blueCon;
     }
-
-    public string ProductId { get; }
-    public bool FortressMode { get; }
-    public bool BlueCon { get; }
 
     public bool IsLicenseValid => false;
 

@@ -66,7 +66,7 @@ public class FilterControl : UserControl
     /// <summary>
     /// Moves the keyboard focus into the search box.
     /// </summary>
-    public void FocusFilter()
+    protected void FocusFilter()
     {
         FilterTextBox.Focus();
         FilterTextBox.SelectAll();

@@ -7,14 +7,7 @@ public static class NativeMethods
 {
     public enum SW
     {
-        HIDE = 0,
-        SHOWNORMAL = 1,
-        SHOWMINIMIZED = 2,
-        SHOWMAXIMIZED = 3,
-        SHOWNOACTIVATE = 4,
-        SHOW = 5,
-        MINIMIZE = 6,
-        RESTORE = 9
+        SHOWNORMAL = 1
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -20,6 +20,9 @@ public sealed class NativeNotifyIcon : IDisposable
     {
         _notifyIcon = new Forms.NotifyIcon();
         UpdateIcon(iconUri);
+        // Without an icon Windows shows no tray entry; the program's own icon stands in.
+        if (_notifyIcon.Icon == null)
+            _notifyIcon.Icon = ProgramIcon();
         ToolTipText = toolTipText;
         _notifyIcon.MouseClick += NotifyIcon_MouseClick;
         _notifyIcon.MouseDoubleClick += NotifyIcon_MouseDoubleClick;
@@ -84,6 +87,20 @@ public sealed class NativeNotifyIcon : IDisposable
         catch (Exception)
         {
         }
+    }
+
+    private static System.Drawing.Icon ProgramIcon()
+    {
+        try
+        {
+            if (Environment.ProcessPath is { } path && System.Drawing.Icon.ExtractAssociatedIcon(path) is { } icon)
+                return icon;
+        }
+        catch (Exception)
+        {
+        }
+
+        return System.Drawing.SystemIcons.Application;
     }
 
     private void NotifyIcon_MouseClick(object? sender, Forms.MouseEventArgs e)
