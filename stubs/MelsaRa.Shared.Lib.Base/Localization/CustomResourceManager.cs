@@ -1,26 +1,38 @@
-// Stand-in for the maker's shared library MelsaRa.Shared.Lib.Base.Localization.CustomResourceManager: lets an
-// assembly's generated Properties.Resources class look its strings up through a manager that falls back to the
-// resource name when a string is missing, so no text shows up empty.
+// Stand-in for the maker's shared library MelsaRa.Shared.Lib.Base.Localization.CustomResourceManager: registers an
+// assembly whose generated Properties.Resources class then looks its strings up in the language chosen with
+// UICulture.SetCurrentCulture, on every thread.
 using System.Globalization;
 using System.Reflection;
-using System.Resources;
 
 namespace MelsaRa.Shared.Lib.Base.Localization;
 
-public class CustomResourceManager : ResourceManager
+public static class CustomResourceManager
 {
-    private CustomResourceManager(string baseName, Assembly assembly)
-        : base(baseName, assembly)
-    {
-    }
+    private static readonly List<Assembly> _assemblies = new();
 
-    /// <summary>Installs the manager in assembly's {AssemblyName}.Properties.Resources class, if it has one.</summary>
     public static void Install(Assembly assembly)
     {
-        string baseName = assembly.GetName().Name + ".Properties.Resources";
-        FieldInfo? field = assembly.GetType(baseName)?.GetField("resourceMan", BindingFlags.Static | BindingFlags.NonPublic);
-        field?.SetValue(null, new CustomResourceManager(baseName, assembly));
+        lock (_assemblies)
+        {
+            _assemblies.Add(assembly);
+            Apply(assembly, CultureInfo.DefaultThreadCurrentUICulture);
+        }
     }
 
-    public override string? GetString(string name, CultureInfo? culture) => base.GetString(name, culture) ?? name;
+    internal static void SetCulture(CultureInfo culture)
+    {
+        lock (_assemblies)
+        {
+            foreach (Assembly assembly in _assemblies)
+            {
+                Apply(assembly, culture);
+            }
+        }
+    }
+
+    private static void Apply(Assembly assembly, CultureInfo? culture)
+    {
+        Type? resources = assembly.GetType(assembly.GetName().Name + ".Properties.Resources");
+        resources?.GetProperty("Culture", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(null, culture);
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the maker's shared library MelsaRa.Shared.Lib.Base.Settings.UICulture: switches the user-interface
 // language of the process.
 using System.Globalization;
+using MelsaRa.Shared.Lib.Base.Localization;
 
 namespace MelsaRa.Shared.Lib.Base.Settings;
 
@@ -8,7 +9,8 @@ public static class UICulture
 {
     /// <summary>
     /// Sets the UI culture to language (a culture name such as "de-DE"), or to fallbackLanguage when language is
-    /// empty; with neither, the system's language stays. Unless currentThreadOnly, threads started later use it too.
+    /// empty; with neither, the system's language stays. Unless currentThreadOnly, all threads and the
+    /// assemblies installed with CustomResourceManager use it too.
     /// </summary>
     public static void SetCurrentCulture(string? language, string? fallbackLanguage, bool currentThreadOnly)
     {
@@ -23,6 +25,7 @@ public static class UICulture
         if (!currentThreadOnly)
         {
             CultureInfo.DefaultThreadCurrentUICulture = culture;
+            CustomResourceManager.SetCulture(culture);
         }
     }
 }
