@@ -84,6 +84,8 @@ public partial class MainWindow : Window
 		try
 		{
 			await GlobalServiceManager.RefreshServiceAvailabilityAsync();
+			// Writes go through the service while it answers, also when it was started after the app.
+			Globals.AlternativeApplyActionToRegistry = Globals.IsServiceAvailable ? GlobalServiceManager.ApplyActionToRegistry : null;
 			PremiumGlobals.PremiumManager?.UpdateServiceStatus(StatusBarControl);
 			PremiumGlobals.PremiumManager?.RefreshServiceDependentUi();
 			UpdateLocalMachineAdminBanner();

@@ -188,7 +188,7 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Dialogs
 
             user.ColorScheme = this._useBlueGrayButtons
                 ? UserSettings.ColorSchemeEnum.BlueGray
-                : UserSettings.ColorSchemeEnum.Default;
+                : UserSettings.ColorSchemeEnum.GreenRed;
 
             user.CloseOnExit = !this._trayMinimize;
 
