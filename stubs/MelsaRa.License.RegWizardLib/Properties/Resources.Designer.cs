@@ -1,5 +1,5 @@
-#nullable disable
 // Stand-in for the string resources of the maker's registration library (MelsaRa.License.RegWizardLib.Properties.Resources), English.
+#nullable disable
 namespace MelsaRa.License.RegWizardLib.Properties {
 
     /// <summary>

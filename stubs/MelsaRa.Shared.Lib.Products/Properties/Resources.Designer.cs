@@ -1,5 +1,5 @@
-#nullable disable
 // Stand-in for the string resources of the maker's product-cards library (MelsaRa.Shared.Lib.Products.Properties.Resources), English.
+#nullable disable
 namespace MelsaRa.Shared.Lib.Products.Properties {
 
     /// <summary>

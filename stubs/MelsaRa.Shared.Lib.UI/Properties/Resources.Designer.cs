@@ -1,5 +1,5 @@
-#nullable disable
 // Stand-in for the string resources of the maker's shared WPF library (MelsaRa.Shared.Lib.UI.Properties.Resources), English.
+#nullable disable
 namespace MelsaRa.Shared.Lib.UI.Properties {
 
     /// <summary>
