@@ -114,7 +114,7 @@ public sealed class RegistryKey : IDisposable
             : throw new IOException("The system cannot find the file specified."));
     }
 
-    public string[] GetValueNames() => Query(node => node.Values.Keys.Where(n => n.Length > 0).ToArray());
+    public string[] GetValueNames() => Query(node => node.Values.Keys.ToArray());
 
     public string[] GetSubKeyNames() => Query(node => node.Keys.Keys.ToArray());
 
