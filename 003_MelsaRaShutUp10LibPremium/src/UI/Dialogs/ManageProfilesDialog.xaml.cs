@@ -89,7 +89,7 @@ public partial class ManageProfilesDialog : Window
             return;
         }
 
-        PremiumGlobals.ActiveProfile?.SetAppliedProfile(profile.Id, ActiveProfileOrigin.UserSelected);
+        PremiumGlobals.ActiveProfile?.SetAppliedProfile(profile.Id, ActiveProfileOrigin.Manual);
         MessageBoxEx.Show(result == 0 ? Properties.Resources.CustomProfile_Apply_Success_NoChanges : Properties.Resources.CustomProfile_Apply_Success,
             Title, MessageBoxButton.OK, MessageBoxImage.Information);
     }
