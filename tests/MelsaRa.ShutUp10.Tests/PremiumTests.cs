@@ -200,8 +200,8 @@ public class PremiumTests : IDisposable
         {
             Directory.CreateDirectory(logDir);
             File.Delete(logFile);
-            // Where the service host puts the change log (002 Program.cs).
-            RegistryChangeLogger.ConfigureLogging = _ => logFile;
+            // Unconfigured, the service library writes the change log where the dialog reads it.
+            RegistryChangeLogger.ConfigureLogging = null;
             var started = DateTime.UtcNow.AddSeconds(-1);
             using (var logger = new RegistryChangeLogger { LoggingEnabled = true })
             {
