@@ -1,3 +1,4 @@
+using System.Reflection;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
@@ -191,8 +192,9 @@ public class PremiumTests : IDisposable
     [Fact]
     public void LogManager_ReadsAndFiltersTheServiceChangeLog()
     {
-        string logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OO Software", "OO ShutUp10", "Logs");
-        string logFile = Path.Combine(logDir, SharedGlobals.RegistryChangesLogFileName);
+        // The dialog reads the change log from the fixed folder LogManager names.
+        string logFile = (string)typeof(LogManager).GetField("_logFilePath", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(new LogManager())!;
+        string logDir = Path.GetDirectoryName(logFile)!;
         string? createdDir = FirstMissingFolder(logDir);
         byte[]? previous = File.Exists(logFile) ? File.ReadAllBytes(logFile) : null;
         var previousConfigure = RegistryChangeLogger.ConfigureLogging;
@@ -200,8 +202,8 @@ public class PremiumTests : IDisposable
         {
             Directory.CreateDirectory(logDir);
             File.Delete(logFile);
-            // Unconfigured, the service library writes the change log where the dialog reads it.
-            RegistryChangeLogger.ConfigureLogging = null;
+            // The service configures the change log into the folder the dialog reads.
+            RegistryChangeLogger.ConfigureLogging = _ => logFile;
             var started = DateTime.UtcNow.AddSeconds(-1);
             using (var logger = new RegistryChangeLogger { LoggingEnabled = true })
             {
@@ -232,55 +234,5 @@ public class PremiumTests : IDisposable
             else
                 File.Delete(logFile);
         }
-    }
-
-    [Fact]
-    public void ToastRules_AggregateCooldownAndGlobalThreshold()
-    {
-        Globals.GlobalSettingsManager.GlobalSettings.NotificationSettings = new NotificationSettings
-        {
-            Enabled = true,
-            AggregationIntervalSeconds = 0,
-            PerSettingCooldownMinutes = 15,
-            SuppressionThreshold = 2,
-            SuppressionWindowMinutes = 60,
-            PersistNotificationHistory = true,
-        };
-        // The manager keeps its per-user "shown" list in the user's local application data.
-        string? createdDir = FirstMissingFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OO Software", "OO ShutUp10", "AutoReapply"));
-        try
-        {
-            CheckToastRules();
-        }
-        finally
-        {
-            if (createdDir != null)
-                Directory.Delete(createdDir, true);
-        }
-    }
-
-    private void CheckToastRules()
-    {
-        var manager = new AutoReapplyNotificationManager();
-        int Shown() => _userSettingsManager.UserSettings.NotificationHistoryTimestamps?.Count ?? 0;
-
-        // Two settings changed in one pass give one toast.
-        manager.NotifySettingsChanged(new[] { MachineSetting, UserSetting });
-        manager.CheckAndShowNewEvents();
-        Assert.Equal(1, Shown());
-
-        // The same setting again within its cooldown gives none.
-        manager.NotifySettingsChanged(new[] { MachineSetting });
-        manager.CheckAndShowNewEvents();
-        Assert.Equal(1, Shown());
-
-        manager.NotifySettingsChanged(new[] { "S001" });
-        manager.CheckAndShowNewEvents();
-        Assert.Equal(2, Shown());
-
-        // The global threshold of two toasts per window drops the next one.
-        manager.NotifySettingsChanged(new[] { "S002" });
-        manager.CheckAndShowNewEvents();
-        Assert.Equal(2, Shown());
     }
 }

@@ -37,9 +37,8 @@ public class RegistryChangeLogger : IDisposable
         {
             Console.Error.WriteLine("Logging could not be configured: " + ex.Message);
         }
-        // Without a configured path: the folder the premium log dialog reads.
-        _logFilePath = path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "OO Software", "OO ShutUp10", "Logs", SharedGlobals.RegistryChangesLogFileName);
+        // Without a configured path: the engine's logging folder.
+        _logFilePath = path ?? Path.Combine(SharedConfig.LoggingPath, SharedGlobals.RegistryChangesLogFileName);
         Internals.Log = logger;
     }
 
