@@ -46,12 +46,9 @@ public sealed class RegistryKey : IDisposable
     {
         string hive = hKey switch
         {
-            RegistryHive.ClassesRoot => "HKEY_CLASSES_ROOT",
             RegistryHive.CurrentUser => "HKEY_CURRENT_USER",
             RegistryHive.LocalMachine => "HKEY_LOCAL_MACHINE",
             RegistryHive.Users => "HKEY_USERS",
-            RegistryHive.PerformanceData => "HKEY_PERFORMANCE_DATA",
-            RegistryHive.CurrentConfig => "HKEY_CURRENT_CONFIG",
             _ => throw new ArgumentException("Registry HKEY was out of the legal range.", nameof(hKey)),
         };
         return new RegistryKey(hive, [], view, true);
@@ -93,70 +90,35 @@ public sealed class RegistryKey : IDisposable
         return new RegistryKey(_hive, path, _view, writable);
     }
 
-    public object? GetValue(string? name) => GetValue(name, null);
-
-    public object? GetValue(string? name, object? defaultValue)
+    public object? GetValue(string? name)
     {
         EnsureNotDisposed();
-        var found = RegistryStore.Read(hives => Find(hives, _path) is RegistryNode node && node.Values.TryGetValue(name ?? string.Empty, out var v) ? v : ((RegistryValueKind, object)?)null);
-        if (found is not (RegistryValueKind kind, object data))
-        {
-            return defaultValue;
-        }
-
-        return kind == RegistryValueKind.ExpandString ? Environment.ExpandEnvironmentVariables((string)data) : data;
+        return RegistryStore.Read(hives => Find(hives, _path) is RegistryNode node && node.Values.TryGetValue(name ?? string.Empty, out var v) ? v.Data : null);
     }
-
-    public RegistryValueKind GetValueKind(string? name)
-    {
-        return Query(node => node.Values.TryGetValue(name ?? string.Empty, out var v)
-            ? v.Kind
-            : throw new IOException("The system cannot find the file specified."));
-    }
-
-    public string[] GetValueNames() => Query(node => node.Values.Keys.ToArray());
 
     public string[] GetSubKeyNames() => Query(node => node.Keys.Keys.ToArray());
-
-    public void SetValue(string? name, object value) => SetValue(name, value, RegistryValueKind.Unknown);
 
     public void SetValue(string? name, object value, RegistryValueKind valueKind)
     {
         ArgumentNullException.ThrowIfNull(value);
         EnsureWritable();
-        if (valueKind == RegistryValueKind.Unknown)
-        {
-            valueKind = value switch
-            {
-                int => RegistryValueKind.DWord,
-                string[] => RegistryValueKind.MultiString,
-                byte[] => RegistryValueKind.Binary,
-                _ => RegistryValueKind.String,
-            };
-        }
-
         object data;
         try
         {
             data = valueKind switch
             {
                 RegistryValueKind.DWord => value is uint u ? unchecked((int)u) : Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture),
-                RegistryValueKind.QWord => value is ulong ul ? unchecked((long)ul) : Convert.ToInt64(value, System.Globalization.CultureInfo.InvariantCulture),
-                RegistryValueKind.String or RegistryValueKind.ExpandString => value.ToString()!,
-                RegistryValueKind.MultiString => ((string[])value).Select(s => s ?? throw new ArgumentException("RegistryKey.SetValue does not allow a String[] that contains a null String reference.")).ToArray(),
-                RegistryValueKind.Binary or RegistryValueKind.None => ((byte[])value).ToArray(),
+                RegistryValueKind.String => value.ToString()!,
                 _ => throw new ArgumentException("The specified RegistryValueKind is an invalid value.", nameof(valueKind)),
             };
         }
-        catch (Exception ex) when (ex is OverflowException or InvalidCastException or FormatException or InvalidOperationException)
+        catch (Exception ex) when (ex is OverflowException or InvalidCastException or FormatException)
         {
             throw new ArgumentException("The type of the value object did not match the specified RegistryValueKind or the object could not be properly converted.", ex);
         }
 
         RegistryStore.Write(hives => Existing(hives).Values[name ?? string.Empty] = (valueKind, data));
     }
-
-    public void DeleteValue(string name) => DeleteValue(name, true);
 
     public void DeleteValue(string name, bool throwOnMissingValue)
     {
@@ -168,46 +130,10 @@ public sealed class RegistryKey : IDisposable
         }
     }
 
-    public void DeleteSubKey(string subkey) => DeleteSubKey(subkey, true);
-
     public void DeleteSubKey(string subkey, bool throwOnMissingSubKey)
     {
-        EnsureWritable();
-        DeleteChild(subkey, throwOnMissingSubKey, node => node.Keys.Count == 0
-            ? true
-            : throw new InvalidOperationException("Registry key has subkeys and recursive removes are not supported by this method."));
-    }
-
-    public void DeleteSubKeyTree(string subkey) => DeleteSubKeyTree(subkey, true);
-
-    public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey)
-    {
-        EnsureWritable();
-        DeleteChild(subkey, throwOnMissingSubKey, _ => true);
-    }
-
-    public void Flush()
-    {
-        // Every change is already in the file.
-    }
-
-    public void Close() => Dispose();
-
-    public void Dispose()
-    {
-        // Like the predefined keys on Windows, a root key stays usable after Dispose.
-        if (!_isRoot)
-        {
-            _disposed = true;
-            _handle?.Dispose();
-        }
-    }
-
-    public override string ToString() => Name;
-
-    private void DeleteChild(string subkey, bool throwOnMissing, Func<RegistryNode, bool> mayDelete)
-    {
         ArgumentNullException.ThrowIfNull(subkey);
+        EnsureWritable();
         string[] path = Combine(subkey);
         if (path.Length == _path.Length)
         {
@@ -217,11 +143,28 @@ public sealed class RegistryKey : IDisposable
         bool deleted = RegistryStore.Write(hives =>
         {
             RegistryNode? parent = Find(hives, path[..^1]);
-            return parent != null && parent.Keys.TryGetValue(path[^1], out RegistryNode? child) && mayDelete(child) && parent.Keys.Remove(path[^1]);
+            if (parent == null || !parent.Keys.TryGetValue(path[^1], out RegistryNode? child))
+            {
+                return false;
+            }
+
+            return child.Keys.Count == 0
+                ? parent.Keys.Remove(path[^1])
+                : throw new InvalidOperationException("Registry key has subkeys and recursive removes are not supported by this method.");
         });
-        if (!deleted && throwOnMissing)
+        if (!deleted && throwOnMissingSubKey)
         {
             throw new ArgumentException("Cannot delete a subkey tree because the subkey does not exist.", nameof(subkey));
+        }
+    }
+
+    public void Dispose()
+    {
+        // Like the predefined keys on Windows, a root key stays usable after Dispose.
+        if (!_isRoot)
+        {
+            _disposed = true;
+            _handle?.Dispose();
         }
     }
 

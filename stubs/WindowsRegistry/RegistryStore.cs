@@ -104,14 +104,7 @@ internal static class RegistryStore
             {
                 var kind = Enum.Parse<RegistryValueKind>((string)value.Value!["kind"]!);
                 JsonNode data = value.Value!["data"]!;
-                object stored = kind switch
-                {
-                    RegistryValueKind.DWord => (int)data,
-                    RegistryValueKind.QWord => (long)data,
-                    RegistryValueKind.String or RegistryValueKind.ExpandString => (string)data!,
-                    RegistryValueKind.MultiString => data.AsArray().Select(s => (string)s!).ToArray(),
-                    _ => Convert.FromBase64String((string)data!),
-                };
+                object stored = kind == RegistryValueKind.DWord ? (int)data : (string)data!;
                 node.Values[value.Key] = (kind, stored);
             }
         }
@@ -143,15 +136,7 @@ internal static class RegistryStore
         var values = new JsonObject();
         foreach (var value in node.Values)
         {
-            JsonNode data = value.Value.Data switch
-            {
-                int i => JsonValue.Create(i),
-                long l => JsonValue.Create(l),
-                string s => JsonValue.Create(s),
-                string[] m => new JsonArray(m.Select(s => (JsonNode?)JsonValue.Create(s)).ToArray()),
-                byte[] b => JsonValue.Create(Convert.ToBase64String(b)),
-                _ => throw new InvalidOperationException("Unexpected registry data " + value.Value.Data.GetType()),
-            };
+            JsonNode data = value.Value.Data is int i ? JsonValue.Create(i) : JsonValue.Create((string)value.Value.Data);
             values[value.Key] = new JsonObject { ["kind"] = value.Value.Kind.ToString(), ["data"] = data };
         }
 
