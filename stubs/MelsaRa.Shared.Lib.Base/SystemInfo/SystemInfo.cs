@@ -12,24 +12,8 @@ public static class SystemInfo
     public enum WindowsVersion
     {
         Windows10_1507 = 10240,
-        Windows10_1511 = 10586,
-        Windows10_1607 = 14393,
-        Windows10_1703 = 15063,
-        Windows10_1709 = 16299,
-        Windows10_1803 = 17134,
-        Windows10_1809 = 17763,
-        Windows10_1903 = 18362,
-        Windows10_1909 = 18363,
-        Windows10_2004 = 19041,
-        Windows10_20H2 = 19042,
-        Windows10_21H1 = 19043,
-        Windows10_21H2 = 19044,
-        Windows10_22H2 = 19045,
         Windows11_21H2 = 22000,
-        Windows11_22H2 = 22621,
-        Windows11_23H2 = 22631,
         Windows11_24H2 = 26100,
-        Windows11_25H2 = 26200,
     }
 
     private const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
