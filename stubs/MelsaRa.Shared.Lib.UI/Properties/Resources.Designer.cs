@@ -362,12 +362,6 @@ namespace MelsaRa.Shared.Lib.UI.Properties {
             }
         }
 
-        public static string Settings_Log_DiagnosticEnabled {
-            get {
-                return ResourceManager.GetString("Settings_Log_DiagnosticEnabled", resourceCulture);
-            }
-        }
-
         public static string Settings_Log_Location {
             get {
                 return ResourceManager.GetString("Settings_Log_Location", resourceCulture);

@@ -23,9 +23,6 @@ public interface IGeneralSettings
 public interface ILogSettings
 {
     bool LogEnabled { get; set; }
-    bool HasDiagnosticLog { get; }
-    bool DiagnosticLogEnabled { get; set; }
-    string? DiagnosticLogLocation { get; }
 }
 
 /// <summary>
@@ -64,18 +61,6 @@ public class SettingsModel
             Getter = () => settings.LogEnabled,
             Setter = v => settings.LogEnabled = v
         });
-
-        if (settings.HasDiagnosticLog)
-        {
-            page.AddGroup(new SettingsToggle
-            {
-                Key = "log.diagnostic",
-                Title = Res.Settings_Log_DiagnosticEnabled,
-                Description = settings.DiagnosticLogLocation ?? string.Empty,
-                Getter = () => settings.DiagnosticLogEnabled,
-                Setter = v => settings.DiagnosticLogEnabled = v
-            });
-        }
 
         if (!string.IsNullOrEmpty(options.LogLocation))
         {
@@ -188,12 +173,10 @@ public class SettingsPage
 {
     public SettingsPage(string key, string title, string glyph)
     {
-        Key = key;
         Title = title;
         Glyph = glyph;
     }
 
-    public string Key { get; }
     public string Title { get; }
     public string Glyph { get; }
     public IList<SettingsItem> Items { get; } = new List<SettingsItem>();
@@ -280,8 +263,6 @@ public class SettingsAction : SettingsItem
 
 public enum SettingsNoteSeverity
 {
-    Info,
-    Warning,
     Error
 }
 
