@@ -12,8 +12,6 @@ public sealed class ProductEntry
     }
 
     public string Id { get; }
-
-    public override string ToString() => Id;
 }
 
 public static class ProductCatalog

@@ -14,10 +14,9 @@ public class ProductCardsControl : UserControl
     {
         public ProductCardsData(string appId)
         {
-            AppId = appId;
+            // The plain cards need no app id.
         }
 
-        public string AppId { get; }
         public ProductCardsPresentation Presentation { get; set; }
         public string Title { get; set; } = string.Empty;
         public string Text { get; set; } = string.Empty;
