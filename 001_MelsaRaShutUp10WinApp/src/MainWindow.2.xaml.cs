@@ -221,7 +221,7 @@ namespace MelsaRa.ShutUp10.WinApp
                     RevokeLicenseCallback = _appLicensing == null ? null : _appLicensing.RevokeLicense,
                     LicenseValidity = MapLicenseValidity(_appLicensing?.GetLicenseValidity ??
                                                          OOLicenseResult.LicenseValidityEnum.NoLicense),
-                    LicenseEndTimeLocal = _appLicensing?.GetLicenseEndTimeUtc,
+                    LicenseEndTimeLocal = _appLicensing?.GetLicenseEndTimeUtc?.ToLocalTime(),
                     LicenseSerialNoWithDashes = _appLicensing?.GetSerialNoWithDashes,
                     DoUpdateCheckCallback = _appLicensing == null ? null : _ => OfferKnownUpdate(),
                     OpenHomePageCallback = SharedGlobals.OpenHomePage,

@@ -207,6 +207,7 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Controls
             // Items here is the filtered view, so this counts only rows that passed FilterItem.
             if (DataGrid.Items.Count == 0)
             {
+                HintWhenEmpty.Text = ShowItems == ShowItemsType.LocalMachine ? Properties.Resources.LocalMachineHintText : Properties.Resources.CurrentUserHintText;
                 HintWhenEmpty.Visibility = Visibility.Visible;
                 DataGrid.Visibility = Visibility.Hidden;
             }
