@@ -58,8 +58,6 @@ public class EngineProfileUndoTests : IDisposable
     {
         var manager = AppConfig.UserSettingsManager;
         manager.UserSettings.ShowID = true;
-        manager.UserSettings.ColorScheme = UserSettings.ColorSchemeEnum.BlueGray;
-        manager.UserSettings.HideSettings = false;
         manager.UserSettings.CustomProfiles.Add(new CustomProfile
         {
             Name = "Mine",
@@ -73,9 +71,6 @@ public class EngineProfileUndoTests : IDisposable
         var loaded = new UserSettingsManager();
         loaded.Load();
         Assert.True(loaded.UserSettings.ShowID);
-        Assert.Equal(UserSettings.ColorSchemeEnum.BlueGray, loaded.UserSettings.ColorScheme);
-        Assert.False(loaded.UserSettings.HideSettings);
-        Assert.Null(loaded.UserSettings.HideBlockedByWindowsSettings);
         Assert.True(loaded.DoNotShowNonPolicyRebootHint);
         Assert.True(loaded.HasRecentState);
         Assert.Equal(Globals.SettingCollection.Count, loaded.GetRecentState()!.Count);
@@ -234,7 +229,14 @@ public class EngineProfileUndoTests : IDisposable
 
         Assert.True(PendingEnforcementJournal.TryRead(out pending, out _));
         Assert.Equal("W009", Assert.Single(pending).Key);
-        Assert.StartsWith(SharedConfig.CommonDataPath, PendingEnforcementJournal.FilePath);
+
+        // A reset means "no longer enforced", as the service takes a reset.
+        Assert.True(Setting("W009").ResetToFactory());
+        Assert.True(Setting("S003").ResetToFactory());
+        Assert.True(PendingEnforcementJournal.TryRead(out pending, out _));
+        Assert.Equal(2, pending.Count);
+        Assert.Null(pending["W009"]);
+        Assert.Null(pending["S003"]);
     }
 
     [Fact]

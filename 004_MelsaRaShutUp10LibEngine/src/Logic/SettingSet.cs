@@ -177,9 +177,16 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
             return Apply("SetEnabled", enable, r => enable.Value ? r.OnValue : r.OffValue);
         }
 
+        /// <summary>
+        /// Resets to the factory values. A direct-mode reset is journaled as no longer enforced,
+        /// as the service drops the enforced entry on a reset.
+        /// </summary>
         public bool ResetToFactory()
         {
-            return Apply("ResetToFactory", true, r => r.DefaultValue);
+            bool success = Apply("ResetToFactory", true, r => r.DefaultValue);
+            if (success && Globals.AlternativeApplyActionToRegistry == null && PendingEnforcementJournal.IsEnabled)
+                PendingEnforcementJournal.Append(ID, null);
+            return success;
         }
 
         private bool Apply(string action, bool? enable, Func<RegSetting, object?> target)
