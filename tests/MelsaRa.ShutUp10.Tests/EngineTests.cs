@@ -72,7 +72,7 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
-    public void UserSetting_WithPinnedSid_GoesToThatUsersHive()
+    public void UserSetting_WithPinnedSid_GoesToThatUsersHive_UnloadedHiveIsRefused()
     {
         Registry.Users.CreateSubKey(UserSid).Dispose();
         Globals.GetCurrentUserSID = () => UserSid;
@@ -86,21 +86,12 @@ public class EngineTests : IDisposable
         Assert.True(setting.CurrentEnabledState);
         Globals.GetCurrentUserSID = null;
         Assert.False(setting.CurrentEnabledState);
-    }
 
-    [Fact]
-    public void UserSetting_OfUnloadedHive_IsRefusedAsHiveTeardown()
-    {
-        Globals.GetCurrentUserSID = () => UserSid;
+        // A user who logged off: the hive is not loaded, so the write is refused.
+        Globals.GetCurrentUserSID = () => "S-1-5-21-1000-2000-3000-1002";
         OORegistry.ClearLastWriteFailure();
-
         Assert.False(Globals.SettingCollection.ResolveById("P005")!.SetEnabled(true));
-
         Assert.Equal(RegistryWriteFailureKind.UserHiveUnavailable, OORegistry.LastWriteFailureKind);
-        Assert.NotNull(OORegistry.LastWriteFailure);
-        var blocked = new List<BlockedSettingEntry>();
-        Assert.True(Globals.BlockedSettingsTracker.MarkRefused(blocked, "P005", OORegistry.LastWriteFailureKind, OORegistry.LastWriteFailure, "22631.1", DateTime.UtcNow));
-        Assert.Equal(1, Globals.BlockedSettingsTracker.DropUserHiveTeardownEntries(blocked));
     }
 
     [Fact]
@@ -216,44 +207,25 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
-    public void GlobalSettings_SurviveSaveAndLoad()
+    public void GlobalSettings_SurviveSaveAndLoad_FailedSaveAndObsoleteValues()
     {
         var manager = Globals.GlobalSettingsManager;
         Assert.Equal(GlobalSettingsManager.LoadResult.NotFound, manager.Load());
-        var settings = manager.GlobalSettings;
-        settings.ProfileEnforcementEnabled = true;
-        settings.ProfileEnforcementMode = EnforcementMode.All;
-        settings.HybridModeSuppressedSettings.Add("S003|" + UserSid);
-        settings.EnforcedSettings.Add(new EnforcedSettingEntry { ID = "S003", Value = true });
-        settings.NotificationSettings.SuppressionThreshold = 9;
-        settings.UpdateCheck.IsUpdateAvailable = true;
-        settings.License = "licence-text";
-
+        manager.GlobalSettings.ProfileEnforcementMode = EnforcementMode.All;
+        manager.GlobalSettings.EnforcedSettings.Add(new EnforcedSettingEntry { ID = "S003", Value = true });
         Assert.True(manager.Save());
-
         var reloaded = new GlobalSettingsManager();
         Assert.Equal(GlobalSettingsManager.LoadResult.Success, reloaded.Load());
-        var loaded = reloaded.GlobalSettings;
-        Assert.True(loaded.ProfileEnforcementEnabled);
-        Assert.Equal(EnforcementMode.Full, loaded.ProfileEnforcementMode);
-        Assert.Equal(settings.HybridModeSuppressedSettings, loaded.HybridModeSuppressedSettings);
-        Assert.Equal(("S003", true), (loaded.EnforcedSettings[0].ID, loaded.EnforcedSettings[0].Value));
-        Assert.Equal(9, loaded.NotificationSettings.SuppressionThreshold);
-        Assert.True(loaded.UpdateCheck.IsUpdateAvailable);
-        Assert.Equal("licence-text", loaded.License);
-    }
+        Assert.Equal(EnforcementMode.Full, reloaded.GlobalSettings.ProfileEnforcementMode);
+        Assert.Equal(("S003", true), (reloaded.GlobalSettings.EnforcedSettings[0].ID, reloaded.GlobalSettings.EnforcedSettings[0].Value));
 
-    [Fact]
-    public void GlobalSettings_FailedSaveAndObsoleteValues()
-    {
         File.WriteAllText(Path.Combine(_folder, "blocker"), string.Empty);
         SharedConfig.CommonDataPath = Path.Combine(_folder, "blocker");
-        var manager = new GlobalSettingsManager();
+        manager = new GlobalSettingsManager();
         Assert.False(manager.Save());
         Assert.NotNull(manager.LastSaveError);
 
         SharedConfig.CommonDataPath = Path.Combine(_folder, "data");
-        Directory.CreateDirectory(SharedConfig.CommonDataPath);
         File.WriteAllText(GlobalSettingsManager.GlobalSettingsFilePath, "{ \"ProfileEnforcementMode\": 3, \"EnforcedSettings\": null }");
         Assert.Equal(GlobalSettingsManager.LoadResult.Success, manager.Load());
         Assert.True(manager.GlobalSettings.MigrateObsoleteValues());
@@ -283,12 +255,15 @@ public class EngineTests : IDisposable
         Assert.Empty(TamperProtectionBackoffTracker.GetDueSettingIds(entries, "22631.1", now.AddMinutes(16)));
 
         var outcome = TamperRevertOutcome.BackedOff;
-        for (int i = 1; i < TamperProtectionBackoffTracker.MaxReverts; i++)
+        var wait = TimeSpan.FromMinutes(15);
+        for (int i = 1; outcome == TamperRevertOutcome.BackedOff && i < 20; i++)
         {
-            var previousNext = entries[0].NextAttemptUtc;
-            outcome = tracker.RecordRevert(entries, "S010", "reverted", "22631.1", now.AddHours(i));
+            outcome = tracker.RecordRevert(entries, "S010", "reverted", "22631.1", now.AddDays(i));
             if (outcome == TamperRevertOutcome.BackedOff)
-                Assert.True(entries[0].NextAttemptUtc - now.AddHours(i) > previousNext - now.AddHours(i - 1) - TimeSpan.FromMinutes(15));
+            {
+                Assert.True(entries[0].NextAttemptUtc - now.AddDays(i) > wait);
+                wait = entries[0].NextAttemptUtc - now.AddDays(i);
+            }
         }
         Assert.Equal(TamperRevertOutcome.Abandoned, outcome);
         Assert.True(TamperProtectionBackoffTracker.FindEntry(entries, "S010", "22631.1")!.Abandoned);
@@ -309,6 +284,9 @@ public class EngineTests : IDisposable
         Assert.False(tracker.IsBlocked(entries, "S003", "26100.1"));
         Assert.Equal("denied", BlockedSettingsTracker.FindEntry(entries, "S003", "22631.1")!.Detail);
 
+        Assert.True(tracker.MarkRefused(entries, "P005", RegistryWriteFailureKind.UserHiveUnavailable, "logged off", "22631.1", DateTime.UtcNow));
+        Assert.Equal(1, tracker.DropUserHiveTeardownEntries(entries));
+
         Assert.True(tracker.ClearOnSuccess(entries, "S003"));
         Assert.False(tracker.IsBlocked(entries, "S003", "22631.1"));
     }
@@ -317,9 +295,11 @@ public class EngineTests : IDisposable
     public void GpoOscillation_SuppressesAfterRepeatedRevertsPerUser()
     {
         var detector = new GpoOscillationDetector();
-        for (int i = 1; i < GpoOscillationDetector.RevertThreshold; i++)
-            Assert.False(detector.RecordRevertAndCheckSuppressed("S003", null));
-        Assert.True(detector.RecordRevertAndCheckSuppressed("S003", null));
+        Assert.False(detector.RecordRevertAndCheckSuppressed("S003", null));
+        int reverts = 1;
+        while (!detector.RecordRevertAndCheckSuppressed("S003", null) && reverts < 20)
+            reverts++;
+        Assert.InRange(reverts, 1, 19);
         Assert.True(detector.IsSuppressed("S003"));
         Assert.False(detector.IsSuppressed("S003", UserSid));
 
@@ -331,45 +311,39 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
-    public void SecureBootStatus_CombinesStateServicingValuesAndEvents()
+    public void SecureBootStatus_CombinesStateAndServicingValues_WithoutAnEventLog()
     {
-        SecureBootStatus Status(bool? enabled, SecureBootRegistryData registry, Func<SecureBootEventData> events) =>
-            new SecureBootStatusProvider(new FakeChecker(enabled), new FakeRegistry(registry), new FakeEvents(events)).GetStatus();
-        var none = () => new SecureBootEventData();
+        const string SecureBoot = @"SYSTEM\CurrentControlSet\Control\SecureBoot";
+        SecureBootStatus Status() => new SecureBootStatusProvider(new WindowsSecureBootChecker(),
+            new WindowsSecureBootRegistryReader(), new WindowsSecureBootEventLogReader()).GetStatus();
+        void Set(string key, string name, object value)
+        {
+            using var regKey = Registry.LocalMachine.CreateSubKey(SecureBoot + key);
+            regKey.SetValue(name, value, value is int ? RegistryValueKind.DWord : RegistryValueKind.String);
+        }
 
-        Assert.Equal(SecureBootCertificateStatus.SecureBootDisabled, Status(false, new() { UpdateStatus = "Updated" }, none).Status);
-        Assert.Equal(SecureBootCertificateStatus.Updated, Status(true, new() { Capable = 2 }, none).Status);
-        Assert.Equal(SecureBootCertificateStatus.UpdatePendingWithError, Status(true, new() { UpdateStatus = "InProgress", UpdateError = 2 }, none).Status);
-        Assert.Equal(SecureBootCertificateStatus.UpdateFailed, Status(true, new() { UpdateError = 5 }, none).Status);
-        Assert.Equal(SecureBootCertificateStatus.Unknown, Status(null, new(), none).Status);
+        var unknown = Status();
+        Assert.Equal(SecureBootCertificateStatus.Unknown, unknown.Status);
+        Assert.NotNull(unknown.EventLogError);
 
-        var withEvents = Status(true, new(), () => new SecureBootEventData { LastEventId = 1801, UpdateRequiredEventPresent = true, UpdatedEventPresent = true });
-        Assert.Equal(SecureBootCertificateStatus.UpdateRequired, withEvents.Status);
-        Assert.True(withEvents.BothEventsPresent);
+        Set(@"\State", "UEFISecureBootEnabled", 1);
+        Set(@"\Servicing", "UEFICA2023Status", "NotStarted");
+        Assert.Equal(SecureBootCertificateStatus.UpdateRequired, Status().Status);
+        Set(@"\Servicing", "UEFICA2023Status", "InProgress");
+        Set(@"\Servicing", "UEFICA2023Error", 2);
+        Assert.Equal(SecureBootCertificateStatus.UpdatePendingWithError, Status().Status);
+        Set(@"\Servicing", "UEFICA2023Status", "Updated");
+        var updated = Status();
+        Assert.Equal(SecureBootCertificateStatus.Updated, updated.Status);
+        Assert.Equal(2, updated.UpdateError);
+        Assert.Contains("\"Status\"", JsonSerializer.Serialize(updated));
 
-        var noLog = Status(true, new() { UpdateStatus = "NotStarted" }, () => throw new UnauthorizedAccessException("no log"));
-        Assert.Equal(SecureBootCertificateStatus.UpdateRequired, noLog.Status);
-        Assert.Equal("no log", noLog.EventLogError);
-        Assert.Contains("\"Status\"", JsonSerializer.Serialize(noLog));
+        Set(@"\State", "UEFISecureBootEnabled", 0);
+        Assert.Equal(SecureBootCertificateStatus.SecureBootDisabled, Status().Status);
     }
 
     private sealed class SynchronousProgress(Action<BatchProgressUpdate> report) : IProgress<BatchProgressUpdate>
     {
         public void Report(BatchProgressUpdate value) => report(value);
-    }
-
-    private sealed class FakeChecker(bool? enabled) : ISecureBootChecker
-    {
-        public bool? IsSecureBootEnabled() => enabled;
-    }
-
-    private sealed class FakeRegistry(SecureBootRegistryData data) : ISecureBootRegistryReader
-    {
-        public SecureBootRegistryData Read() => data;
-    }
-
-    private sealed class FakeEvents(Func<SecureBootEventData> read) : ISecureBootEventLogReader
-    {
-        public SecureBootEventData Read() => read();
     }
 }

@@ -52,7 +52,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.SecureBootCertificates
     }
 
     /// <summary>What the Secure Boot servicing registry values say.</summary>
-    public class SecureBootRegistryData
+    internal class SecureBootRegistryData
     {
         public string? UpdateStatus { get; set; }
         public int? UpdateError { get; set; }
@@ -61,7 +61,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.SecureBootCertificates
     }
 
     /// <summary>The latest Secure Boot certificate event of the System log.</summary>
-    public class SecureBootEventData
+    internal class SecureBootEventData
     {
         public int? LastEventId { get; set; }
         public DateTime? LastEventTimeUtc { get; set; }
@@ -70,26 +70,10 @@ namespace MelsaRa.ShutUp10.Lib.Engine.SecureBootCertificates
         public bool UpdatedEventPresent { get; set; }
     }
 
-    public interface ISecureBootChecker
+    /// <summary>Reads SecureBoot\State\UEFISecureBootEnabled: whether UEFI Secure Boot is on, null when not known.</summary>
+    public class WindowsSecureBootChecker
     {
-        /// <summary>Whether UEFI Secure Boot is on; null when this is not known.</summary>
-        bool? IsSecureBootEnabled();
-    }
-
-    public interface ISecureBootRegistryReader
-    {
-        SecureBootRegistryData Read();
-    }
-
-    public interface ISecureBootEventLogReader
-    {
-        SecureBootEventData Read();
-    }
-
-    /// <summary>Reads SecureBoot\State\UEFISecureBootEnabled.</summary>
-    public class WindowsSecureBootChecker : ISecureBootChecker
-    {
-        public bool? IsSecureBootEnabled()
+        internal bool? IsSecureBootEnabled()
         {
             using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State", false);
             return key?.GetValue("UEFISecureBootEnabled") is int value ? value == 1 : null;
@@ -97,11 +81,11 @@ namespace MelsaRa.ShutUp10.Lib.Engine.SecureBootCertificates
     }
 
     /// <summary>Reads the certificate servicing values Windows keeps under Control\SecureBoot.</summary>
-    public class WindowsSecureBootRegistryReader : ISecureBootRegistryReader
+    public class WindowsSecureBootRegistryReader
     {
         private const string SecureBootKey = @"SYSTEM\CurrentControlSet\Control\SecureBoot";
 
-        public SecureBootRegistryData Read()
+        internal SecureBootRegistryData Read()
         {
             var data = new SecureBootRegistryData();
             using (var key = Registry.LocalMachine.OpenSubKey(SecureBootKey, false))
@@ -120,12 +104,12 @@ namespace MelsaRa.ShutUp10.Lib.Engine.SecureBootCertificates
     /// Reads the Secure Boot certificate events of the System log: 1801 (the certificates need to
     /// be updated) and 1808 (the certificates were updated). Windows only.
     /// </summary>
-    public class WindowsSecureBootEventLogReader : ISecureBootEventLogReader
+    public class WindowsSecureBootEventLogReader
     {
-        public const int UpdateRequiredEventId = 1801;
-        public const int UpdatedEventId = 1808;
+        internal const int UpdateRequiredEventId = 1801;
+        internal const int UpdatedEventId = 1808;
 
-        public SecureBootEventData Read()
+        internal SecureBootEventData Read()
         {
             var data = new SecureBootEventData();
             var query = new EventLogQuery("System", PathType.LogName,
@@ -150,16 +134,17 @@ namespace MelsaRa.ShutUp10.Lib.Engine.SecureBootCertificates
     }
 
     /// <summary>
-    /// Combines Secure Boot state, servicing registry values and events into one status.
-    /// Reader failures other than a refused registry read are left to the caller.
+    /// Combines Secure Boot state, servicing registry values and events into one status. An event
+    /// log that cannot be read (or does not exist, off Windows) is noted in EventLogError; other
+    /// reader failures than a refused registry read are left to the caller.
     /// </summary>
     public class SecureBootStatusProvider
     {
-        private readonly ISecureBootChecker _checker;
-        private readonly ISecureBootRegistryReader _registryReader;
-        private readonly ISecureBootEventLogReader _eventLogReader;
+        private readonly WindowsSecureBootChecker _checker;
+        private readonly WindowsSecureBootRegistryReader _registryReader;
+        private readonly WindowsSecureBootEventLogReader _eventLogReader;
 
-        public SecureBootStatusProvider(ISecureBootChecker checker, ISecureBootRegistryReader registryReader, ISecureBootEventLogReader eventLogReader)
+        public SecureBootStatusProvider(WindowsSecureBootChecker checker, WindowsSecureBootRegistryReader registryReader, WindowsSecureBootEventLogReader eventLogReader)
         {
             _checker = checker;
             _registryReader = registryReader;
@@ -191,7 +176,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.SecureBootCertificates
             {
                 events = _eventLogReader.Read();
             }
-            catch (Exception ex) when (ex is EventLogException || ex is UnauthorizedAccessException)
+            catch (Exception ex) when (ex is EventLogException || ex is UnauthorizedAccessException || ex is PlatformNotSupportedException)
             {
                 status.EventLogError = ex.Message;
             }
