@@ -41,7 +41,7 @@ public class RecallTerminatorTests : IDisposable
     }
 
     [Fact]
-    public void LocalDetection_MissingFolderOrLinkInItsPlace_FindsNothing()
+    public void LocalDetection_SkipsAMissingFolderAndDoesNotFollowLinks()
     {
         var missing = new SafeErase(Path.Combine(_root, "CoreAIPlatform.00"));
         missing.Init();
@@ -54,26 +54,19 @@ public class RecallTerminatorTests : IDisposable
         var linked = new SafeErase(link);
         linked.Init();
         Assert.False(linked.DoLocalFilesOrFoldersExist);
-    }
 
-    [Fact]
-    public void LocalDetection_DoesNotFollowLinksInsideTheFolder()
-    {
-        var recall = MakeRecallFolder();
         var outside = Path.Combine(_root, "Outside");
         Directory.CreateDirectory(outside);
         File.WriteAllBytes(Path.Combine(outside, "foreign.txt"), new byte[1000]);
-        Directory.CreateSymbolicLink(Path.Combine(recall, "UKP", "Escape"), outside);
-
-        var safeErase = new SafeErase(recall);
+        Directory.CreateSymbolicLink(Path.Combine(elsewhere, "UKP", "Escape"), outside);
+        var safeErase = new SafeErase(elsewhere);
         safeErase.Init();
-
         Assert.DoesNotContain(safeErase.Files, p => p.Contains("foreign.txt"));
         Assert.Equal(350, safeErase.TotalSize);
     }
 
     [Fact]
-    public void ServiceDetection_ReadsTheServiceAnswer()
+    public void ServiceDetection_ReadsTheServiceAnswer_AndRefusesAnUnreadableOne()
     {
         var answer = JsonSerializer.Serialize(new RecallFolderDetectionResult
         {
@@ -89,12 +82,7 @@ public class RecallTerminatorTests : IDisposable
         Assert.Single(safeErase.Files);
         Assert.Equal(2, safeErase.Folders.Count);
         Assert.Equal(4096, safeErase.TotalSize);
-    }
 
-    [Fact]
-    public void ServiceDetection_EmptyAnswerMeansNoData_UnreadableAnswerIsRefused()
-    {
-        var safeErase = new SafeErase(MakeRecallFolder());
         Assert.True(safeErase.InitFromServiceJson(JsonSerializer.Serialize(new RecallFolderDetectionResult())));
         Assert.False(safeErase.DoLocalFilesOrFoldersExist);
 

@@ -27,8 +27,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config
 
         public Exception? LastSaveError { get; private set; }
 
-        public Exception? LastLoadError { get; private set; }
-
         /// <summary>
         /// Reads the file into GlobalSettings; without a readable file the defaults are used.
         /// </summary>
@@ -36,7 +34,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config
         {
             lock (_lock)
             {
-                LastLoadError = null;
                 try
                 {
                     if (!File.Exists(GlobalSettingsFilePath))
@@ -49,7 +46,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
                 {
-                    LastLoadError = ex;
                     GlobalSettings = new GlobalSettings();
                     return LoadResult.Error;
                 }

@@ -1,8 +1,8 @@
 namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
 {
     /// <summary>
-    /// The program's command line: /silent, /nosrp, /showid and /id:&lt;setting ID&gt; (also
-    /// with "-" instead of "/", case ignored).
+    /// The program's command line: /silent, /nosrp and /showid (also with "-" instead of "/",
+    /// case ignored).
     /// </summary>
     public class StartParameters
     {
@@ -15,9 +15,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
         /// <summary>The setting IDs are shown in the descriptions.</summary>
         public bool ShowID { get; set; }
 
-        /// <summary>A setting ID to search for at start, or null.</summary>
-        public string? SearchID { get; set; }
-
         public static StartParameters Parse(IEnumerable<string>? args)
         {
             var result = new StartParameters();
@@ -25,12 +22,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
             {
                 if (string.IsNullOrWhiteSpace(arg) || (arg[0] != '/' && arg[0] != '-'))
                     continue;
-                string option = arg.Substring(1).Trim();
-                int colon = option.IndexOf(':');
-                string name = (colon < 0 ? option : option.Substring(0, colon)).ToLowerInvariant();
-                string? value = colon < 0 ? null : option.Substring(colon + 1).Trim();
-
-                switch (name)
+                switch (arg.Substring(1).Trim().ToLowerInvariant())
                 {
                     case "silent":
                         result.Silent = true;
@@ -40,10 +32,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
                         break;
                     case "showid":
                         result.ShowID = true;
-                        break;
-                    case "id":
-                        if (!string.IsNullOrEmpty(value))
-                            result.SearchID = value;
                         break;
                 }
             }

@@ -11,7 +11,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
     /// </summary>
     public class UserSettingsManager
     {
-        public const string UserSettingsFileName = "UserSettings.xml";
+        private const string UserSettingsFileName = "UserSettings.xml";
 
         private static readonly object _fileLock = new();
         private static readonly XmlSerializer _serializer = new(typeof(UserSettings));
@@ -22,7 +22,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Configuration
         /// </summary>
         public static string SettingsFolder { get; set; } = DefaultSettingsFolder;
 
-        public static string DefaultSettingsFolder => Path.Combine(
+        private static string DefaultSettingsFolder => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "MelsaRa", "ShutUp10");
 
         /// <summary>The full path of the user settings file in use.</summary>

@@ -83,10 +83,10 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// </summary>
     public class TamperProtectionBackoffTracker
     {
-        public const int MaxReverts = 5;
-        public static readonly TimeSpan FirstBackoff = TimeSpan.FromMinutes(15);
+        private const int MaxReverts = 5;
+        private static readonly TimeSpan FirstBackoff = TimeSpan.FromMinutes(15);
         /// <summary>Reverts reported within this time of the last one are the same revert.</summary>
-        public static readonly TimeSpan DuplicateWindow = TimeSpan.FromMinutes(1);
+        private static readonly TimeSpan DuplicateWindow = TimeSpan.FromMinutes(1);
 
         public static TamperProtectedSettingEntry? FindEntry(List<TamperProtectedSettingEntry>? entries, string settingId, string osBuild)
         {
@@ -171,8 +171,8 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// </summary>
     public class GpoOscillationDetector
     {
-        public const int RevertThreshold = 3;
-        public static readonly TimeSpan Window = TimeSpan.FromMinutes(10);
+        private const int RevertThreshold = 3;
+        private static readonly TimeSpan Window = TimeSpan.FromMinutes(10);
 
         private readonly object _lock = new();
         private readonly Dictionary<string, List<DateTime>> _reverts = new(StringComparer.OrdinalIgnoreCase);

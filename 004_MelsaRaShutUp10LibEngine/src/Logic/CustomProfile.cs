@@ -11,8 +11,8 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// </summary>
     public class CustomProfile : ICloneable
     {
-        public const int MaxNameLength = 64;
-        public const int MaxNoteLength = 500;
+        private const int MaxNameLength = 64;
+        private const int MaxNoteLength = 500;
 
         public string Id { get; set; } = Guid.NewGuid().ToString();
 

@@ -55,7 +55,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// </summary>
     public class FilterMatchResult
     {
-        public static readonly FilterMatchResult NoMatch = new(false, false, string.Empty);
+        internal static readonly FilterMatchResult NoMatch = new(false, false, string.Empty);
 
         public FilterMatchResult(bool isMatch, bool matchedOnId, string highlightText)
         {

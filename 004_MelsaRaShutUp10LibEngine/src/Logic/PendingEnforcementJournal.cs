@@ -13,7 +13,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// </summary>
     public static class PendingEnforcementJournal
     {
-        public const string JournalFileName = "PendingEnforcement.journal";
+        private const string JournalFileName = "PendingEnforcement.journal";
 
         /// <summary>More lines than this are compacted to the last line per setting.</summary>
         private const int CompactThreshold = 500;
@@ -21,7 +21,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
         private static readonly object _lock = new();
 
         /// <summary>The journal file, in the product's common data folder.</summary>
-        public static string FilePath => Path.Combine(SharedConfig.CommonDataPath, JournalFileName);
+        private static string FilePath => Path.Combine(SharedConfig.CommonDataPath, JournalFileName);
 
         /// <summary>Whether this process journals its own writes (the desktop program).</summary>
         public static bool IsEnabled { get; private set; }

@@ -8,7 +8,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     [Flags]
     public enum RecommendationType
     {
-        None = 0,
         Recommended = 1,
         Limited = 2,
         Limit = Limited,

@@ -12,8 +12,8 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// </summary>
     public static class UndoRecorder
     {
-        public const string HistoryFileName = "UndoHistory.json";
-        public const int MaxEntries = 30;
+        private const string HistoryFileName = "UndoHistory.json";
+        private const int MaxEntries = 30;
 
         private static readonly object _lock = new();
         private static string? _historyFile;

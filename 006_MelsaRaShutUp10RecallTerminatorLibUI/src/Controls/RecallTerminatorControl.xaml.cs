@@ -83,7 +83,7 @@ public partial class RecallTerminatorControl : UserControl
         string? name = null;
         try
         {
-            name = SettingNames.Value?.GetString(setting.SettingID.ToString());
+            name = SettingNames.Value?.GetString(setting.SettingID);
         }
         catch (MissingManifestResourceException)
         {

@@ -12,11 +12,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config.Settings
     public class GlobalSettings
     {
         public const bool DefaultProfileDeviationDetectionEnabled = true;
-        public const bool DefaultProfileEnforcementEnabled = false;
         public const bool DefaultAutoReapplyEnabled = true;
-
-        /// <summary>Milliseconds the app waits for the service pipe.</summary>
-        public const int ConnectionTimeout = 5000;
 
         public bool RegistryChangeLoggingEnabled { get; set; } = true;
 
@@ -26,7 +22,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config.Settings
 
         public bool? AutoReapplyEnabled { get; set; }
 
-        public bool ProfileEnforcementEnabled { get; set; } = DefaultProfileEnforcementEnabled;
+        public bool ProfileEnforcementEnabled { get; set; }
 
         public EnforcementMode ProfileEnforcementMode { get; set; } = EnforcementMode.OnlyEnabled;
 
@@ -130,10 +126,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config.Settings
         public string? Detail { get; set; }
 
         public DateTime FirstRefusedUtc { get; set; }
-
-        public DateTime LastRefusedUtc { get; set; }
-
-        public int RefusedCount { get; set; }
     }
 
     /// <summary>A setting Defender Tamper Protection reverted, with the back-off state.</summary>
