@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using MelsaRa.Shared.Lib.Base.Logging;
+using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
@@ -50,6 +51,8 @@ public class App : Application
 
         AppConfig.UserSettingsManager.Load();
         Globals.GlobalSettingsManager.Load();
+        // The language chosen in the settings dialog takes effect at this start.
+        UICulture.SetCurrentCulture(AppConfig.UserSettingsManager.UserSettings.Language, null, false);
 
         // With the service running, setting writes go through it, so machine settings need no
         // administrator.
