@@ -77,29 +77,10 @@ public static class MessageBoxEx
     /// <summary>
     /// Asks whether to restart now so the chosen language takes effect; OK means restart.
     /// </summary>
-    public static MessageBoxResult ShowLanguageChangeRestart(object? language, bool noWindowOwner)
+    public static MessageBoxResult ShowLanguageChangeRestart(CultureInfo language, bool noWindowOwner)
     {
-        string name = language switch
-        {
-            CultureInfo culture => culture.NativeName,
-            string code when !string.IsNullOrEmpty(code) => CultureName(code),
-            _ => string.Empty
-        };
-
-        return Show(string.Format(Properties.Resources.Msg_LanguageChangeRestart, name), Properties.Resources.Msg_LanguageChangeRestart_Title,
+        return Show(string.Format(Properties.Resources.Msg_LanguageChangeRestart, language.NativeName), Properties.Resources.Msg_LanguageChangeRestart_Title,
             MessageBoxButton.OKCancel, MessageBoxImage.Question, noWindowOwner);
-    }
-
-    private static string CultureName(string code)
-    {
-        try
-        {
-            return CultureInfo.GetCultureInfo(code).NativeName;
-        }
-        catch (CultureNotFoundException)
-        {
-            return code;
-        }
     }
 
     private static T OnUiThread<T>(Func<T> show)

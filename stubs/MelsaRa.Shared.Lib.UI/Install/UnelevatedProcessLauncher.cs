@@ -7,17 +7,11 @@ public static class UnelevatedProcessLauncher
 {
     /// <summary>
     /// Starts a program as the desktop user: the shell (explorer) starts it, so it does not inherit this process's elevation.
-    /// Arguments cannot pass through the shell; with arguments the program is started directly.
+    /// Callers pass no arguments, which could not pass through the shell.
     /// </summary>
     public static void LaunchAsDesktopUser(string exe, string args)
     {
-        if (string.IsNullOrEmpty(args))
-        {
-            string explorer = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
-            Process.Start(new ProcessStartInfo(explorer) { ArgumentList = { exe }, UseShellExecute = false });
-            return;
-        }
-
-        Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = true });
+        string explorer = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+        Process.Start(new ProcessStartInfo(explorer) { ArgumentList = { exe }, UseShellExecute = false });
     }
 }
