@@ -3,10 +3,12 @@ using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
+using MelsaRa.ShutUp10.Lib.Premium.Config;
 using MelsaRa.ShutUp10.Lib.Premium.Configuration;
 using MelsaRa.ShutUp10.Lib.Premium.Logic;
 using MelsaRa.ShutUp10.Lib.Premium.Logic.AutoReapply;
 using MelsaRa.ShutUp10.Service.Lib.Logging;
+using Microsoft.Win32;
 
 namespace MelsaRa.ShutUp10.Tests;
 
@@ -233,6 +235,43 @@ public class PremiumTests : IDisposable
                 Directory.Delete(createdDir, true);
             else
                 File.Delete(logFile);
+        }
+    }
+
+    [Fact]
+    public void Autostart_TurnedOffByTheUser_IsNotRecreatedAtStart()
+    {
+        Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").Dispose();
+        Assert.True(AutostartManager.ApplyAutostartMode(AutostartMode.User));
+        Assert.Equal(AutostartMode.User, AutostartManager.GetCurrentAutostartMode());
+
+        // The settings dialog turns autostart off; the next start verifies the entry.
+        Assert.True(AutostartManager.ApplyAutostartMode(AutostartMode.None));
+        Assert.True(AutostartManager.EnsureAutostartEnabled());
+        Assert.Equal(AutostartMode.None, AutostartManager.GetCurrentAutostartMode());
+    }
+
+    [Fact]
+    public void ShownToastIds_KeepTheNewestThousand()
+    {
+        // The reader keeps its list of shown IDs in the per-user data folder (XDG_DATA_HOME here).
+        string localData = Directory.CreateDirectory(Path.Combine(_folder, "local")).FullName;
+        string? previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", localData);
+        try
+        {
+            var ids = Enumerable.Range(0, 1001).Select(_ => Guid.NewGuid()).ToList();
+            new AutoReapplyEventReader().MarkEventsAsShown(ids);
+
+            string file = Directory.GetFiles(localData, "*", SearchOption.AllDirectories).Single();
+            var saved = File.ReadAllLines(file).Select(Guid.Parse).ToList();
+            Assert.Equal(1000, saved.Count);
+            Assert.Contains(ids[^1], saved);
+            Assert.DoesNotContain(ids[0], saved);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
         }
     }
 }

@@ -65,11 +65,12 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Config
         ////////////////////////////////////////////////////////////////////////////////////////////////////
         /// <summary>
         /// Verifies that the autostart entry still exists and points to the correct target.
-        /// If registered for the current user but the path has changed or the entry is missing,
-        /// it is automatically re-created. If registered under HKLM, silently skips because
-        /// re-creation on every startup would mask intentional admin removal.
+        /// If registered for the current user but the path has changed, it is automatically
+        /// re-created. Without an entry (autostart turned off) nothing is written. If registered
+        /// under HKLM, silently skips because re-creation on every startup would mask intentional
+        /// admin removal.
         /// </summary>
-        /// <returns> True if the entry is present and correct; false on error. </returns>
+        /// <returns> True if the entry is absent, or present and correct; false on error. </returns>
         public static bool EnsureAutostartEnabled()
         {
             // The order matters: an HKLM entry counts as enough even when its command points
@@ -84,16 +85,14 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Config
                     return true;
                 }
 
-                if (HasCorrectAutostartEntry(Registry.CurrentUser))
+                if (!HasAutostartEntry(Registry.CurrentUser) || HasCorrectAutostartEntry(Registry.CurrentUser))
                 {
-                    Logging.Internals.Log?.Debug("Autostart verification: HKCU entry present and correct.");
+                    Logging.Internals.Log?.Debug("Autostart verification: HKCU entry absent or correct.");
                     return true;
                 }
 
-                // Entry missing or pointing to wrong path - auto-correct.
-                Logging.Internals.Log?.Debug("Autostart verification: HKCU entry missing or incorrect - re-enabling autostart for current user.");
-                // A missing or mismatched per-user entry is always rewritten, even if the user
-                // never chose per-user mode, as long as no HKLM entry exists.
+                // Entry pointing to wrong path - auto-correct.
+                Logging.Internals.Log?.Debug("Autostart verification: HKCU entry incorrect - re-enabling autostart for current user.");
                 bool success = SetAutostartEntry(Registry.CurrentUser);
                 if (!success)
                 {

@@ -79,7 +79,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
             // Register Callback für Profiles-Tab aktualisieren wenn setting angewendet wird
             Engine.Config.Globals.OnSettingApplied = () => CheckProfileStateAfterSettingChange();
 
-            // Ensure Premium autostart is enabled
+            // Keep an existing per-user autostart entry pointing at this program
             AutostartManager.EnsureAutostartEnabled();
 
             // Initialize service status tracking
@@ -551,6 +551,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
             var settingCollection = Globals.SettingCollection;
             if (settingCollection == null) return;
 
+            using (UndoRecorder.BeginOperation(UndoSourceKind.RecommendedApply))
             using (new WaitCursor())
             {
                 // Recommended settings are applied first so that the active profile set next

@@ -146,8 +146,8 @@ public class AutoReapplyEventReader
 	{
 		try
 		{
-			// At most 1000 IDs are written, and the file is replaced, not appended.
-			var lines = _shownEventIds?.Take(1000).Select(id => id.ToString());
+			// At most the 1000 newest IDs are written, and the file is replaced, not appended.
+			var lines = _shownEventIds?.TakeLast(1000).Select(id => id.ToString());
 			if (lines != null)
 			{
 				File.WriteAllLines(_shownEventsFilePath, lines);

@@ -18,6 +18,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
     public partial class PremiumUpdateNotificationCard : UserControl
     {
         private string? _version;
+        private string? _announcedVersion;
         private bool _isMajorUpdate;
 
         /// <summary>
@@ -56,8 +57,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
 
                 // Paid product: use release version (not build code) in notification copy
                 _version = Shared.Lib.Base.Config.Product.VersionString;
-                // The version assigned above is both the text in the message and the value
-                // PersistDismissal saves.
+                // PersistDismissal saves the version compared above, not the text in the message.
+                _announcedVersion = newVersionAvailable;
                 _isMajorUpdate = updateCheck.IsMajorUpdate;
 
                 // Both fields must be set first because ShowNotification reads them.
@@ -136,7 +137,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
                 // later check.
                 if (userSettingsManager?.UserSettings == null) return;
 
-                userSettingsManager.UserSettings.LastSeenUpdateVersion = _version;
+                userSettingsManager.UserSettings.LastSeenUpdateVersion = _announcedVersion;
                 userSettingsManager.Save();
             }
             catch (Exception ex)

@@ -46,6 +46,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
             int  changesCount  = Globals.SettingCollection.DeferredChangesCount;
 
             ProfileEditModeSection.Visibility = Visibility.Visible;
+            ToggleEditModeButton.IsChecked = isActive;
 
             EditModeActionsPanel.Visibility = isActive ? Visibility.Visible : Visibility.Collapsed;
             // Actions are shown whenever edit mode is on but only usable once at least one change

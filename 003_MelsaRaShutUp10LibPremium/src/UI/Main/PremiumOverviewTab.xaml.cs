@@ -1582,6 +1582,7 @@ public partial class PremiumOverviewTab : UserControl
         }
 
         int result;
+        using (UndoRecorder.BeginOperation(profileType == ProfileType.AllSettings ? UndoSourceKind.AllApply : UndoSourceKind.RecommendedApply))
         using (new WaitCursor())
         {
             result = profileType switch
