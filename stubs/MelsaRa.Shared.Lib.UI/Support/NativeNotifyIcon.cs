@@ -56,7 +56,7 @@ public sealed class NativeNotifyIcon : IDisposable
     }
 
     /// <summary>
-    /// Loads the icon from a pack URI or file path; an icon that cannot be loaded leaves the current one.
+    /// Loads the icon from a pack URI; an icon that cannot be loaded leaves the current one.
     /// </summary>
     public void UpdateIcon(string iconUri)
     {
@@ -65,20 +65,11 @@ public sealed class NativeNotifyIcon : IDisposable
 
         try
         {
-            var uri = new Uri(iconUri, UriKind.RelativeOrAbsolute);
-            System.Drawing.Icon icon;
-            if (uri.IsAbsoluteUri && uri.IsFile)
-            {
-                icon = new System.Drawing.Icon(uri.LocalPath, Forms.SystemInformation.SmallIconSize);
-            }
-            else
-            {
-                var info = Application.GetResourceStream(uri);
-                if (info == null)
-                    return;
-                using var stream = info.Stream;
-                icon = new System.Drawing.Icon(stream, Forms.SystemInformation.SmallIconSize);
-            }
+            var info = Application.GetResourceStream(new Uri(iconUri, UriKind.Absolute));
+            if (info == null)
+                return;
+            using var stream = info.Stream;
+            var icon = new System.Drawing.Icon(stream, Forms.SystemInformation.SmallIconSize);
 
             _notifyIcon.Icon = icon;
             _icon?.Dispose();
