@@ -132,6 +132,16 @@ public class ServiceTests : IDisposable
     }
 
     [Fact]
+    public void SetEnabled_KeepsStateUnderCanonicalIdWhateverTheCasing()
+    {
+        StartService();
+
+        Assert.True(GlobalServiceManager.SetEnabled("p015", true));
+
+        Assert.Contains(SavedGlobalSettings().EnforcedSettings, e => e.ID == "P015" && e.Value);
+    }
+
+    [Fact]
     public void ResetToFactory_RestoresDefaultAndDropsEnforcedState()
     {
         StartService();
@@ -165,7 +175,7 @@ public class ServiceTests : IDisposable
         StartService();
 
         Assert.Contains(SavedGlobalSettings().EnforcedSettings, e => e.ID == "P005" && e.Value);
-        Assert.False(File.Exists(PendingEnforcementJournal.FilePath));
+        Assert.False(PendingEnforcementJournal.TryRead(out _, out _));
     }
 
     [Fact]
@@ -236,10 +246,12 @@ public class ServiceTests : IDisposable
         StartService();
 
         Assert.Equal(true, Send("DisableLogging"));
+        Assert.False(SavedGlobalSettings().RegistryChangeLoggingEnabled);
         Assert.True(GlobalServiceManager.SetEnabled("P015", true));
         Assert.Null(WaitForLogEntry(e => e.SettingId == "P015"));
 
         Assert.Equal(true, Send("EnableLogging"));
+        Assert.True(SavedGlobalSettings().RegistryChangeLoggingEnabled);
         Assert.True(GlobalServiceManager.SetEnabled("P015", false));
         Assert.NotNull(WaitForLogEntry(e => e.SettingId == "P015" && e.EntryType == LogEntryType.SettingUndone));
 

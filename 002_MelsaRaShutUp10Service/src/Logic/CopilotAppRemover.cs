@@ -89,6 +89,8 @@ internal static class CopilotAppRemover
         {
             Internals.Log?.Debug("CopilotAppRemover: Starting Windows App (MSIX) removal");
 
+            // App packages (WinRT) exist on Windows only; elsewhere the runtime's finalizer would end the process.
+            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("App packages exist on Windows only");
             var packageManager = new PackageManager();
             bool hadErrors = false;
             int removedCount = 0;
@@ -696,6 +698,8 @@ internal static class CopilotAppRemover
         try
         {
             // Every retry queries the system from scratch rather than reusing the removal results.
+            // App packages (WinRT) exist on Windows only; elsewhere the runtime's finalizer would end the process.
+            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("App packages exist on Windows only");
             var packageManager = new PackageManager();
 
             // 1) All-users packages

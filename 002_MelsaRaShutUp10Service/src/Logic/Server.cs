@@ -170,8 +170,12 @@ namespace MelsaRa.ShutUp10.Service.Logic
                 if (kvp.Value.HasValue)
                     toPersist[setting.ID] = kvp.Value.Value;
                 else
+                {
                     globalSettings.EnforcedSettings.RemoveAll(e =>
                         string.Equals(e.ID, setting.ID, StringComparison.OrdinalIgnoreCase));
+                    // Otherwise the reload falls back to the old expected state and keeps enforcing it.
+                    _autoReapplyManager?.ClearExpectedStates(setting.ID);
+                }
             }
 
             // If the save fails, the journal is kept. The in-memory removals above remain in
@@ -903,6 +907,8 @@ namespace MelsaRa.ShutUp10.Service.Logic
                                         {
                                             var t0 = Stopwatch.GetTimestamp();
                                             var targetSetting = Globals.SettingCollection?.ResolveById(registryMessage.ID);
+                                            // The canonical ID, as the watcher keys its expected states (like the journal merge).
+                                            registryMessage.ID = targetSetting?.ID ?? registryMessage.ID;
                                             // A SID is pinned only for settings that apply to the
                                             // current user. For machine-wide settings null is
                                             // passed.
@@ -1000,6 +1006,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
                                             // Expected states are cleared before the reset, so the
                                             // watcher does not re-apply the old value over the
                                             // factory default.
+                                            registryMessage.ID = Globals.SettingCollection?.ResolveById(registryMessage.ID)?.ID ?? registryMessage.ID;
                                             _autoReapplyManager?.ClearExpectedStates(registryMessage.ID);
                                             _autoReapplyManager?.BeginServiceWrite(registryMessage.ID);
                                             try
@@ -1080,17 +1087,18 @@ namespace MelsaRa.ShutUp10.Service.Logic
                                         else if (registryMessage.IsEnableLogging)
                                         {
                                             Log?.Debug("Enabling logging");
-                                            // The logging switch is only changed in memory. After
-                                            // a restart, RegistryChangeLoggingEnabled from the
-                                            // global settings applies again.
+                                            // The switch is kept in the global settings, which the
+                                            // start reads and the log dialog shows.
                                             Logger.LoggingEnabled = true;
-                                            success = true;
+                                            Globals.GlobalSettingsManager.GlobalSettings.RegistryChangeLoggingEnabled = true;
+                                            success = Globals.GlobalSettingsManager.Save();
                                         }
                                         else if (registryMessage.IsDisableLogging)
                                         {
                                             Log?.Debug("Disabling logging");
                                             Logger.LoggingEnabled = false;
-                                            success = true;
+                                            Globals.GlobalSettingsManager.GlobalSettings.RegistryChangeLoggingEnabled = false;
+                                            success = Globals.GlobalSettingsManager.Save();
                                         }
                                         else if (registryMessage.IsClearLog)
                                         {

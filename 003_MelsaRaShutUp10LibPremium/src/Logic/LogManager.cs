@@ -181,8 +181,9 @@ public class LogManager
 
 	public bool IsLoggingEnabled()
 	{
-		// Reads the locally loaded global setting rather than asking the service. It reports
-		// enabled when settings are not loaded.
+		// Reads the global settings file the service keeps the switch in, rather than asking the
+		// service. It reports enabled when settings are not loaded.
+		Globals.GlobalSettingsManager?.Load();
 		return Globals.GlobalSettingsManager?.GlobalSettings?.RegistryChangeLoggingEnabled ?? true;
 	}
 

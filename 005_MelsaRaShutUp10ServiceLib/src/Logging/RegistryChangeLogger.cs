@@ -42,8 +42,6 @@ public class RegistryChangeLogger : IDisposable
         Internals.Log = logger;
     }
 
-    public string LogFilePath => _logFilePath;
-
     public void LogDiagnosticError(string message, Exception? exception = null)
     {
         if (exception != null)
