@@ -60,7 +60,12 @@ public class ServiceTests : IDisposable
         Config.PipeName = _previousPipeName;
         SharedConfig.CommonDataPath = _previousDataPath;
         Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", _previousRegistryFile);
-        Directory.Delete(_folder, true);
+        // The service's deferred writes may still be finishing in the folder.
+        for (int attempt = 0; ; attempt++)
+        {
+            try { Directory.Delete(_folder, true); return; }
+            catch (IOException) when (attempt < 20) { Thread.Sleep(100); }
+        }
     }
 
     private void StartService()
