@@ -44,13 +44,21 @@ public class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        Internals.Log?.Info(WinApp.Properties.Resources.Log_AppStart);
 
         RunInBackground = Array.Exists(_args, a => string.Equals(a, AutostartParameter, StringComparison.OrdinalIgnoreCase));
         AppConfig.StartParameters = StartParameters.Parse(_args);
 
         AppConfig.UserSettingsManager.Load();
         Globals.GlobalSettingsManager.Load();
+        // The log file the settings dialog offers (in SharedConfig.LoggingPath) is written from the
+        // start after it was switched on.
+        if (AppConfig.UserSettingsManager.UserSettings.LogEnabled)
+        {
+            var logger = new Logger("App");
+            logger.ConfigureLog4Net(SharedConfig.LoggingPath, "App.log", 5, "10MB");
+            Internals.Log = logger;
+        }
+        Internals.Log?.Info(WinApp.Properties.Resources.Log_AppStart);
         // The language chosen in the settings dialog takes effect at this start.
         UICulture.SetCurrentCulture(AppConfig.UserSettingsManager.UserSettings.Language, null, false);
 
