@@ -246,7 +246,7 @@ public class EngineTests : IDisposable
         var now = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         Assert.Equal(TamperRevertOutcome.BackedOff, tracker.RecordRevert(entries, "S010", "reverted", "22631.1", now));
-        Assert.Equal(TamperRevertOutcome.AlreadyRecorded, tracker.RecordRevert(entries, "s010", "reverted", "22631.1", now.AddSeconds(10)));
+        Assert.Equal(TamperRevertOutcome.AlreadyRecorded, tracker.RecordRevert(entries, "s010", "reverted", "22631.1", now.AddMinutes(10)));
         Assert.Empty(TamperProtectionBackoffTracker.GetDueSettingIds(entries, "22631.1", now.AddMinutes(14)));
         Assert.Equal(new[] { "S010" }, TamperProtectionBackoffTracker.GetDueSettingIds(entries, "22631.1", now.AddMinutes(15)));
         Assert.Empty(TamperProtectionBackoffTracker.GetDueSettingIds(entries, "26100.1", now.AddMinutes(15)));
@@ -263,6 +263,9 @@ public class EngineTests : IDisposable
             {
                 Assert.True(entries[0].NextAttemptUtc - now.AddDays(i) > wait);
                 wait = entries[0].NextAttemptUtc - now.AddDays(i);
+                // Without a retry since, a later detection is the same revert.
+                Assert.Equal(TamperRevertOutcome.AlreadyRecorded, tracker.RecordRevert(entries, "S010", "reverted", "22631.1", now.AddDays(i).AddHours(1)));
+                tracker.RecordAttempt(entries, "S010", "22631.1", now.AddDays(i).AddHours(2));
             }
         }
         Assert.Equal(TamperRevertOutcome.Abandoned, outcome);
@@ -284,7 +287,8 @@ public class EngineTests : IDisposable
         Assert.False(tracker.IsBlocked(entries, "S003", "26100.1"));
         Assert.Equal("denied", BlockedSettingsTracker.FindEntry(entries, "S003", "22631.1")!.Detail);
 
-        Assert.True(tracker.MarkRefused(entries, "P005", RegistryWriteFailureKind.UserHiveUnavailable, "logged off", "22631.1", DateTime.UtcNow));
+        Assert.False(tracker.MarkRefused(entries, "P005", RegistryWriteFailureKind.UserHiveUnavailable, "logged off", "22631.1", DateTime.UtcNow));
+        entries.Add(new BlockedSettingEntry { ID = "P005", OSBuild = "22631.1", Kind = RegistryWriteFailureKind.UserHiveUnavailable });
         Assert.Equal(1, tracker.DropUserHiveTeardownEntries(entries));
 
         Assert.True(tracker.ClearOnSuccess(entries, "S003"));

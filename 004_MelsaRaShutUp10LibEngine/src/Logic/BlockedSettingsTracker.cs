@@ -23,12 +23,12 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
         public bool IsBlocked(List<BlockedSettingEntry>? entries, string settingId, string osBuild) => FindEntry(entries, settingId, osBuild) != null;
 
         /// <summary>
-        /// Records a refused write. Invalid settings are no refusal by Windows and are not
-        /// recorded. Returns whether the list changed (a new record).
+        /// Records a refused write. Invalid settings and a user hive unloaded at logoff are no
+        /// refusal by Windows and are not recorded. Returns whether the list changed (a new record).
         /// </summary>
         public bool MarkRefused(List<BlockedSettingEntry> entries, string settingId, RegistryWriteFailureKind kind, string? failureDetail, string osBuild, DateTime nowUtc)
         {
-            if (kind == RegistryWriteFailureKind.InvalidSetting || string.IsNullOrEmpty(settingId))
+            if (kind == RegistryWriteFailureKind.InvalidSetting || kind == RegistryWriteFailureKind.UserHiveUnavailable || string.IsNullOrEmpty(settingId))
                 return false;
             lock (entries)
             {
@@ -71,7 +71,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     {
         /// <summary>The revert was recorded; the setting waits before the next attempt.</summary>
         BackedOff,
-        /// <summary>The same revert was already recorded, or the setting is abandoned.</summary>
+        /// <summary>The revert was already recorded (no retry since), or the setting is abandoned.</summary>
         AlreadyRecorded,
         /// <summary>Too many reverts: the setting is no longer reapplied on this build.</summary>
         Abandoned
@@ -80,13 +80,12 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// <summary>
     /// Backs off from settings Defender Tamper Protection keeps reverting: each revert doubles the
     /// wait before the next attempt, and after MaxReverts the setting is abandoned on this build.
+    /// A revert counts once per retry: detections before the next retry are the same revert.
     /// </summary>
     public class TamperProtectionBackoffTracker
     {
         private const int MaxReverts = 5;
         private static readonly TimeSpan FirstBackoff = TimeSpan.FromMinutes(15);
-        /// <summary>Reverts reported within this time of the last one are the same revert.</summary>
-        private static readonly TimeSpan DuplicateWindow = TimeSpan.FromMinutes(1);
 
         public static TamperProtectedSettingEntry? FindEntry(List<TamperProtectedSettingEntry>? entries, string settingId, string osBuild)
         {
@@ -115,7 +114,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
                     entry = new TamperProtectedSettingEntry { ID = settingId, OSBuild = osBuild };
                     entries.Add(entry);
                 }
-                else if (entry.Abandoned || nowUtc - entry.LastRevertUtc < DuplicateWindow)
+                else if (entry.Abandoned || entry.LastAttemptUtc <= entry.LastRevertUtc)
                 {
                     return TamperRevertOutcome.AlreadyRecorded;
                 }
@@ -144,7 +143,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
                 var entry = FindEntry(entries, settingId, osBuild);
                 if (entry == null || entry.Abandoned)
                     return false;
-                entry.AttemptCount++;
+                entry.LastAttemptUtc = nowUtc;
                 entry.NextAttemptUtc = nowUtc + Backoff(entry.RevertCount);
                 return true;
             }

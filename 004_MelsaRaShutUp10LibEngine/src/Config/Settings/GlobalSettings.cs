@@ -139,9 +139,10 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config.Settings
 
         public int RevertCount { get; set; }
 
-        public int AttemptCount { get; set; }
-
         public DateTime LastRevertUtc { get; set; }
+
+        /// <summary>The last retry; a revert counts only after one.</summary>
+        public DateTime LastAttemptUtc { get; set; }
 
         public DateTime NextAttemptUtc { get; set; }
 
