@@ -163,7 +163,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config.Settings
 
         public bool PersistNotificationHistory { get; set; } = true;
 
-        public int PerSettingCooldownMinutes { get; set; } = 15;
+        public int PerSettingCooldownMinutes { get; set; } = 60;
 
         public object Clone() => MemberwiseClone();
     }
