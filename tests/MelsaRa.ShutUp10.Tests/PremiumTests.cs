@@ -189,6 +189,16 @@ public class PremiumTests : IDisposable
         Assert.Equal(new[] { MachineSetting }, reverted);
         Assert.True(Setting(MachineSetting).CurrentEnabledState);
         Assert.Empty(manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
+
+        // Like the service: accepted outside changes stay, and in the default mode only settings
+        // expected on are put back.
+        Assert.True(Setting(UserSetting).SetEnabled(true));
+        Setting(MachineSetting).UpdateCurrentMonitorState(false);
+        Globals.GlobalSettingsManager.GlobalSettings.AcceptExternalChanges = true;
+        Assert.Empty(manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
+        Globals.GlobalSettingsManager.GlobalSettings.AcceptExternalChanges = false;
+        Assert.Equal(new[] { MachineSetting }, manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
+        Assert.True(Setting(UserSetting).CurrentEnabledState);
     }
 
     [Fact]

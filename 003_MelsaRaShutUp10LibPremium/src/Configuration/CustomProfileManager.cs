@@ -972,7 +972,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
 
         /// <summary>
         /// Puts monitored settings whose current state has left the expected state back to it, and
-        /// hands the reverted IDs to the notification manager for the toast.
+        /// hands the reverted IDs to the notification manager for the toast. Like the service, it
+        /// keeps accepted outside changes and follows the enforcement mode.
         /// </summary>
         /// <param name="scope">The settings to check: the current user's only, or all.</param>
         /// <param name="notificationManager">Receives the reverted IDs; may be null.</param>
@@ -982,7 +983,9 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
         {
             var reverted = new System.Collections.Generic.List<string>();
             var settingCollection = MelsaRa.ShutUp10.Lib.Engine.Config.Globals.SettingCollection;
-            if (expected == null || settingCollection == null)
+            var globalSettings = MelsaRa.ShutUp10.Lib.Engine.Config.Globals.GlobalSettingsManager?.GlobalSettings;
+            var mode = globalSettings?.ProfileEnforcementMode ?? EnforcementMode.OnlyEnabled;
+            if (expected == null || settingCollection == null || globalSettings?.AcceptExternalChanges == true || mode == EnforcementMode.Off)
                 return reverted;
 
             foreach (var settingSet in settingCollection)
@@ -991,7 +994,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
                     continue;
                 if (scope == SettingsScope.CurrentUser && !settingSet.IsForCurrentUser)
                     continue;
-                if (!expected.TryGetValue(settingSet.ID, out var expectedValue) || !expectedValue.HasValue || settingSet.MonitorChanges == expectedValue)
+                if (!expected.TryGetValue(settingSet.ID, out var expectedValue) || !expectedValue.HasValue || settingSet.MonitorChanges == expectedValue
+                    || (mode != EnforcementMode.All && expectedValue != true))
                     continue;
 
                 if (settingSet.SetEnabled(expectedValue))
