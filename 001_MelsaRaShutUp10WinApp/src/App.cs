@@ -85,6 +85,7 @@ public class App : Application
     protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
     {
         IsSessionEnding = true;
+        Lib.Premium.Config.PremiumGlobals.PremiumManager?.TaskbarIcon?.IsExiting = true;
         base.OnSessionEnding(e);
     }
 
@@ -120,12 +121,16 @@ public class App : Application
             return;
         }
 
+        // Closing the window for the restart ends the program instead of asking or hiding it in the tray
+        // (likewise at the session end and ShutdownApp).
+        Lib.Premium.Config.PremiumGlobals.PremiumManager?.TaskbarIcon?.IsExiting = true;
         Shutdown();
     }
 
     public void ShutdownApp(AppStartResult result)
     {
         Internals.Log?.Info(WinApp.Properties.Resources.Log_AppStartResult + ": " + result);
+        Lib.Premium.Config.PremiumGlobals.PremiumManager?.TaskbarIcon?.IsExiting = true;
         Shutdown((int)result);
     }
 

@@ -24,10 +24,12 @@ public static class WindowEx
     }
 
     /// <summary>
-    /// Shows the window, restores it from minimised and brings it to the front.
+    /// Shows the window with its taskbar button (hiding it to the tray removes the button), restores it from minimised and
+    /// brings it to the front.
     /// </summary>
     public static void RestoreToForeground(this Window window)
     {
+        window.ShowInTaskbar = true;
         if (!window.IsVisible)
             window.Show();
 
