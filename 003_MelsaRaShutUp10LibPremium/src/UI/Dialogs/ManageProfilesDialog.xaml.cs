@@ -131,6 +131,7 @@ public partial class ManageProfilesDialog : Window
 
         if (_profileManager.DeleteProfile(profile.Id))
         {
+            PremiumGlobals.ActiveProfile?.ClearIfActive(profile.Id);
             LoadProfiles(null);
             MessageBoxEx.Show(Properties.Resources.CustomProfile_Delete_Success, Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
