@@ -190,13 +190,16 @@ public class PremiumTests : IDisposable
         Assert.True(Setting(MachineSetting).CurrentEnabledState);
         Assert.Empty(manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
 
-        // Like the service: accepted outside changes stay, and in the default mode only settings
-        // expected on are put back.
+        // Like the service: accepted outside changes and settings it holds back stay, and in the
+        // default mode only settings expected on are put back.
         Assert.True(Setting(UserSetting).SetEnabled(true));
         Setting(MachineSetting).UpdateCurrentMonitorState(false);
         Globals.GlobalSettingsManager.GlobalSettings.AcceptExternalChanges = true;
         Assert.Empty(manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
         Globals.GlobalSettingsManager.GlobalSettings.AcceptExternalChanges = false;
+        Globals.GlobalSettingsManager.GlobalSettings.HybridModeSuppressedSettings.Add(MachineSetting + "|S-1-5-21");
+        Assert.Empty(manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
+        Globals.GlobalSettingsManager.GlobalSettings.HybridModeSuppressedSettings.Clear();
         Assert.Equal(new[] { MachineSetting }, manager.AutoReapply(SettingsScope.AllUsers, null!, baseline));
         Assert.True(Setting(UserSetting).CurrentEnabledState);
     }

@@ -973,7 +973,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
         /// <summary>
         /// Puts monitored settings whose current state has left the expected state back to it, and
         /// hands the reverted IDs to the notification manager for the toast. Like the service, it
-        /// keeps accepted outside changes and follows the enforcement mode.
+        /// keeps accepted outside changes, follows the enforcement mode and skips held-back settings.
         /// </summary>
         /// <param name="scope">The settings to check: the current user's only, or all.</param>
         /// <param name="notificationManager">Receives the reverted IDs; may be null.</param>
@@ -987,6 +987,11 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
             var mode = globalSettings?.ProfileEnforcementMode ?? EnforcementMode.OnlyEnabled;
             if (expected == null || settingCollection == null || globalSettings?.AcceptExternalChanges == true || mode == EnforcementMode.Off)
                 return reverted;
+            // Settings the service holds back because Windows keeps reverting them are left alone:
+            // a write through the service would lift that hold.
+            var heldBack = (globalSettings?.HybridModeSuppressedSettings ?? new List<string>()).Select(k => k.Split('|')[0])
+                .Concat(globalSettings?.TamperProtectedSettings?.Select(e => e.ID) ?? Enumerable.Empty<string>())
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             foreach (var settingSet in settingCollection)
             {
@@ -995,7 +1000,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
                 if (scope == SettingsScope.CurrentUser && !settingSet.IsForCurrentUser)
                     continue;
                 if (!expected.TryGetValue(settingSet.ID, out var expectedValue) || !expectedValue.HasValue || settingSet.MonitorChanges == expectedValue
-                    || (mode != EnforcementMode.All && expectedValue != true))
+                    || (mode != EnforcementMode.All && expectedValue != true) || heldBack.Contains(settingSet.ID))
                     continue;
 
                 if (settingSet.SetEnabled(expectedValue))
