@@ -3,18 +3,19 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
     /// <summary>
     /// How strongly a setting is recommended. Each setting has one of the single values; masks of
     /// them select settings for batch operations. Names that callers use for the same level are
-    /// aliases.
+    /// aliases; the app's names (Limit, DontRecommend) come last, so ToString, which the settings
+    /// grid shows, gives them.
     /// </summary>
     [Flags]
     public enum RecommendationType
     {
         Recommended = 1,
         Limited = 2,
-        Limit = Limited,
         LowImpacts = Limited,
-        DontRecommend = 4,
-        Default = DontRecommend,
-        HighImpacts = DontRecommend,
+        Limit = Limited,
+        Default = 4,
+        HighImpacts = Default,
+        DontRecommend = Default,
         RecommendedAndLimited = Recommended | Limited,
         All = Recommended | Limited | DontRecommend
     }
