@@ -16,11 +16,7 @@ public static class SafeIconLoader
 
         try
         {
-            var uri = new Uri(path, UriKind.RelativeOrAbsolute);
-            if (!uri.IsAbsoluteUri)
-                uri = new Uri(System.IO.Path.GetFullPath(path));
-
-            var frame = BitmapFrame.Create(uri, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            var frame = BitmapFrame.Create(ToUri(path), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             frame.Freeze();
             return frame;
         }
@@ -28,5 +24,14 @@ public static class SafeIconLoader
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// A pack URI or absolute path as given; a relative path taken from the current folder.
+    /// </summary>
+    internal static Uri ToUri(string path)
+    {
+        var uri = new Uri(path, UriKind.RelativeOrAbsolute);
+        return uri.IsAbsoluteUri ? uri : new Uri(System.IO.Path.GetFullPath(path));
     }
 }

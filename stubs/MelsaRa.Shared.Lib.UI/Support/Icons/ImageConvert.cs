@@ -16,11 +16,7 @@ public static class ImageConvert
 
         try
         {
-            var uri = new Uri(path, UriKind.RelativeOrAbsolute);
-            if (!uri.IsAbsoluteUri)
-                uri = new Uri(System.IO.Path.GetFullPath(path));
-
-            var decoder = BitmapDecoder.Create(uri, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            var decoder = BitmapDecoder.Create(SafeIconLoader.ToUri(path), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             BitmapFrame best = decoder.Frames
                 .OrderBy(f => Math.Abs(f.PixelWidth - size.Width) + Math.Abs(f.PixelHeight - size.Height))
                 .ThenByDescending(f => f.Format.BitsPerPixel)
