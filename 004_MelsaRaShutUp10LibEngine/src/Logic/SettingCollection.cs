@@ -37,9 +37,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
 
         public int Count => _settings.Count;
 
-        /// <summary>Settings refused by Windows in the last batch operation.</summary>
-        public int LastBatchRefusedCount { get; private set; }
-
         public IEnumerator<SettingSet> GetEnumerator() => _settings.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -143,7 +140,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
 
         /// <summary>
         /// Sets every active setting of the given recommendation levels. Returns the number of
-        /// settings changed; refusals are counted in LastBatchRefusedCount.
+        /// settings changed; refusals are counted in Globals.LastBatchRefusedCount.
         /// </summary>
         public int SetEnabled(RecommendationType type, bool enable, IProgress<BatchProgressUpdate>? progress, CancellationToken cancellationToken)
         {
@@ -195,7 +192,6 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
                     refused++;
                 progress?.Report(new BatchProgressUpdate(++done, settings.Count));
             }
-            LastBatchRefusedCount = refused;
             Globals.LastBatchRefusedCount = refused;
             return changed;
         }
