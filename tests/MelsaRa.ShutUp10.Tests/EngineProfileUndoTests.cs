@@ -15,26 +15,11 @@ namespace MelsaRa.ShutUp10.Tests;
 [Collection("Engine")]
 public class EngineProfileUndoTests : IDisposable
 {
-    private readonly string _folder;
-    private readonly string? _previousRegistryFile;
-    private readonly string _previousDataPath;
-    private readonly string _previousUserFolder;
+    private readonly EngineTestFolder _temp = new("engine-user-tests");
 
     public EngineProfileUndoTests()
     {
-        _folder = Path.Combine(Path.GetTempPath(), "engine-user-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousRegistryFile = Environment.GetEnvironmentVariable("REGISTRY_STANDIN_FILE");
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", Path.Combine(_folder, "registry.json"));
-        _previousDataPath = SharedConfig.CommonDataPath;
-        SharedConfig.CommonDataPath = Path.Combine(_folder, "data");
-        _previousUserFolder = UserSettingsManager.SettingsFolder;
-        UserSettingsManager.SettingsFolder = Path.Combine(_folder, "user");
-        Globals.GetCurrentUserSID = null;
-        Globals.AlternativeApplyActionToRegistry = null;
         Globals.OnSettingStateChanged = null;
-        Globals.GlobalSettingsManager = new GlobalSettingsManager();
-        Globals.SettingCollection = new SettingCollection();
         Globals.SettingCollection.Init(true);
         AppConfig.UserSettingsManager = new UserSettingsManager();
         AppConfig.UserSettingsManager.Load();
@@ -44,11 +29,7 @@ public class EngineProfileUndoTests : IDisposable
     {
         UndoRecorder.EndSession();
         Globals.OnSettingStateChanged = null;
-        Globals.AlternativeApplyActionToRegistry = null;
-        SharedConfig.CommonDataPath = _previousDataPath;
-        UserSettingsManager.SettingsFolder = _previousUserFolder;
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", _previousRegistryFile);
-        Directory.Delete(_folder, true);
+        _temp.Dispose();
     }
 
     private static SettingSet Setting(string id) => Globals.SettingCollection.ResolveById(id)!;
@@ -244,7 +225,7 @@ public class EngineProfileUndoTests : IDisposable
     {
         Setting("P001").SetEnabled(true);
         Setting("S003").SetEnabled(true);
-        string file = Path.Combine(_folder, "export.cfg");
+        string file = Path.Combine(_temp.Folder, "export.cfg");
         var exported = Globals.SettingCollection.GetRegSettings();
 
         Assert.True(SettingFile.Save(exported, file, "Exported settings\nsecond line", id => id == "P001" ? "Advertising ID" : null));
@@ -257,8 +238,8 @@ public class EngineProfileUndoTests : IDisposable
         var imported = SettingFile.Load(file)!;
         Assert.Equal(exported.Where(e => e.Enabled.HasValue).Select(e => (e.ID, e.Enabled)), imported.Select(e => (e.ID, e.Enabled)));
 
-        Assert.False(SettingFile.Save(exported, Path.Combine(_folder, "missing-folder", "x.cfg"), "h", _ => null));
-        Assert.Null(SettingFile.Load(Path.Combine(_folder, "missing.cfg")));
+        Assert.False(SettingFile.Save(exported, Path.Combine(_temp.Folder, "missing-folder", "x.cfg"), "h", _ => null));
+        Assert.Null(SettingFile.Load(Path.Combine(_temp.Folder, "missing.cfg")));
     }
 
     [Fact]

@@ -19,33 +19,14 @@ public class EngineTests : IDisposable
     private const string AdvertisingInfo = @"Software\Microsoft\Windows\CurrentVersion\AdvertisingInfo";
     private const string UserSid = "S-1-5-21-1000-2000-3000-1001";
 
-    private readonly string _folder;
-    private readonly string? _previousRegistryFile;
-    private readonly string _previousDataPath;
+    private readonly EngineTestFolder _temp = new("engine-tests");
 
     public EngineTests()
     {
-        _folder = Path.Combine(Path.GetTempPath(), "engine-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousRegistryFile = Environment.GetEnvironmentVariable("REGISTRY_STANDIN_FILE");
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", Path.Combine(_folder, "registry.json"));
-        _previousDataPath = SharedConfig.CommonDataPath;
-        SharedConfig.CommonDataPath = Path.Combine(_folder, "data");
-        Globals.GetCurrentUserSID = null;
-        Globals.AlternativeApplyActionToRegistry = null;
-        Globals.GlobalSettingsManager = new GlobalSettingsManager();
-        Globals.SettingCollection = new SettingCollection();
         Globals.SettingCollection.Init(true);
     }
 
-    public void Dispose()
-    {
-        Globals.GetCurrentUserSID = null;
-        Globals.AlternativeApplyActionToRegistry = null;
-        SharedConfig.CommonDataPath = _previousDataPath;
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", _previousRegistryFile);
-        Directory.Delete(_folder, true);
-    }
+    public void Dispose() => _temp.Dispose();
 
     private static object? ReadValue(RegistryKey hive, string key, string name)
     {
@@ -219,13 +200,13 @@ public class EngineTests : IDisposable
         Assert.Equal(EnforcementMode.Full, reloaded.GlobalSettings.ProfileEnforcementMode);
         Assert.Equal(("S003", true), (reloaded.GlobalSettings.EnforcedSettings[0].ID, reloaded.GlobalSettings.EnforcedSettings[0].Value));
 
-        File.WriteAllText(Path.Combine(_folder, "blocker"), string.Empty);
-        SharedConfig.CommonDataPath = Path.Combine(_folder, "blocker");
+        File.WriteAllText(Path.Combine(_temp.Folder, "blocker"), string.Empty);
+        SharedConfig.CommonDataPath = Path.Combine(_temp.Folder, "blocker");
         manager = new GlobalSettingsManager();
         Assert.False(manager.Save());
         Assert.NotNull(manager.LastSaveError);
 
-        SharedConfig.CommonDataPath = Path.Combine(_folder, "data");
+        SharedConfig.CommonDataPath = Path.Combine(_temp.Folder, "data");
         File.WriteAllText(GlobalSettingsManager.GlobalSettingsFilePath, "{ \"ProfileEnforcementMode\": 3, \"EnforcedSettings\": null }");
         Assert.Equal(GlobalSettingsManager.LoadResult.Success, manager.Load());
         Assert.True(manager.GlobalSettings.MigrateObsoleteValues());

@@ -24,26 +24,11 @@ public class PremiumTests : IDisposable
     private const string MachineSetting = "S003";
     private const string UserSetting = "P001";
 
-    private readonly string _folder;
-    private readonly string? _previousRegistryFile;
-    private readonly string _previousDataPath;
-    private readonly string _previousSettingsFolder;
+    private readonly EngineTestFolder _temp = new("premium-tests");
     private readonly UserSettingsManager _userSettingsManager;
 
     public PremiumTests()
     {
-        _folder = Path.Combine(Path.GetTempPath(), "premium-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousRegistryFile = Environment.GetEnvironmentVariable("REGISTRY_STANDIN_FILE");
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", Path.Combine(_folder, "registry.json"));
-        _previousDataPath = SharedConfig.CommonDataPath;
-        SharedConfig.CommonDataPath = Path.Combine(_folder, "data");
-        _previousSettingsFolder = UserSettingsManager.SettingsFolder;
-        UserSettingsManager.SettingsFolder = Path.Combine(_folder, "user");
-        Globals.GetCurrentUserSID = null;
-        Globals.AlternativeApplyActionToRegistry = null;
-        Globals.GlobalSettingsManager = new GlobalSettingsManager();
-        Globals.SettingCollection = new SettingCollection();
         Globals.SettingCollection.Init(true);
         _userSettingsManager = new UserSettingsManager();
         AppConfig.UserSettingsManager = _userSettingsManager;
@@ -51,13 +36,8 @@ public class PremiumTests : IDisposable
 
     public void Dispose()
     {
-        Globals.GetCurrentUserSID = null;
-        Globals.AlternativeApplyActionToRegistry = null;
         AppConfig.UserSettingsManager = new UserSettingsManager();
-        UserSettingsManager.SettingsFolder = _previousSettingsFolder;
-        SharedConfig.CommonDataPath = _previousDataPath;
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", _previousRegistryFile);
-        Directory.Delete(_folder, true);
+        _temp.Dispose();
     }
 
     /// <summary>The first folder of the path that does not exist yet (to be removed afterwards), or null.</summary>
@@ -91,7 +71,7 @@ public class PremiumTests : IDisposable
         reloaded.Load();
         Assert.Equal("Work", Assert.Single(reloaded.UserSettings.CustomProfiles).Name);
 
-        string file = Path.Combine(_folder, "work.pcfg");
+        string file = Path.Combine(_temp.Folder, "work.pcfg");
         Assert.True(manager.ExportProfile(created.Id, file, Globals.SettingCollection));
         var imported = manager.ImportProfile(file);
         Assert.NotNull(imported);
@@ -125,7 +105,7 @@ public class PremiumTests : IDisposable
     public void CustomProfile_ImportRejectsInvalidFile_AndDefaultProfilesStayReadOnly()
     {
         var manager = new CustomProfileManager(_userSettingsManager);
-        string file = Path.Combine(_folder, "broken.pcfg");
+        string file = Path.Combine(_temp.Folder, "broken.pcfg");
         File.WriteAllText(file, "<CustomProfile><Name></Name></CustomProfile>");
 
         Assert.Null(manager.ImportProfile(file));
@@ -268,7 +248,7 @@ public class PremiumTests : IDisposable
     public void ShownToastIds_KeepTheNewestThousand()
     {
         // The reader keeps its list of shown IDs in the per-user data folder (XDG_DATA_HOME here).
-        string localData = Directory.CreateDirectory(Path.Combine(_folder, "local")).FullName;
+        string localData = Directory.CreateDirectory(Path.Combine(_temp.Folder, "local")).FullName;
         string? previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", localData);
         try

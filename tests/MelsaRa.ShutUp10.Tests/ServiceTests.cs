@@ -23,33 +23,21 @@ public class ServiceTests : IDisposable
 {
     private const string WebcamKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam";
 
-    private readonly string _folder;
-    private readonly string? _previousRegistryFile;
-    private readonly string _previousDataPath;
+    private readonly EngineTestFolder _temp = new("service-tests");
     private readonly string _previousPipeName;
     private readonly string _changeLogPath;
     private TALVIRA10Service? _service;
 
     public ServiceTests()
     {
-        _folder = Path.Combine(Path.GetTempPath(), "service-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(_folder);
-        _previousRegistryFile = Environment.GetEnvironmentVariable("REGISTRY_STANDIN_FILE");
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", Path.Combine(_folder, "registry.json"));
-        _previousDataPath = SharedConfig.CommonDataPath;
-        SharedConfig.CommonDataPath = Path.Combine(_folder, "data");
         _previousPipeName = Config.PipeName;
         Config.PipeName = "service-tests-" + Guid.NewGuid().ToString("N");
-        _changeLogPath = Path.Combine(_folder, "logs", SharedGlobals.RegistryChangesLogFileName);
+        _changeLogPath = Path.Combine(_temp.Folder, "logs", SharedGlobals.RegistryChangesLogFileName);
         RegistryChangeLogger.ConfigureLogging = logger =>
         {
-            logger.ConfigureLog4Net(Path.Combine(_folder, "logs"), Config.ServiceDiagnosticsLogFileName, 1, "1MB");
+            logger.ConfigureLog4Net(Path.Combine(_temp.Folder, "logs"), Config.ServiceDiagnosticsLogFileName, 1, "1MB");
             return _changeLogPath;
         };
-        Globals.GetCurrentUserSID = null;
-        Globals.AlternativeApplyActionToRegistry = null;
-        Globals.GlobalSettingsManager = new GlobalSettingsManager();
-        Globals.SettingCollection = new SettingCollection();
     }
 
     public void Dispose()
@@ -58,14 +46,7 @@ public class ServiceTests : IDisposable
         _service?.Dispose();
         RegistryChangeLogger.ConfigureLogging = null;
         Config.PipeName = _previousPipeName;
-        SharedConfig.CommonDataPath = _previousDataPath;
-        Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", _previousRegistryFile);
-        // The service's deferred writes may still be finishing in the folder.
-        for (int attempt = 0; ; attempt++)
-        {
-            try { Directory.Delete(_folder, true); return; }
-            catch (IOException) when (attempt < 20) { Thread.Sleep(100); }
-        }
+        _temp.Dispose();
     }
 
     private void StartService()
