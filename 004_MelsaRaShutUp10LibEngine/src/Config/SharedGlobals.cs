@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using MelsaRa.Shared.Lib.Base.Online;
 
 namespace MelsaRa.ShutUp10.Lib.Engine.Config
 {
@@ -53,7 +53,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config
         {
             if (string.IsNullOrWhiteSpace(uri))
                 return;
-            Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+            Browser.OpenURI(uri);
         }
     }
 
