@@ -71,16 +71,16 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Logic
 
         public bool IsUsingAI => IsCopilotCategory;
 
-        public bool IsInDefenderTamperProtectedArea => _regSettings.Any(r => r.RegistryKey?.RootKey == RegKeyType.LocalMachine
-            && r.RegistryKey.SubKey != null
-            && (r.RegistryKey.SubKey.StartsWith(DefenderPolicyKey, StringComparison.OrdinalIgnoreCase)
-                || r.RegistryKey.SubKey.StartsWith(DefenderKey, StringComparison.OrdinalIgnoreCase)));
+        public bool IsInDefenderTamperProtectedArea => _regSettings.Any(IsDefenderTamperProtected);
 
         public string DescribeDefenderTamperProtectedKeys() => string.Join(", ", _regSettings
-            .Where(r => r.RegistryKey?.RootKey == RegKeyType.LocalMachine && r.RegistryKey.SubKey != null
-                && (r.RegistryKey.SubKey.StartsWith(DefenderPolicyKey, StringComparison.OrdinalIgnoreCase)
-                    || r.RegistryKey.SubKey.StartsWith(DefenderKey, StringComparison.OrdinalIgnoreCase)))
+            .Where(IsDefenderTamperProtected)
             .Select(r => r.RegistryKey + "\\" + r.ValueName));
+
+        private static bool IsDefenderTamperProtected(RegSetting r) => r.RegistryKey?.RootKey == RegKeyType.LocalMachine
+            && r.RegistryKey.SubKey != null
+            && (r.RegistryKey.SubKey.StartsWith(DefenderPolicyKey, StringComparison.OrdinalIgnoreCase)
+                || r.RegistryKey.SubKey.StartsWith(DefenderKey, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
         /// Whether the running Windows build lies within the setting's version range. An unknown
