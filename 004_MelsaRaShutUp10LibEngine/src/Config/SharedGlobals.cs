@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using MelsaRa.Shared.Lib.Base.Online;
+using MelsaRa.Shared.Lib.Base.Security;
 
 namespace MelsaRa.ShutUp10.Lib.Engine.Config
 {
@@ -75,7 +76,7 @@ namespace MelsaRa.ShutUp10.Lib.Engine.Config
 
         public static string InstallPath => AppContext.BaseDirectory;
 
-        public static bool IsAdministrator => Environment.IsPrivilegedProcess;
+        public static bool IsAdministrator => UserRole.IsAdministrator;
 
         /// <summary>Installed when the program runs from the Program Files folder.</summary>
         public static bool IsInstalled
