@@ -29,7 +29,7 @@ internal static class PipeFraming
     public static async Task<byte[]?> ReadFrameAsync(Stream stream, CancellationToken ct)
     {
         var header = new byte[4];
-        var read = await ReadExactlyOrEndAsync(stream, header, ct).ConfigureAwait(false);
+        var read = await stream.ReadAtLeastAsync(header, header.Length, throwOnEndOfStream: false, ct).ConfigureAwait(false);
         if (read == 0)
             return null;
         if (read < header.Length)
@@ -40,21 +40,8 @@ internal static class PipeFraming
             throw new InvalidDataException($"Invalid frame length {length}");
 
         var payload = new byte[length];
-        if (await ReadExactlyOrEndAsync(stream, payload, ct).ConfigureAwait(false) < length)
+        if (await stream.ReadAtLeastAsync(payload, length, throwOnEndOfStream: false, ct).ConfigureAwait(false) < length)
             throw new InvalidDataException("Incomplete frame");
         return payload;
-    }
-
-    private static async Task<int> ReadExactlyOrEndAsync(Stream stream, byte[] buffer, CancellationToken ct)
-    {
-        var total = 0;
-        while (total < buffer.Length)
-        {
-            var n = await stream.ReadAsync(buffer.AsMemory(total), ct).ConfigureAwait(false);
-            if (n == 0)
-                break;
-            total += n;
-        }
-        return total;
     }
 }
