@@ -8,6 +8,7 @@ using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
+using MelsaRa.ShutUp10.Lib.Premium.Logic;
 using MelsaRa.ShutUp10.Service.Lib;
 
 namespace MelsaRa.ShutUp10.WinApp;
@@ -71,6 +72,8 @@ public class App : Application
         }
 
         Globals.SettingCollection.Init(false);
+        // The premium log dialog and toasts name settings from the app's setting texts.
+        SettingDisplayName.SettingsResourceManager = WinApp.Properties.Settings.ResourceManager;
 
         WinApp.MainWindow.OnStartup();
         var mainWindow = new WinApp.MainWindow();
