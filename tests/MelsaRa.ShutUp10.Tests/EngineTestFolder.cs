@@ -1,3 +1,4 @@
+using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
@@ -39,6 +40,8 @@ internal sealed class EngineTestFolder : IDisposable
         UserSettingsManager.SettingsFolder = _previousUserFolder;
         SharedConfig.CommonDataPath = _previousDataPath;
         Environment.SetEnvironmentVariable("REGISTRY_STANDIN_FILE", _previousRegistryFile);
+        // A service started by the test logs into this folder; later tests must not recreate it.
+        Internals.Log = null;
         // A stopped service's deferred writes may still be finishing in the folder.
         for (int attempt = 0; ; attempt++)
         {

@@ -38,7 +38,6 @@ public class Logger
             MaxSizeRollBackups = maxBackups,
             MaximumFileSize = maxFileSize,
             StaticLogFileName = true,
-            LockingModel = new FileAppender.MinimalLock(),
             Layout = layout,
         };
         appender.ActivateOptions();
