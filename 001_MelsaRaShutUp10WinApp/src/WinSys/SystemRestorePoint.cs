@@ -6,12 +6,14 @@ using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Configuration;
 using MelsaRa.ShutUp10.Service.Lib;
+using MelsaRa.ShutUp10.Service.Logic;
 using MelsaRa.ShutUp10.WinApp.Properties;
 
 namespace MelsaRa.ShutUp10.WinApp.WinSys
 {
     /// <summary>
-    /// Offers a system restore point before settings are changed; the service creates it.
+    /// Offers a system restore point before settings are changed; the service creates it, or without
+    /// the service, for an administrator, this process does.
     /// </summary>
     public static class SystemRestorePoint
     {
@@ -20,12 +22,14 @@ namespace MelsaRa.ShutUp10.WinApp.WinSys
         /// <summary>
         /// Returns true when the caller may go on with its changes. Before a change the user may
         /// create a restore point, go on without one, or cancel; once the user created one or chose
-        /// to go on without in this session, or with the start parameter NoSRP, nothing is asked.
+        /// to go on without in this session, with the start parameter NoSRP, or when neither administrator
+        /// nor service can create one, nothing is asked.
         /// With showMessageEvenIfNotNeeded (the menu entry) the user is always asked whether to create one.
         /// </summary>
         public static bool AskUserToCreateSystemRestorePoint(bool showMessageEvenIfNotNeeded = false)
         {
-            if (!showMessageEvenIfNotNeeded && (AppConfig.StartParameters.NoSRP || _decidedThisSession))
+            if (!showMessageEvenIfNotNeeded && (AppConfig.StartParameters.NoSRP || _decidedThisSession
+                || !(SharedConfig.IsAdministrator || Globals.IsServiceAvailable)))
                 return true;
 
             if (showMessageEvenIfNotNeeded)
@@ -53,7 +57,7 @@ namespace MelsaRa.ShutUp10.WinApp.WinSys
                     return false;
             }
 
-            if (CreateThroughService())
+            if (Create())
             {
                 _decidedThisSession = true;
                 return true;
@@ -64,21 +68,22 @@ namespace MelsaRa.ShutUp10.WinApp.WinSys
         }
 
         /// <summary>
-        /// Starts the restore-point job and polls it to its end; the window keeps responding meanwhile.
+        /// Starts the service's restore-point job and polls it to its end, or without the service creates
+        /// the point in this process; the window keeps responding meanwhile.
         /// </summary>
-        private static bool CreateThroughService()
+        private static bool Create()
         {
-            if (!Globals.IsServiceAvailable)
-                return false;
-
             string description = Resources.SystemRestorePoint_Description;
+            Func<bool> create = Globals.IsServiceAvailable
+                ? () => GlobalServiceManager.CreateSystemRestorePoint(description) == true
+                : () => SystemRestorePointCreator.Create(description);
             using (new WaitCursor())
             {
-                var job = Task.Run(() => GlobalServiceManager.CreateSystemRestorePoint(description));
+                var job = Task.Run(create);
                 var frame = new DispatcherFrame();
                 job.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
                 Dispatcher.PushFrame(frame);
-                return job.Status == TaskStatus.RanToCompletion && job.Result == true;
+                return job.Status == TaskStatus.RanToCompletion && job.Result;
             }
         }
     }

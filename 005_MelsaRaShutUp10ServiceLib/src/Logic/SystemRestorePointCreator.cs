@@ -12,7 +12,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
     /// by the registry SystemRestorePointCreationFrequency (default 86400 seconds = 1 day). The service temporarily
     /// sets it to 0 for the duration of the restore-point creation.
     /// </summary>
-    internal static class SystemRestorePointCreator
+    public static class SystemRestorePointCreator
     {
         private const string SYSTEM_RESTORE = "SystemRestore";
         private const string CREATE_RESTORE_POINT = "CreateRestorePoint";
