@@ -742,5 +742,6 @@ partial class MainWindow
 
     private void Menu_Profiles_GlobalConfig_Click(object sender, RoutedEventArgs e)
     {
+        Menu_File_Settings_Click(sender, e);
     }
 }
