@@ -7,7 +7,7 @@ using System.Windows.Threading;
 using MelsaRa.ShutUp10.WinApp.Licensing;
 using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Premium.Licensing;
-using static MelsaRa.License.SharedLib.OOLicenseResult;
+using MelsaRa.License.SharedLib.OOLicenseResult;
 using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.ShutUp10.WinApp.Licensing;

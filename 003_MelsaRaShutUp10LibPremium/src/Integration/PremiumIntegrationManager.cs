@@ -350,6 +350,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
 
         public void RefreshProfileDeviationBanner() => _host.RefreshProfileDeviationBanner();
 
+        public void ApplyCustomProfileAsBaseline(string profileId) => _premiumOverviewTabControl?.ApplyCustomProfileAsBaseline(profileId);
+
         public List<ProfileDeviation> GetProfileDeviations() =>
             _premiumOverviewTabControl?.GetProfileDeviations() ?? new List<ProfileDeviation>();
 

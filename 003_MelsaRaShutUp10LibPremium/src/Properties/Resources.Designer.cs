@@ -1961,12 +1961,6 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Properties {
             }
         }
         
-        public static string PremiumLog_Source_Manual {
-            get {
-                return ResourceManager.GetString("PremiumLog_Source_Manual", resourceCulture);
-            }
-        }
-        
         public static string PremiumLog_Source_Service {
             get {
                 return ResourceManager.GetString("PremiumLog_Source_Service", resourceCulture);

@@ -1,7 +1,7 @@
 // Stand-in for the maker's licence client (MelsaRa.License.ClientLib.ClientLicense). No licence authority can be had,
 // so this licence check always refuses: no valid licence, no trial, nothing stored or set makes it pass.
-using MelsaRa.License.SharedLib;
 using MelsaRa.License.SharedLib.Data;
+using MelsaRa.License.SharedLib.OOLicenseResult;
 
 namespace MelsaRa.License.ClientLib;
 
@@ -42,7 +42,7 @@ public abstract class ClientLicense
         SaveEncryptedLicense(string.Empty);
     }
 
-    public OOLicenseResult.LicenseValidityEnum GetLicenseValidity() => OOLicenseResult.LicenseValidityEnum.NoLicense;
+    public LicenseValidityEnum GetLicenseValidity() => LicenseValidityEnum.NoLicense;
 
     public DateTime? GetLicenseEndTimeUtc() => null;
 

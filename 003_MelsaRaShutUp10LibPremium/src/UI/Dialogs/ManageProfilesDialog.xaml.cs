@@ -9,7 +9,6 @@ using MelsaRa.ShutUp10.Lib.Engine.Logic;
 using MelsaRa.ShutUp10.Lib.Premium.Config;
 using MelsaRa.ShutUp10.Lib.Premium.Configuration;
 using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Support;
 
 namespace MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs;
 
@@ -70,28 +69,8 @@ public partial class ManageProfilesDialog : Window
     private void ApplyButton_Click(object sender, RoutedEventArgs e)
     {
         var profile = SelectedProfile;
-        if (profile == null)
-            return;
-
-        if (PremiumGlobals.PremiumManager?.AskUserToCreateSystemRestorePoint() == false)
-            return;
-
-        int result;
-        using (UndoRecorder.BeginOperation(UndoSourceKind.CustomProfile))
-        using (new WaitCursor())
-        {
-            result = _profileManager.ApplyProfile(profile.Id, _settingCollection);
-        }
-
-        if (result < 0)
-        {
-            MessageBoxEx.Show(string.Format(Properties.Resources.CustomProfile_Apply_Error, profile.Name), Title, MessageBoxButton.OK, MessageBoxImage.Error);
-            return;
-        }
-
-        PremiumGlobals.ActiveProfile?.SetAppliedProfile(profile.Id, ActiveProfileOrigin.Manual);
-        MessageBoxEx.Show(result == 0 ? Properties.Resources.CustomProfile_Apply_Success_NoChanges : Properties.Resources.CustomProfile_Apply_Success,
-            Title, MessageBoxButton.OK, MessageBoxImage.Information);
+        if (profile != null)
+            PremiumGlobals.PremiumManager?.ApplyCustomProfileAsBaseline(profile.Id);
     }
 
     private void RenameButton_Click(object sender, RoutedEventArgs e)
