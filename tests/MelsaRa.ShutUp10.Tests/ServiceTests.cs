@@ -248,6 +248,8 @@ public class ServiceTests : IDisposable
     [Fact]
     public void StartedJob_IsPolledToItsEndStatus()
     {
+        using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore"))
+            key.SetValue("SystemRestorePointCreationFrequency", 1440, RegistryValueKind.DWord);
         StartService();
 
         var jobId = Assert.IsType<string>(Send("StartCreateSystemRestorePoint", "test"));
@@ -257,6 +259,9 @@ public class ServiceTests : IDisposable
 
         // WMI restore points exist on Windows only; elsewhere the job ends in its failure status.
         Assert.Contains(status, new[] { LongOperationJobManager.StatusSucceeded, LongOperationJobManager.StatusFailed });
+        // The once-a-day limit lifted for the call is put back either way.
+        using var restored = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore");
+        Assert.Equal(1440, restored!.GetValue("SystemRestorePointCreationFrequency"));
     }
 
     [Fact]
