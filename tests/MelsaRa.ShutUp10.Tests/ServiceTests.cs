@@ -22,6 +22,7 @@ namespace MelsaRa.ShutUp10.Tests;
 public class ServiceTests : IDisposable
 {
     private const string WebcamKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam";
+    private const string SystemRestoreKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore";
 
     private readonly EngineTestFolder _temp = new("service-tests");
     private readonly string _previousPipeName;
@@ -248,7 +249,7 @@ public class ServiceTests : IDisposable
     [Fact]
     public void StartedJob_IsPolledToItsEndStatus()
     {
-        using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore"))
+        using (var key = Registry.LocalMachine.CreateSubKey(SystemRestoreKey))
             key.SetValue("SystemRestorePointCreationFrequency", 1440, RegistryValueKind.DWord);
         StartService();
 
@@ -260,7 +261,7 @@ public class ServiceTests : IDisposable
         // WMI restore points exist on Windows only; elsewhere the job ends in its failure status.
         Assert.Contains(status, new[] { LongOperationJobManager.StatusSucceeded, LongOperationJobManager.StatusFailed });
         // The once-a-day limit lifted for the call is put back either way.
-        using var restored = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore");
+        using var restored = Registry.LocalMachine.OpenSubKey(SystemRestoreKey);
         Assert.Equal(1440, restored!.GetValue("SystemRestorePointCreationFrequency"));
     }
 

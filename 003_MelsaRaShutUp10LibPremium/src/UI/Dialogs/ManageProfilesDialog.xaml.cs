@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using MelsaRa.ShutUp10.Lib.Engine.Config;
 using MelsaRa.ShutUp10.Lib.Engine.Config.Settings;
 using MelsaRa.ShutUp10.Lib.Engine.Logic;
 using MelsaRa.ShutUp10.Lib.Premium.Config;
