@@ -457,7 +457,16 @@ internal static class CopilotAppRemover
             return;
         }
 
-        var firstSpace = command.IndexOf(' ');
+        var firstSpace = File.Exists(command) ? -1 : command.IndexOf(' ');
+        for (var space = firstSpace; space > 0; space = command.IndexOf(' ', space + 1))
+        {
+            if (File.Exists(command.Substring(0, space)))
+            {
+                firstSpace = space;
+                break;
+            }
+        }
+
         if (firstSpace > 0)
         {
             fileName = command.Substring(0, firstSpace);
@@ -480,7 +489,7 @@ internal static class CopilotAppRemover
     {
         try
         {
-            ParseCommand(command, out var fileName, out _);
+            ParseCommand(command, out var fileName, out var arguments);
 
             if (string.IsNullOrWhiteSpace(fileName))
             {
@@ -492,7 +501,10 @@ internal static class CopilotAppRemover
             if (executableFileName.Equals("msiexec", StringComparison.OrdinalIgnoreCase)
                 || executableFileName.Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase))
             {
-                return true;
+                var isSystemMsiexec = fileName.Equals(executableFileName, StringComparison.Ordinal)
+                    || string.Equals(Path.GetFullPath(fileName), Path.Combine(Environment.SystemDirectory, "msiexec.exe"), StringComparison.OrdinalIgnoreCase);
+                return isSystemMsiexec && Regex.IsMatch(arguments,
+                    @"^/uninstall [{(]?[0-9A-F]{8}[-]?(?:[0-9A-F]{4}[-]?){3}[0-9A-F]{12}[)}]? /quiet$", RegexOptions.IgnoreCase);
             }
 
             // Relative names are rejected rather than resolved against the working directory or
