@@ -150,10 +150,11 @@ namespace MelsaRa.ShutUp10.Service.Logic
                 return true; // Not an error - folder already doesn't exist
             }
 
-            // SECURITY: refuse to erase a reparse point in place of the Recall folder.
-            if (IsReparsePoint(userRecallFolderPath))
+            // SECURITY: refuse to erase when the Recall folder or any folder leading to it is a reparse point.
+            var userAppDataPath = Path.Combine(userProfilePath, "AppData");
+            if (IsReparsePoint(userAppDataPath) || IsReparsePoint(Path.Combine(userAppDataPath, "Local")) || IsReparsePoint(userRecallFolderPath))
             {
-                Internals.Log?.Debug("UserFolderEraser: '{0}' is a reparse point (junction/symlink); refusing to erase", userRecallFolderPath);
+                Internals.Log?.Debug("UserFolderEraser: '{0}' or a parent folder is a reparse point (junction/symlink); refusing to erase", userRecallFolderPath);
                 return false;
             }
 
@@ -247,7 +248,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
 
             try
             {
-                files.AddRange(Directory.GetFiles(directory));
+                files.AddRange(Directory.GetFiles(directory).Where(f => !IsReparsePoint(f)));
             }
             catch (Exception e)
             {
@@ -416,6 +417,11 @@ namespace MelsaRa.ShutUp10.Service.Logic
             {
                 foreach (var file in dirInfo.GetFiles())
                 {
+                    if ((file.Attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint)
+                    {
+                        Internals.Log?.Debug("UserFolderEraser: Skipping reparse point during take-ownership: {0}", file.FullName);
+                        continue;
+                    }
                     try
                     {
                         var security = file.GetAccessControl();
