@@ -172,8 +172,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
                 {
                     (bool appInstalled, bool recallFiles) probeResult = await Task.Run(() =>
                     {
-                        // Both flags start false. If a probe throws, its row reads as removed
-                        // rather than present.
+                        // Both flags start false. If a probe throws, its flag is set true so its
+                        // row reads as present rather than removed.
                         bool appInstalled = false;
                         bool recallFiles = false;
 
@@ -186,6 +186,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
                         catch (Exception ex)
                         {
                             Logging.Internals.Log?.Debug($"{nameof(RecallTerminatorStatusControl)}: Error checking applications: {ex.Message}");
+                            appInstalled = true;
                         }
 
                         // Check if Recall data files/folders exist
@@ -264,6 +265,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
                         catch (Exception ex)
                         {
                             Logging.Internals.Log?.Debug($"{nameof(RecallTerminatorStatusControl)}: Error checking Recall files: {ex.Message}");
+                            recallFiles = true;
                         }
 
                         return (appInstalled, recallFiles);
