@@ -56,8 +56,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Dialogs {
                 || string.Equals(active, baseline.Id, StringComparison.OrdinalIgnoreCase)
                 || DefaultProfileProvider.IsDefaultProfileId(active)) return null;
             CustomProfile profile = _profileManager.GetProfile(active);
-            // A temporary active profile is not written, even though the summary mentions one.
-            return (profile != null && !profile.IsDefault && !profile.IsTemporary) ? profile : null;
+            // A temporary active profile is written too, as the summary describes.
+            return (profile != null && !profile.IsDefault) ? profile : null;
         }
 
         private void Reload () {
