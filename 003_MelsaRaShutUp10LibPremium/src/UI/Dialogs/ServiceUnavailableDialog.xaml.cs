@@ -292,7 +292,7 @@ public partial class ServiceUnavailableDialog : Window
         // sc.exe requires the space after "binPath=", "start=" and "DisplayName=". Each of the
         // three commands raises its own elevation prompt.
         RunElevated("sc.exe",
-            $"create {name} binPath= \"{exePath}\" start= auto DisplayName= \"{displayName}\"");
+            $"create {name} binPath= \"\\\"{exePath}\\\"\" start= auto DisplayName= \"{displayName}\"");
         RunElevated("sc.exe", $"description {name} \"{description}\"");
         RunElevated("sc.exe", $"start {name}");
     }
