@@ -1427,7 +1427,15 @@ public partial class PremiumOverviewTab : UserControl
         {
             // When the service is not available, the checkbox goes back to the persisted state
             // before the message is shown.
-            EnforcementCheckBox.IsChecked = previousEnforcement;
+            _isInitializing = true;
+            try
+            {
+                EnforcementCheckBox.IsChecked = previousEnforcement;
+            }
+            finally
+            {
+                _isInitializing = false;
+            }
 
             Internals.Log?.Warning($"Automatic protection toggle skipped ({EnforcementCodeServiceUnavailable}): the service is not available.");
 
@@ -1468,7 +1476,15 @@ public partial class PremiumOverviewTab : UserControl
                 if (!success)
                 {
                     // Revert UI to the previous state when the service call fails
-                    EnforcementCheckBox.IsChecked = previousEnforcement;
+                    _isInitializing = true;
+                    try
+                    {
+                        EnforcementCheckBox.IsChecked = previousEnforcement;
+                    }
+                    finally
+                    {
+                        _isInitializing = false;
+                    }
 
                     UpdateFixDriftedSettingsPanelVisibility();
                     UpdateStatusVisualization();
