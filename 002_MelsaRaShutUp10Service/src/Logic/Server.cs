@@ -140,7 +140,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
         }
 
         /// <summary>
-        /// AP-18: ShutUp10.exe applied direct-mode changes to the execution layers itself
+        /// ShutUp10.exe applied direct-mode changes to the execution layers itself
         /// (with UAC) while the service was down and journaled the expected states. Merge
         /// them into the service-owned snapshot - the service's recurring-config listener
         /// only reacts to changes that happen while the service runs. The journal is only
@@ -671,7 +671,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
                     return false;
                 if (modeValue == (int)EnforcementMode.Smart)
                 {
-                    // Smart was retired (AP-09).
+                    // Smart was retired.
                     Log?.Debug("Rejected the retired Smart enforcement mode in a SetEnforcementMode payload");
                     return false;
                 }
