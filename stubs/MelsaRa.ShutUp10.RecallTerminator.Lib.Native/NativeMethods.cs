@@ -53,7 +53,7 @@ public static class NativeMethods
                 success = false;
             }
 
-            if (callback((nint)((i + 1) * 100 / entries.Count)) == 0)
+            if (callback((i + 1) * 100 / entries.Count) == 0)
                 return false;
         }
         return success;

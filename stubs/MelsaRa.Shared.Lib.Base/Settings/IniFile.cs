@@ -9,8 +9,7 @@ public static class IniFile
     /// <summary>The value of key in [section], or an empty string when the file, section or key is absent.</summary>
     public static string Read(string section, string key)
     {
-        string? program = Environment.ProcessPath;
-        string path = Path.ChangeExtension(program ?? AppContext.BaseDirectory, ".ini");
+        string path = Path.ChangeExtension(Environment.ProcessPath ?? AppContext.BaseDirectory, ".ini");
         if (!File.Exists(path))
         {
             return string.Empty;

@@ -236,8 +236,7 @@ public class AboutDialog : Window
         var grid = new Grid { Margin = new Thickness(0, 2, 0, 2), MaxWidth = 520 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var caption = new TextBlock { Text = label, FontWeight = FontWeights.SemiBold };
-        grid.Children.Add(caption);
+        grid.Children.Add(new TextBlock { Text = label, FontWeight = FontWeights.SemiBold });
         Grid.SetColumn(value, 1);
         grid.Children.Add(value);
         return grid;

@@ -12,8 +12,7 @@ public static class Install
     {
         try
         {
-            var process = Process.Start(new ProcessStartInfo(file, arguments ?? string.Empty) { UseShellExecute = true });
-            return process != null;
+            return Process.Start(new ProcessStartInfo(file, arguments ?? string.Empty) { UseShellExecute = true }) != null;
         }
         catch (Exception)
         {
