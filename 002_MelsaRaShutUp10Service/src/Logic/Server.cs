@@ -595,8 +595,7 @@ namespace MelsaRa.ShutUp10.Service.Logic
                 settings.PersistNotificationHistory = persistHistory;
                 settings.PerSettingCooldownMinutes = cooldown;
 
-                var saved = Globals.GlobalSettingsManager!.Save();
-                return saved;
+                return Globals.GlobalSettingsManager!.Save();
             }
             catch (Exception ex)
             {
