@@ -144,7 +144,7 @@ public partial class PremiumLogTab : UserControl
             LogFilterType filterType = filterOption.Type;
             // True when the setting is off, which is when the messages-only option is not offered.
             // All then hides message entries.
-            bool showClientServiceFilter = !AppConfig.UserSettingsManager.UserSettings.ShowClientServiceMessagesFilter;
+            bool hideClientServiceMessages = !AppConfig.UserSettingsManager.UserSettings.ShowClientServiceMessagesFilter;
 
             foreach (var vm in entriesToShow)
             {
@@ -166,7 +166,7 @@ public partial class PremiumLogTab : UserControl
                         break;
                     case LogFilterType.All:
                         // Show all entries, but if the client/service message filter is off,we want to hide them
-                        shouldShow = !showClientServiceFilter || !_logManager.FilterEntries(new List<LogEntry> { vm.LogEntry }, LogFilterType.MessagesOnly).Any();
+                        shouldShow = !hideClientServiceMessages || !_logManager.FilterEntries(new List<LogEntry> { vm.LogEntry }, LogFilterType.MessagesOnly).Any();
                         break;
                     // Filter types not handled above show every entry.
                     default:

@@ -1808,7 +1808,7 @@ public partial class PremiumOverviewTab : UserControl
         foreach (var id in outsideChanges)
         {
             // Only settings that currently deviate from the previous baseline keep the baseline's value in the profile.
-            if (!previousBaseline.TryGetValue(id, out var packValue) || !ProfileExpectations.IsDeviation(Globals.SettingCollection!.ResolveById(id), packValue))
+            if (!previousBaseline.TryGetValue(id, out var baselineValue) || !ProfileExpectations.IsDeviation(Globals.SettingCollection!.ResolveById(id), baselineValue))
                 continue;
 
             var entry = entries.FirstOrDefault(e => string.Equals(e.ID, id, StringComparison.OrdinalIgnoreCase));
@@ -1816,12 +1816,12 @@ public partial class PremiumOverviewTab : UserControl
             {
                 // A missing entry is added with the previous baseline value. A null baseline value
                 // is written as false.
-                entries.Add(new SettingCollection.SettingFileEntry { ID = id, Enabled = packValue == true });
+                entries.Add(new SettingCollection.SettingFileEntry { ID = id, Enabled = baselineValue == true });
                 changed = true;
             }
-            else if (entry.Enabled != (packValue == true))
+            else if (entry.Enabled != (baselineValue == true))
             {
-                entry.Enabled = packValue == true;
+                entry.Enabled = baselineValue == true;
                 changed = true;
             }
         }
@@ -2210,7 +2210,7 @@ public partial class PremiumOverviewTab : UserControl
             bool hasBaseline = _currentAppliedProfile.HasValue ||
                                !string.IsNullOrEmpty(_currentAppliedCustomProfileId);
 
-            bool ap = Globals.GlobalSettingsManager?.GlobalSettings?.ProfileEnforcementEnabled ?? false;
+            bool enforcementEnabled = Globals.GlobalSettingsManager?.GlobalSettings?.ProfileEnforcementEnabled ?? false;
             double compliance = hasBaseline ? CalculateCompliancePercentage() : 0;
 
             // Without a baseline there is nothing to warn about, so the state counts as compliant.
@@ -2218,7 +2218,7 @@ public partial class PremiumOverviewTab : UserControl
 
             // The warning shows only while Automatic Protection is off, because with it on the
             // service puts drifted settings back.
-            bool showWarning = !baselineCompliant && !ap;
+            bool showWarning = !baselineCompliant && !enforcementEnabled;
 
             string iconUri;
             string tooltipText;
@@ -2227,7 +2227,7 @@ public partial class PremiumOverviewTab : UserControl
                 iconUri = "pack://application:,,,/MelsaRa.ShutUp10.Lib.Premium;component/Resources/icons/tray-warning.ico";
                 tooltipText = Properties.Resources.TrayIcon_Tooltip_Warning;
             }
-            else if (ap)
+            else if (enforcementEnabled)
             {
                 iconUri = "pack://application:,,,/MelsaRa.ShutUp10.Lib.Premium;component/Resources/icons/tray-ok.ico";
                 tooltipText = Properties.Resources.TrayIcon_Tooltip_OK;
