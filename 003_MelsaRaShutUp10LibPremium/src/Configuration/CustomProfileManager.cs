@@ -516,8 +516,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
             {
                 // The whole default set is rebuilt from the current collection on every call, and
                 // the result is not cached. Because of this, each call returns new instances.
-                var defaultProfiles = DefaultProfileProvider.CreateDefaultProfiles(settingCollection);
-                return defaultProfiles.Find(p => string.Equals(p.Id, profileId, StringComparison.OrdinalIgnoreCase));
+                return DefaultProfileProvider.CreateDefaultProfiles(settingCollection).Find(p => string.Equals(p.Id, profileId, StringComparison.OrdinalIgnoreCase));
             }
 
             return null;
@@ -697,8 +696,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
 
                 // The clearing pass runs before the profile values are written. This ordering
                 // means a profile value always ends up as the final state for its own ID.
-                int appliedChanged = settingCollection.SetRegSettings(settingsToApply);
-                totalChanged += appliedChanged;
+                totalChanged += settingCollection.SetRegSettings(settingsToApply);
 
                 string modeDescription = profile.ApplicationMode == ProfileApplicationMode.ReplaceAll ? "Replace-All" : "Add-Only";
                 Logging.Internals.Log?.Debug($"Applied custom profile '{profile.Name}' ({modeDescription}) - {totalChanged} settings changed");

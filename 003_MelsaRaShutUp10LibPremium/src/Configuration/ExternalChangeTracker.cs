@@ -31,8 +31,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
         {
             get
             {
-                var userSettings = _userSettingsManager.UserSettings;
-                return userSettings.ExternalChanges ??= new List<ExternalChangeEntry>();
+                return _userSettingsManager.UserSettings.ExternalChanges ??= new List<ExternalChangeEntry>();
             }
         }
 

@@ -604,8 +604,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
         /// </summary>
         private void CompleteOnboarding()
         {
-            var userSettings = AppConfig.UserSettingsManager.UserSettings;
-            userSettings.HasCompletedInitialSetup = true;
+            AppConfig.UserSettingsManager.UserSettings.HasCompletedInitialSetup = true;
             // The flag is saved before the UI changes, so setup counts as done even if a later
             // step throws.
             AppConfig.UserSettingsManager.Save();
@@ -657,10 +656,9 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Integration
 
         public bool AskUserToCreateSystemRestorePoint()
         {
-            var result = _host?.AskUserToCreateSystemRestorePoint?.Invoke();
             // With no host or no callback the answer is true, so a restore point is created by
             // default.
-            return result ?? true; // Default: erstellen wenn kein Host vorhanden
+            return _host?.AskUserToCreateSystemRestorePoint?.Invoke() ?? true; // Default: erstellen wenn kein Host vorhanden
         }
 
         public void UpdateBufferedCount(int count)

@@ -48,8 +48,7 @@ public class LogEntryViewModel : INotifyPropertyChanged
 			
 			try
 			{
-				var resManager = Service.Lib.Properties.LogMessages.ResourceManager;
-				var localized = resManager.GetString(_logEntry.MessageKey);
+				var localized = Service.Lib.Properties.LogMessages.ResourceManager.GetString(_logEntry.MessageKey);
 				if (!string.IsNullOrEmpty(localized))
 				{
 					_cachedMessage = localized;
@@ -72,8 +71,7 @@ public class LogEntryViewModel : INotifyPropertyChanged
 		var descriptionKey = _logEntry.MessageKey + ".Description";
 		try
 		{
-			var resManager = Service.Lib.Properties.LogMessages.ResourceManager;
-			var descriptionTemplate = resManager.GetString(descriptionKey);
+			var descriptionTemplate = Service.Lib.Properties.LogMessages.ResourceManager.GetString(descriptionKey);
 			if (string.IsNullOrEmpty(descriptionTemplate))
 				return null;
 

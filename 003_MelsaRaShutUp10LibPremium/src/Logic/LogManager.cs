@@ -73,15 +73,13 @@ public class LogManager
 
 	public List<LogEntry> ReadRecentEntries(int count)
 	{
-		var entries = ReadAllEntries();
 		// The whole file is re-read on every call. A count of zero or less returns an empty list.
-		return entries.OrderByDescending(e => e.Timestamp).Take(count).ToList();
+		return ReadAllEntries().OrderByDescending(e => e.Timestamp).Take(count).ToList();
 	}
 
 	public List<LogEntry> ReadRecentEntries(int count, LogFilterType filter)
 	{
-		var entries = ReadAllEntries();
-		var filtered = FilterEntries(entries, filter);
+		var filtered = FilterEntries(ReadAllEntries(), filter);
 		// Filtering happens before Take, so count limits matching entries, not raw lines.
 		return filtered.OrderByDescending(e => e.Timestamp).Take(count).ToList();
 	}
@@ -216,10 +214,9 @@ public class LogManager
 			{
 				Action = action
 			};
-			var response = pipeClient.SendMessage(messageId);
 			// Succeeds only on an explicit true reply. A false or null reply, or any exception,
 			// gives false.
-			return response == true;
+			return pipeClient.SendMessage(messageId) == true;
 		}
 		catch (Exception ex)
 		{

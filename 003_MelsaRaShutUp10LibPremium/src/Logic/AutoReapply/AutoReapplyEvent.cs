@@ -59,10 +59,8 @@ public class AutoReapplyEventReader
 
 	public List<AutoReapplyEvent> GetNewEvents()
 	{
-		var allEvents = ReadAllEvents();
 		// The constructor always sets the set, so any event whose ID is absent counts as new.
-		var newEvents = allEvents.Where(e => !_shownEventIds?.Contains(e.EventId) == true).ToList();
-		return newEvents;
+		return ReadAllEvents().Where(e => !_shownEventIds?.Contains(e.EventId) == true).ToList();
 	}
 
 	public void MarkEventsAsShown(IEnumerable<Guid> eventIds)

@@ -288,8 +288,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Logic.AutoReapply
                         }
 
                         // Mark events as shown
-                        List<Guid> eventIds = allNewEvents.Select(e => e.EventId).ToList();
-                        _eventReader.MarkEventsAsShown(eventIds);
+                        _eventReader.MarkEventsAsShown(allNewEvents.Select(e => e.EventId).ToList());
                     }
 
                     // Check if aggregation window has elapsed and we have pending events
@@ -443,9 +442,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Logic.AutoReapply
             {
                 // This must stay ";"-joined to match what subscribers of OnNotificationActivated
                 // expect.
-                string setting_codes = string.Join(";", uniqueSettingIds);
                 new ToastContentBuilder()
-                    .AddArgument("settingCodes", setting_codes)
+                    .AddArgument("settingCodes", string.Join(";", uniqueSettingIds))
                     .AddText(title)
                     .AddText(body)
                     .Show();
@@ -474,8 +472,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Logic.AutoReapply
                 List<AutoReapplyEvent> allNewEvents = _eventReader.GetNewEvents();
                 if (allNewEvents.Count > 0)
                 {
-                    List<Guid> eventIds = allNewEvents.Select(e => e.EventId).ToList();
-                    _eventReader.MarkEventsAsShown(eventIds);
+                    _eventReader.MarkEventsAsShown(allNewEvents.Select(e => e.EventId).ToList());
                 }
             }
             catch (Exception ex)
