@@ -71,7 +71,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.Configuration
         public ActiveProfileOrigin Origin => Settings.ActiveProfileOrigin;
 
         /// <summary>   True as soon as any profile application has been recorded. </summary>
-        public bool HasActiveProfile => !string.IsNullOrEmpty(ActiveProfileId) || ActiveProfileDefaultType > 0;
+        public bool HasActiveProfile => !string.IsNullOrEmpty(ActiveProfileId) || ActiveProfileDefaultType > DefaultTypeNone;
 
         /// <summary>   Pre-application baseline: id of the profile that was installed before the last apply; null = default profile was in effect. </summary>
         public string? BaselineProfileId => Settings.BaselineProfileId;
