@@ -45,7 +45,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
                 // from 0 to 100 falls in exactly one band. The top Max of 101 keeps 100 inside
                 // Excellent, since Max is exclusive.
                 MinPercentage = 90,
-                MaxPercentage = 101,
+                MaxPercentage = UnboundedMax,
                 RingBrushResourceKey = "PrivacyLevel4Ring",
                 TextBrushResourceKey = "PrivacyLevel4Text",
                 LabelResourceKey = "PrivacyStatus_Level_Excellent"
@@ -132,10 +132,8 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
 
                 // Missing theme brushes fall back to gray, so every band that receives a share
                 // adds a segment.
-                var rawRingBrush = resourceResolver.TryFindResource(level.RingBrushResourceKey) as Brush;
-                var ringBrush = rawRingBrush ?? System.Windows.Media.Brushes.Gray;
-                var rawTextBrush = resourceResolver.TryFindResource(level.TextBrushResourceKey) as Brush;
-                var textBrush = rawTextBrush ?? System.Windows.Media.Brushes.Gray;
+                var ringBrush = resourceResolver.TryFindResource(level.RingBrushResourceKey) as Brush ?? System.Windows.Media.Brushes.Gray;
+                var textBrush = resourceResolver.TryFindResource(level.TextBrushResourceKey) as Brush ?? System.Windows.Media.Brushes.Gray;
                 // Icons are looked up only when a key is set, and none of the levels above sets
                 // one.
                 var iconTemplate = !string.IsNullOrEmpty(level.IconTemplateResourceKey)
