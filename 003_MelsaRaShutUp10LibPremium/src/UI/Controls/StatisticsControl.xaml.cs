@@ -58,9 +58,7 @@ public partial class StatisticsControl : UserControl
     {
         try
         {
-            var serviceAvailable = Globals.IsServiceAvailable;
-
-            if (serviceAvailable)
+            if (Globals.IsServiceAvailable)
             {
                 var entries = _logManager.ReadAllEntries();
                 // The newest Info entry of any kind is taken as the activation time; with none,

@@ -123,8 +123,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
                     // Only Enabled == true counts as applied.
                     appliedSettings = settingCollection.Count(p => p.IsCopilotCategory && p.Enabled == true);
 
-                    var globalSettingsManager = Globals.GlobalSettingsManager;
-                    var blockedRecords = globalSettingsManager?.GlobalSettings?.BlockedSettings;
+                    var blockedRecords = Globals.GlobalSettingsManager?.GlobalSettings?.BlockedSettings;
                     if (blockedRecords != null && blockedRecords.Count > 0)
                     {
                         string osBuild = SystemInfo.OSBuildText;
@@ -180,8 +179,7 @@ namespace MelsaRa.ShutUp10.Lib.Premium.UI.Controls
                         // Check if Copilot/Recall applications are installed
                         try
                         {
-                            var appBuster = new AppBuster();
-                            appInstalled = appBuster.IsCopilotAppInstalled;
+                            appInstalled = new AppBuster().IsCopilotAppInstalled;
                         }
                         catch (Exception ex)
                         {

@@ -66,10 +66,9 @@ public partial class CreateProfileDialog : Window
 
         if (hasChanges)
         {
-            var count = _settingCollection.DeferredChangesCount;
             BufferedChangesCardDesc.Text = string.Format(
                 Properties.Resources.CustomProfile_BufferedChanges_Count,
-                count
+                _settingCollection.DeferredChangesCount
             );
         }
         else
@@ -333,8 +332,7 @@ public partial class CreateProfileDialog : Window
             return null;
         }
 
-        var bufferedChanges = _settingCollection.GetBufferedChanges();
-        return _profileManager.CreateProfile(name, note, bufferedChanges, applicationMode);
+        return _profileManager.CreateProfile(name, note, _settingCollection.GetBufferedChanges(), applicationMode);
     }
 
     /// <summary>

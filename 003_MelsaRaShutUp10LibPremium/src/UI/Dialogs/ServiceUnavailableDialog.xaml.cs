@@ -270,8 +270,7 @@ public partial class ServiceUnavailableDialog : Window
     {
         try
         {
-            string startupPath = SharedConfig.StartupPath;
-            string servicePath = Path.Combine(startupPath, Config.ServiceExeFileName);
+            string servicePath = Path.Combine(SharedConfig.StartupPath, Config.ServiceExeFileName);
             return File.Exists(servicePath) ? servicePath : null;
         }
         catch

@@ -95,8 +95,7 @@ public partial class PremiumLogTab : UserControl
             _logEntries.Clear();
 
             // Convert to view models (newest first)
-            var sortedEntries = _allLogEntries.OrderByDescending(e => e.Timestamp);
-            foreach (var entry in sortedEntries)
+            foreach (var entry in _allLogEntries.OrderByDescending(e => e.Timestamp))
             {
                 _logEntries.Add(new LogEntryViewModel(entry));
             }

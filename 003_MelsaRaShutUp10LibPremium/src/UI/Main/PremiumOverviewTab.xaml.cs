@@ -808,8 +808,7 @@ public partial class PremiumOverviewTab : UserControl
             // fails, the values are already applied but the method still returns false.
             Globals.SettingCollection.SetRegSettings(missingDefaults);
 
-            var persistResult = GlobalServiceManager.PersistEnforcedSettings(missingDefaults);
-            if (!persistResult.GetValueOrDefault())
+            if (!GlobalServiceManager.PersistEnforcedSettings(missingDefaults).GetValueOrDefault())
                 return false;
 
             // Reload so the merged snapshot (including not-yet-applied pending changes) is used for drift display
@@ -1124,7 +1123,7 @@ public partial class PremiumOverviewTab : UserControl
         // Ids protected against changes - reported as such.
         var tamperProtectedIds = new HashSet<string>(
             Globals.GlobalSettingsManager?.GlobalSettings?.TamperProtectedSettings
-                ?.Select(e => e.ID) ?? (IEnumerable<string>)Array.Empty<string>(),
+                ?.Select(e => e.ID) ?? Array.Empty<string>(),
             StringComparer.OrdinalIgnoreCase);
 
         var detections = PremiumGlobals.ExternalChanges;
@@ -1540,8 +1539,7 @@ public partial class PremiumOverviewTab : UserControl
                             if (!acceptedExternalChanges)
                                 Globals.SettingCollection.SetRegSettings(baseline);
 
-                            var persistResult = GlobalServiceManager.PersistEnforcedSettings(baseline);
-                            if (!persistResult.GetValueOrDefault())
+                            if (!GlobalServiceManager.PersistEnforcedSettings(baseline).GetValueOrDefault())
                             {
                                 Internals.Log?.Debug("Failed to persist full Automatic Protection baseline snapshot");
                             }
@@ -1700,9 +1698,8 @@ public partial class PremiumOverviewTab : UserControl
 
         var profileRecommendations = GetRecommendationTypesForProfile(profileType);
 
-        foreach (var s in Globals.SettingCollection.Where(s => s.ShowSetting))
+        foreach (var setting in Globals.SettingCollection.Where(s => s.ShowSetting))
         {
-            var setting = s;
             bool expected = (profileRecommendations & setting.Recommendation) != 0;
             if (expected && !setting.Enabled.GetValueOrDefault())
                 return false;
@@ -2187,8 +2184,7 @@ public partial class PremiumOverviewTab : UserControl
         try
         {
             Globals.GlobalSettingsManager.Load();
-            bool enabled = Globals.GlobalSettingsManager.GlobalSettings?.ProfileEnforcementEnabled ?? false;
-            TrayMenu_EnforceSettings.IsChecked = enabled;
+            TrayMenu_EnforceSettings.IsChecked = Globals.GlobalSettingsManager.GlobalSettings?.ProfileEnforcementEnabled ?? false;
         }
         catch (Exception ex)
         {
