@@ -3,7 +3,7 @@ using System;
 namespace MelsaRa.ShutUp10.WinApp.Accessibility
 {
     /// <summary>
-    /// Builds stable AutomationProperties.AutomationId strings for UI tests (#274).
+    /// Builds stable AutomationProperties.AutomationId strings for UI tests.
     /// Pattern: dot-separated segments, Client–Layer–Area–Element (+ optional instance).
     /// </summary>
     public static class AutomationIdHelper
@@ -17,10 +17,10 @@ namespace MelsaRa.ShutUp10.WinApp.Accessibility
         /// <summary>Main application window root.</summary>
         public const string MainWindow = "MainWindow";
 
-        /// <summary>Settings dialog window root (#100, #301).</summary>
+        /// <summary>Settings dialog window root.</summary>
         public const string SettingsDialog = "SettingsDialog";
 
-        /// <summary>First-start short guide dialog (#163, #365).</summary>
+        /// <summary>First-start short guide dialog.</summary>
         public const string ShortGuideDialog = "ShortGuideDialog";
 
         /// <summary>System reboot dialog for non-policy settings.</summary>
@@ -29,10 +29,10 @@ namespace MelsaRa.ShutUp10.WinApp.Accessibility
         /// <summary>License connection close hint (existing control id).</summary>
         public const string AppCloseHintDialog = "AppCloseHintDialog";
 
-        /// <summary>Why-stronger dialog (#364).</summary>
+        /// <summary>Why-stronger dialog.</summary>
         public const string WhyBiggerDialog = "WhyBiggerDialog";
 
-        /// <summary>Main window internal system menu bar (#274).</summary>
+        /// <summary>Main window internal system menu bar.</summary>
         public const string MainMenu = "Main.Menu";
 
         /// <summary>Main settings list container.</summary>

@@ -273,7 +273,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
                                 // Null-conditional yields null when there is no set, and null is
                                 // treated as a failure in the continuation.
                                 var applied = capturedSetting?.SetEnabled(targetValue);
-                                // Persist any undo image the service handed back (#375) before reporting the result.
+                                // Persist any undo image the service handed back before reporting the result.
                                 UndoRecorder.Flush();
                                 // The service-unavailable flag is read on the worker right after
                                 // the write, before any other apply can overwrite the shared
@@ -314,7 +314,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
                             else
                             {
                                 Globals.OnSettingApplied?.Invoke();
-                                // Let the rest of the UI (expander counters, e.g. the System Restore exception count) recompute (#485),
+                                // Let the rest of the UI (expander counters, e.g. the System Restore exception count) recompute,
                                 // matching the SHIFT-multi and multi-state apply paths; without it the counter stayed stale after toggling a single setting.
                                 Globals.OnUserSettingChangeCompleted?.Invoke(capturedId ?? string.Empty);
                                 // A successful apply means Windows accepted the write. Refresh the persisted
@@ -325,7 +325,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
                                 // Offer the restart straight away if this change requires one (non-policy settings only).
                                 if (capturedSetting != null && capturedSetting.RequiresSystemReboot && !capturedSetting.IsPolicy)
                                     MelsaRa.ShutUp10.WinApp.UI.Dialogs.RebootSystemDialog.ShowNonPolicyRebootDialogIfNeeded();
-                                // Offer the User/Computer-pair re-sync if this change desynced a linked setting (#653).
+                                // Offer the User/Computer-pair re-sync if this change desynced a linked setting.
                                 PromptLmCuLinkageIfNeeded(targetValue);
                             }
 
@@ -344,7 +344,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
                         using (UndoRecorder.BeginOperation(UndoSourceKind.UserToggle))
                         {
                             _success = Setting?.SetEnabled(value == true) ?? false;
-                            // Persist any undo image (e.g. a firewall-rule snapshot) before reporting failure (#375).
+                            // Persist any undo image (e.g. a firewall-rule snapshot) before reporting failure.
                             UndoRecorder.Flush();
                         }
                         RaisePropertyChanged("Enabled");
@@ -352,10 +352,10 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
                         {
                             _isDisabledDueToError = true;
                             // Direct write: the registry provider rejected it. Log it like the
-                            // service-reported failures in the service-mode branch (#107).
+                            // service-reported failures in the service-mode branch.
                             string _detail = OORegistry.LastWriteFailure;
                             Internals.Log?.Error($"Setting {ID} could not be written (blocked by Windows, direct mode); the switch has been disabled." + (_detail == null ? string.Empty : " Detail: " + _detail));
-                            // A failed write means Windows rejected the value (#107). Remember that, so the
+                            // A failed write means Windows rejected the value. Remember that, so the
                             // "blocked by Windows" marking (and context menu) appears just as in
                             // the service-based branch above.
                             _blockedByWindowsInSession = true;
@@ -371,7 +371,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
                             // Offer the restart straight away if this change requires one (non-policy settings only).
                             if (Setting != null && Setting.RequiresSystemReboot && !Setting.IsPolicy)
                                 MelsaRa.ShutUp10.WinApp.UI.Dialogs.RebootSystemDialog.ShowNonPolicyRebootDialogIfNeeded();
-                            // Offer the User/Computer-pair re-sync if this change desynced a linked setting (#653).
+                            // Offer the User/Computer-pair re-sync if this change desynced a linked setting.
                             PromptLmCuLinkageIfNeeded(value == true);
                         }
                     }
@@ -464,7 +464,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
         }
 
         /// <summary>
-        /// Gets the Automation id of the SettingSet (#274).
+        /// Gets the Automation id of the SettingSet.
         /// </summary>
         [SuppressMessage("Microsoft.Globalization", "CA1303:Do not pass literals as localized parameters", Justification = "Resource format string is passed through Machine-readable automation ID segments.")]
         public string AutomationId => AutomationIdHelper.ForSettingItem(Setting?.ID ?? string.Empty);
@@ -475,7 +475,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
         public string AutomationIdToggle => AutomationIdHelper.ForSettingToggle(Setting?.ID ?? string.Empty);
 
         /// <summary>
-        /// Gets the spoken list item name (description-first layout; see #552 follow-up UI).
+        /// Gets the spoken list item name (description-first layout).
         /// </summary>
         public string AccessibleName => _SettingName == null ? string.Empty : _SettingName;
 
@@ -731,7 +731,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
         }
 
         /// <summary>
-        /// Gets the locale-independent internal identifier of this setting's category (for filtering only, #235).
+        /// Gets the locale-independent internal identifier of this setting's category (for filtering only).
         /// Unlike <see cref="Category"/> and <see cref="CategoryShort"/>, this value does not depend on the UI language.
         /// </summary>
         public string CategoryId
@@ -772,7 +772,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
             }
         }
 
-        // --- Blocked by Windows (#107) -------------------------------------------------------
+        // --- Blocked by Windows -------------------------------------------------------
 
         /// <summary>The persisted <c>BlockedSettings</c> entry for this setting, or <c>null</c> if none.</summary>
         private Lib.Engine.Config.Settings.BlockedSettingEntry BlockedEntry
@@ -840,10 +840,10 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
             RaisePropertyChanged("TamperProtectionNote");
         }
 
-        // --- Defender Tamper Protection (#576) -----------------------------------------------
+        // --- Defender Tamper Protection -----------------------------------------------
 
         /// <summary>
-        /// True when this setting lives under a Microsoft Defender path and Defender Tamper Protection (#576) is active
+        /// True when this setting lives under a Microsoft Defender path and Defender Tamper Protection is active
         /// or a blocked write has been recorded for this setting.
         /// </summary>
         public bool IsTamperProtectedByDefender
@@ -965,7 +965,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
 
         /// <summary>
         /// After a setting that is part of a linked User+Computer setting pair changed, offer to mirror it
-        /// onto the linked switch so the pair stays in sync (#653).
+        /// onto the linked switch so the pair stays in sync.
         /// A declined Yes/No leaves the value out of sync on purpose.
         /// </summary>
         private void PromptLmCuLinkageIfNeeded(bool appliedValue)
@@ -1124,7 +1124,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
         /// <summary>
         /// Updates only the settings that were recently changed from outside
         /// ShutUp10++ (GPO or other external tools) without a full collection
-        /// refresh that would cancel an active filter or search. (#181)
+        /// refresh that would cancel an active filter or search.
         /// </summary>
         public void RefreshExternallyChangedSettings()
         {
