@@ -563,10 +563,10 @@ public partial class MainWindow : Window
     private void UpdateFilteredViewIndicator()
     {
         // Either an active difference view or a non-empty text filter counts as filtered.
-        bool hasFilter = SettingsDataGridControl.DifferenceViewSettingIds != null;
+        bool hasDifferenceView = SettingsDataGridControl.DifferenceViewSettingIds != null;
         bool hasStringFilter = !string.IsNullOrEmpty(Filter);
 
-        if (!hasFilter && !hasStringFilter)
+        if (!hasDifferenceView && !hasStringFilter)
         {
             FilterControlOverview.InformationalText = string.Empty;
             return;
@@ -634,7 +634,7 @@ public partial class MainWindow : Window
         TabItem_SecureBootCertificates.IsEnabled = true;
     }
 
-    private void ToggleResourceSheme()
+    private void ToggleResourceScheme()
     {
         try
         {

@@ -216,7 +216,7 @@ namespace MelsaRa.ShutUp10.WinApp
             // Only one About dialog at a time; a second request brings the open one to the front.
             if (AboutDialog == null)
             {
-                AboutDialog.Parameters o = new(SharedGlobals.ProductNameLong, Product.VersionString)
+                AboutDialog.Parameters parameters = new(SharedGlobals.ProductNameLong, Product.VersionString)
                 {
                     RevokeLicenseCallback = _appLicensing == null ? null : _appLicensing.RevokeLicense,
                     LicenseValidity = MapLicenseValidity(_appLicensing?.GetLicenseValidity ??
@@ -236,7 +236,7 @@ namespace MelsaRa.ShutUp10.WinApp
                     InstallPath = SharedConfig.InstallPath,
                 };
 
-                AboutDialog = new AboutDialog(o);
+                AboutDialog = new AboutDialog(parameters);
                 // ShowDialog blocks until the dialog closes, so the wizard request below is read
                 // after the user is done.
                 AboutDialog.ShowDialog();
@@ -583,7 +583,7 @@ namespace MelsaRa.ShutUp10.WinApp
 
                 if (sd.AppViewModeChanged)
                 {
-                    ToggleResourceSheme();
+                    ToggleResourceScheme();
                 }
 
                 // The brushes are swapped only if the scheme changed, avoiding a needless resource

@@ -126,7 +126,7 @@ namespace MelsaRa.ShutUp10.WinApp
             Title = ApplicationTitle;
             Icon = SafeIconLoader.LoadIconSafely(Config.SharedGlobals.ApplicationIcon);
 
-            ToggleResourceSheme();
+            ToggleResourceScheme();
 
             SettingsDataGridCurrentUser.DataContext = SettingViewModelsCurrentUser;
             SettingsDataGridLocalMachine.DataContext = SettingViewModelsLocalMachine;
@@ -172,7 +172,7 @@ namespace MelsaRa.ShutUp10.WinApp
         private void SystemParameters_StaticPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             EnsureStandardPopupAlignment();
-            ToggleResourceSheme();
+            ToggleResourceScheme();
         }
 
         /// <summary>

@@ -17,11 +17,11 @@ namespace MelsaRa.ShutUp10.WinApp.WinSys
 
 		private static void DoExitWin(int flg)
 		{
-            IntPtr hToken = NativeMethods.GetCurrentProcess();
+            IntPtr hProcess = NativeMethods.GetCurrentProcess();
 
             NativeMethods.TokPriv1Luid tp;                                      
             IntPtr htok = IntPtr.Zero;
-            NativeMethods.OpenProcessToken(hToken, NativeMethods.TOKEN_ADJUST_PRIVILEGES | NativeMethods.TOKEN_QUERY, ref htok);
+            NativeMethods.OpenProcessToken(hProcess, NativeMethods.TOKEN_ADJUST_PRIVILEGES | NativeMethods.TOKEN_QUERY, ref htok);
             // Count is 1 because the structure carries exactly one privilege entry.
             tp.Count = 1;
             tp.Luid = 0;

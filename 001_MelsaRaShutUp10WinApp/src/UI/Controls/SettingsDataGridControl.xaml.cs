@@ -160,11 +160,11 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Controls
                     collectionView.SortDescriptions.Clear();
 
                     // we need this when changing the other tab
-                    foreach (var x in DataGrid.Columns)
+                    foreach (var column in DataGrid.Columns)
                     {
                         // Clearing SortDescriptions alone leaves the header arrows showing, so
                         // each column's direction is cleared too.
-                        x.SortDirection = null;
+                        column.SortDirection = null;
                     }
 
                     _isInitialRefresh = false;

@@ -321,9 +321,9 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Dialogs
                 {
                     // Values that are not ints are ignored, so the stored value keeps its previous
                     // setting. The same path serves seconds, minutes and the plain count.
-                    if(value is int seconds)
+                    if(value is int selected)
                     {
-                        setter(seconds);
+                        setter(selected);
                     }
                 },
                 EnabledWhen = ServiceAvailable
