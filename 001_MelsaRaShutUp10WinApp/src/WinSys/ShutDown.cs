@@ -7,12 +7,12 @@ namespace MelsaRa.ShutUp10.WinApp.WinSys
 	{
 		public static void Reboot()
 		{
-			ShutDown.DoExitWin(2);
+			ShutDown.DoExitWin(NativeMethods.EWX_REBOOT);
 		}
 
 		public static void Shutdown()
 		{
-			ShutDown.DoExitWin(1);
+			ShutDown.DoExitWin(NativeMethods.EWX_SHUTDOWN);
 		}
 
 		private static void DoExitWin(int flg)
