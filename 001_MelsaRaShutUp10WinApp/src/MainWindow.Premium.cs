@@ -316,9 +316,7 @@ partial class MainWindow
 
     private void Menu_View_HideUnaccessibleSettings_Click(object sender, RoutedEventArgs e)
     {
-        var isChecked = Menu_View_HideUnaccessibleSettings.IsChecked;
-
-        AppConfig.UserSettingsManager.UserSettings.HideSettings = isChecked;
+        AppConfig.UserSettingsManager.UserSettings.HideSettings = Menu_View_HideUnaccessibleSettings.IsChecked;
 
         // Save the new configuration
         AppConfig.UserSettingsManager.Save();

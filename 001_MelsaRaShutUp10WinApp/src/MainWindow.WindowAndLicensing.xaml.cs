@@ -576,8 +576,7 @@ namespace MelsaRa.ShutUp10.WinApp
                     AppConfig.UserSettingsManager.UserSettings.LanguageCulture, false) == MessageBoxResult.OK)
                 {
                     UICulture.SetCurrentCulture(AppConfig.UserSettingsManager.UserSettings.Language, null, false);
-                    bool runAsAdmin = UserRole.IsAdministrator;
-                    ((App)Application.Current).RestartApp(runAsAdmin);
+                    ((App)Application.Current).RestartApp(UserRole.IsAdministrator);
                     return;
                 }
 
@@ -621,7 +620,7 @@ namespace MelsaRa.ShutUp10.WinApp
             if (visibleMenuItem && !button.ContextMenu.IsOpen)
             {
                 button.ContextMenu.IsEnabled = true;
-                button.ContextMenu.PlacementTarget = sender as Button;
+                button.ContextMenu.PlacementTarget = button;
                 button.ContextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
                 button.ContextMenu.IsOpen = true;
             }

@@ -682,9 +682,7 @@ namespace MelsaRa.ShutUp10.WinApp.ViewModel
         {
             get
             {
-                var _currentUserIsAdmin = SharedConfig.IsAdministrator;
-
-                return !_currentUserIsAdmin;
+                return !SharedConfig.IsAdministrator;
             }
         }
 

@@ -466,9 +466,7 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Dialogs
 
             // SetHybridMode is sent only when the toggle differs from the value read at page build
             // time.
-            var settingsChanged = this._hybridMode != this._hybridModeOriginal;
-
-            if(!settingsChanged)
+            if(this._hybridMode == this._hybridModeOriginal)
             {
                 return;
             }

@@ -79,11 +79,10 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Dialogs
         // A closed entry is labelled by its closing time, an open one by its start time, converted
         // from UTC for display.
         var when = (entry.ClosedUtc ?? entry.StartedUtc).ToLocalTime();
-        var countLabel = entry.ChangeCount == 1
+        var label = entry.ChangeCount == 1
           ? string.Format(Properties.Resources.UndoHistory_Entry_1, when.ToString("g"))
           : string.Format(Properties.Resources.UndoHistory_Entry_N, when.ToString("g"), entry.ChangeCount);
 
-        var label = countLabel;
         var source = DescribeSource(entry);
         if (source != null)
         {
@@ -123,7 +122,7 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Dialogs
         return null;
       }
 
-      var sourceLabel = entry.Sources[0] switch
+      return entry.Sources[0] switch
       {
         UndoSourceKind.SingleToggle => Properties.Resources.UndoSource_SingleToggle,
         UndoSourceKind.RecommendedApply => Properties.Resources.UndoSource_RecommendedApply,
@@ -131,8 +130,6 @@ namespace MelsaRa.ShutUp10.WinApp.UI.Dialogs
         UndoSourceKind.ProfileApply => Properties.Resources.UndoSource_ProfileApply,
         _ => null,
       };
-
-      return sourceLabel;
     }
 
     private void ClearDetails()
