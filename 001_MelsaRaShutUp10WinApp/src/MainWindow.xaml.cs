@@ -345,14 +345,14 @@ namespace MelsaRa.ShutUp10.WinApp
         /// </summary>
         private void ShowOrHideMenuEntries()
         {
+            // Noch VOR der Berechnung aufrufen!
+            OEM_HideMenuEntries();
+
             if (!Config.SharedConfig.IsAdministrator)
             {
                 Menu_RestartAsAdmin.Visibility = Visibility.Visible;
                 Menu_View_HideUnaccessibleSettings.Visibility = Visibility.Visible;
             }
-
-            // Noch VOR der Berechnung aufrufen!
-            OEM_HideMenuEntries();
 
             // Menueintraege aus den Settings auslesen und Visibility setzen.
             var menuSettings = new Dictionary<string, bool?>();
@@ -539,8 +539,8 @@ namespace MelsaRa.ShutUp10.WinApp
         /// </summary>
         private void OEM_HideMenuEntries()
         {
-            // This runs before the stored preferences are applied, so a stored entry can still
-            // make the item visible again. The later admin and service check then decides the
+            // This runs before the non-administrator check and the stored preferences, so either
+            // can make the item visible again. The later admin and service check then decides the
             // final state.
             Menu_RestartAsAdmin.Visibility = Visibility.Collapsed;
         }
